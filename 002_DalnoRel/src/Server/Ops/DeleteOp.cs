@@ -1,0 +1,58 @@
+namespace DalnoRel.Server.Ops
+{
+    using System;
+    using System.Collections.Generic;
+    using Rhino;
+    using Rhino.DocObjects;
+    using DalnoRel.Server.Models;
+
+    public class DeleteOp : IOp
+    {
+        public string Name => "delete";
+
+        public OpResult Execute(RhinoDoc doc, Dictionary<string, object> args, RefStore refs)
+        {
+            var targetIds = ArgHelper.ResolveTarget(args, refs);
+
+            // Deleted ids return to the client as consumed ids and leave the
+            // registry in the same call.
+            var deleted = new List<string>();
+            var skipped = new List<string>();
+            foreach (Guid id in targetIds)
+            {
+                // Ids missing from the document are reported instead of failing the call.
+                if (doc.Objects.FindId(id) is null)
+                {
+                    skipped.Add(id.ToString());
+                    continue;
+                }
+                // A failed delete returns at once; objects deleted earlier in the loop stay
+                // deleted and refs.RemoveIds is not reached.
+                if (!doc.Objects.Delete(id, true))
+                {
+                    return new OpResult
+                    {
+                        Ok = false,
+                        Error = new ErrorInfo { Code = "OP_FAILED", Message = $"Failed to delete object {id}" }
+                    };
+                }
+                deleted.Add(id.ToString());
+            }
+
+            // All target ids leave the registry, including skipped ones, since they no longer
+            // refer to document objects.
+            refs.RemoveIds(targetIds);
+
+            // `skipped_not_found` lists ids that were not in the document.
+            var op = new OpResult { Ok = true, ConsumedIds = deleted };
+            if (skipped.Count > 0)
+            {
+                op.Data = new Dictionary<string, object>
+                {
+                    ["skipped_not_found"] = skipped
+                };
+            }
+            return op;
+        }
+    }
+}
