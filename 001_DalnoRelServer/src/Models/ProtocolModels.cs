@@ -2,44 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace DalnoRel.Server.Models;
 
-public class BatchRequest
-{
-    [JsonPropertyName("batch_id")]
-    public string? BatchId { get; set; }
-
-    [JsonPropertyName("undo_name")]
-    public string? UndoName { get; set; }
-
-    /// <summary>
-    /// Omitted from output when null, so senders that have no parent call id emit no key.
-    /// </summary>
-    [JsonPropertyName("ui_parent_tool_call_id")]
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? UiParentToolCallId { get; set; }
-
-    [JsonPropertyName("ops")]
-    public List<OpRequest> Ops { get; set; } = new();
-}
-
-public class OpRequest
-{
-    /// <summary>
-    /// Optional alias under which later ops in the same batch can refer to this op's result.
-    /// </summary>
-    [JsonPropertyName("as")]
-    public string? As { get; set; }
-
-    [JsonPropertyName("op")]
-    public string Op { get; set; } = "";
-
-    /// <summary>
-    /// Values stay untyped, holding raw JSON values as deserialized; ops convert them through
-    /// ArgHelper.
-    /// </summary>
-    [JsonPropertyName("args")]
-    public Dictionary<string, object?> Args { get; set; } = new();
-}
-
 // ---- Payloads -----------------------------------------------------------
 
 public class HelloPayload
@@ -87,22 +49,6 @@ public class HelloPayload
     /// </summary>
     [JsonPropertyName("token")]
     public string Token { get; set; } = "";
-}
-
-public class WelcomePayload
-{
-    [JsonPropertyName("server_version")]
-    public string ServerVersion { get; set; } = "";
-
-    [JsonPropertyName("connection_id")]
-    public string ConnectionId { get; set; } = "";
-
-    /// <summary>
-    /// Omitted when null; its presence tells the plugin a different version is expected.
-    /// </summary>
-    [JsonPropertyName("required_plugin_version")]
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? RequiredPluginVersion { get; set; }
 }
 
 public class VersionRequiredPayload

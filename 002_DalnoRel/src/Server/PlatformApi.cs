@@ -10,8 +10,10 @@ namespace DalnoRel.Server;
 public enum PlatformFetchStatus
 {
     Ok,
+    Success = Ok,
     /// <summary>403 — signed in, but the platform requires a verified email.</summary>
     EmailUnverified,
+    Forbidden = EmailUnverified,
     /// <summary>No session, or the session cookie was rejected.</summary>
     Unauthorized,
     /// <summary>Network failure, timeout, or any other non-success response.</summary>

@@ -182,26 +182,6 @@ namespace DalnoRel.Server
         NetworkError
     }
 
-    public enum PlatformFetchStatus
-    {
-        Ok,
-        Forbidden,
-        Unauthorized,
-        Unavailable
-    }
-
-    public enum GrantType
-    {
-        /// <summary>
-        /// SubscriptionMonthly is the zero value, so an unset GrantType reads as a monthly
-        /// subscription grant.
-        /// </summary>
-        SubscriptionMonthly,
-        Topup,
-        Trial,
-        Bonus
-    }
-
     // ==================== Documents ====================
 
     internal enum DocumentObservationReason

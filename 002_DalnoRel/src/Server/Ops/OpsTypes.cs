@@ -5,15 +5,6 @@ using Rhino;
 
 namespace DalnoRel.Server.Ops
 {
-    public interface IOp
-    {
-        string Name { get; }
-        /// <summary>
-        /// args values are typed as object, so each op must check and convert them itself.
-        /// </summary>
-        OpResult Execute(RhinoDoc doc, Dictionary<string, object> args, RefStore refs);
-    }
-
     internal interface ICollisionContextEntry<TGeometry> where TGeometry : class
     {
         TGeometry AdaptedGeometry { get; }
