@@ -65,5 +65,49 @@ namespace DalnoRel.Server
                 _records.Clear();
             }
         }
+
+        /// <summary>
+        /// Records the decision on the open approval_request with this id. False when no such
+        /// record exists or it is already decided (or expired).
+        /// </summary>
+        public bool SetApprovalDecision(string approvalId, string decision)
+        {
+            lock (_lock)
+            {
+                var record = _records.FindLast(r => IsApproval(r) && r.TryGetValue("approvalId", out var id) && id as string == approvalId);
+                if (record == null || record.GetValueOrDefault("decision") != null)
+                    return false;
+                record["decision"] = decision;
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Marks every approval_request still without a decision as "expired" and returns those
+        /// records, so a redraw shows them expired too.
+        /// </summary>
+        public List<Dictionary<string, object>> ExpireOpenApprovals()
+        {
+            lock (_lock)
+            {
+                var open = _records.Where(r => IsApproval(r) && r.GetValueOrDefault("decision") == null).ToList();
+                foreach (var record in open)
+                    record["decision"] = "expired";
+                return open;
+            }
+        }
+
+        /// <summary>Removes exactly these record instances; others with equal content stay.</summary>
+        public void Remove(IEnumerable<Dictionary<string, object>> records)
+        {
+            lock (_lock)
+            {
+                foreach (var record in records)
+                    _records.Remove(record);
+            }
+        }
+
+        private static bool IsApproval(Dictionary<string, object> record) =>
+            record.TryGetValue("type", out var type) && type as string == "approval_request";
     }
 }

@@ -60,7 +60,7 @@ namespace DalnoRel
                 new EtoTimerAdapter(),
                 () => Environment.CurrentManagedThreadId == _uiThreadId,
                 action => Eto.Forms.Application.Instance.AsyncInvoke(action),
-                logger: LogBridge);
+                log: LogBridge);
             _commandChannel = new UI.CommandChannel(_webViewHost, _messenger);
             _commandChannel.CommandReceived += HandleWebViewCommand;
             // Display, busy tracker and platform API must already exist on the plugin. Otherwise

@@ -97,7 +97,7 @@ public class AnalyzeOp : IOp
             return new OpResult { Ok = true, Data = baseResult };
         }
 
-        var analysis = DefinitionAnalyzer.Analyze(defObjects);
+        var analysis = DefinitionAnalyzer.Analyze(defObjects, doc);
 
         var geoInfo = new Dictionary<string, object>
         {

@@ -44,7 +44,7 @@ public class BlockAnalysisOp : IOp
                 });
                 continue;
             }
-            results.Add(AnalyzeDefinition(def));
+            results.Add(AnalyzeDefinition(doc, def));
         }
 
         // 3. Return results
@@ -55,7 +55,7 @@ public class BlockAnalysisOp : IOp
         };
     }
 
-    private static Dictionary<string, object?> AnalyzeDefinition(InstanceDefinition def)
+    private static Dictionary<string, object?> AnalyzeDefinition(RhinoDoc doc, InstanceDefinition def)
     {
         var rhinoObjects = def.GetObjects();
         // Empty definitions return an error entry before DefinitionAnalyzer runs, so the analyzer
@@ -69,7 +69,7 @@ public class BlockAnalysisOp : IOp
             };
         }
 
-        var analysis = DefinitionAnalyzer.Analyze(rhinoObjects);
+        var analysis = DefinitionAnalyzer.Analyze(rhinoObjects, doc);
 
         var dict = new Dictionary<string, object?>
         {

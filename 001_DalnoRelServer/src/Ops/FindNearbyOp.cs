@@ -376,7 +376,7 @@ public class FindNearbyOp : IOp
                 entry["geometry"] = geoDesc;
 
             // Block instance fields, with detail
-            ResultHelper.AttachBlockInstanceFields(entry, obj, includeDetail: true, blockCache);
+            ResultHelper.AttachBlockInstanceFields(entry, obj, compact: false, DisplayDecimals.LengthFor(doc.ModelAbsoluteTolerance), blockCache);
 
             results.Add(entry);
         }

@@ -69,7 +69,7 @@ internal sealed class AuthManager : IDisposable
         // macOS uses its own store; every other platform falls through to the Windows store.
         ICredentialStore store = OperatingSystem.IsMacOS()
             ? new MacCredentialStore(Log.Debug, Log.Warn, Log.Error)
-            : new WindowsCredentialStore(settings: new RhinoCredentialSettings(), gate: PluginSettingsGate.Lock, Log.Debug, Log.Warn, Log.Error);
+            : new WindowsCredentialStore(settings: new RhinoCredentialSettings(), settingsLock: PluginSettingsGate.Lock, Log.Debug, Log.Warn, Log.Error);
         _credentialStore = store;
         _loopbackLogin = new LoopbackLogin(new LoopbackLoginHooks
         {
@@ -258,7 +258,7 @@ internal sealed class AuthManager : IDisposable
             // A concurrent attempt or Logout owns the state — leave it untouched.
             return;
         }
-        SetState(result == LoginAttemptResult.Authenticated
+        SetState(result == LoginAttemptResult.Succeeded
             ? AuthState.Authenticated
             : AuthState.NotAuthenticated);
     }
@@ -304,7 +304,7 @@ internal sealed class AuthManager : IDisposable
             {
                 // Only the client id is sent, so the IdP ends its browser session without a return
                 // URL.
-                var logoutUrl = $"https://{Config.Auth0Domain}/v2/logout?client_id={Config.Auth0ClientId}";
+                var logoutUrl = $"{Config.AuthBaseUrl}/v2/logout?client_id={Config.Auth0ClientId}";
                 await _httpClient.GetAsync(logoutUrl, CancellationToken.None).ConfigureAwait(false);
             }
             catch { /* ignore */ }
@@ -324,7 +324,7 @@ internal sealed class AuthManager : IDisposable
     {
         try
         {
-            var tokenUrl = $"https://{Config.Auth0Domain}/oauth/token";
+            var tokenUrl = $"{Config.AuthBaseUrl}/oauth/token";
             var formFields = new Dictionary<string, string>
             {
                 ["grant_type"]    = "refresh_token",
@@ -421,7 +421,7 @@ internal sealed class AuthManager : IDisposable
     {
         try
         {
-            var tokenUrl = $"https://{Config.Auth0Domain}/oauth/token";
+            var tokenUrl = $"{Config.AuthBaseUrl}/oauth/token";
             var formFields = new Dictionary<string, string>
             {
                 ["grant_type"]    = "authorization_code",
@@ -534,9 +534,9 @@ internal sealed class AuthManager : IDisposable
     // URL building
     // ---------------------------------------------------------------------------
 
-    private static string BuildAuthorizeUrl(PkceContext ctx, bool forceLogin)
+    private static string BuildAuthorizeUrl(PkceContext ctx, bool promptNone)
     {
-        var baseUrl = $"https://{Config.Auth0Domain}/authorize";
+        var baseUrl = $"{Config.AuthBaseUrl}/authorize";
         var parameters = new Dictionary<string, string>
         {
             ["response_type"]         = "code",
@@ -549,7 +549,9 @@ internal sealed class AuthManager : IDisposable
             ["state"]                 = ctx.State,
         };
 
-        if (forceLogin)
+        // Only the silent sign-in step leaves the prompt out; the setup redirect and the retry
+        // after email verification need a fresh login so the new token carries the change.
+        if (!promptNone)
         {
             // prompt=login makes the IdP ask for credentials even if it already has a session.
             parameters["prompt"] = "login";

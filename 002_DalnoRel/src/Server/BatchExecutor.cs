@@ -1018,7 +1018,7 @@ internal sealed class BatchExecutor
         var completedEvent = new BatchOpCompleted
         {
             Op = ctx.Identity,
-            Status = outcome.Ok ? StepStatus.Success : StepStatus.Failed,
+            Status = outcome.Ok ? StepStatus.Ok : StepStatus.Failed,
             ErrorContent = !outcome.Ok ? outcome.Error?.Message ?? "Operation failed" : ""
         };
         // Selectable ids are worked out before the UI phase, off the UI thread.
@@ -1109,7 +1109,7 @@ internal sealed class BatchExecutor
             && close.BatchCtx.Results.Exists(r => r.KeptOnRollback);
         var status = BatchRollbackPolicy.Classify(terminalStatus, close.UndoSerial != 0,
             failedOp, keepMarkers);
-        if (status is not (BatchRollbackStatus.Success or BatchRollbackStatus.Partial))
+        if (status is not (BatchRollbackStatus.RolledBack or BatchRollbackStatus.RolledBackAssetsKept))
         {
             OpExecutor.EndUndoRecord(close.Doc, close.UndoSerial);
             if (status == BatchRollbackStatus.NotNeeded) close.UndoRecords.Forget(close.UndoSerial);
@@ -1189,8 +1189,8 @@ internal sealed class BatchExecutor
         };
         switch (status)
         {
-            case BatchRollbackStatus.Success:
-            case BatchRollbackStatus.Partial:
+            case BatchRollbackStatus.RolledBack:
+            case BatchRollbackStatus.RolledBackAssetsKept:
                 Log.Info(new PluginLogEvent("BATCH_ROLLED_BACK", details));
                 break;
             case BatchRollbackStatus.Failed:

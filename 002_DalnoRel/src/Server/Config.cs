@@ -32,6 +32,19 @@ public static class Config
     public const string Auth0ClientId = "YOUR_AUTH0_CLIENT_ID";
     public const string Auth0Audience = "YOUR_AUTH0_AUDIENCE";
 
+    /// <summary>
+    /// The sign-in service origin for the authorize, token and logout URLs: DALNOREL_AUTH_URL env
+    /// var (developer override, e.g. a local sign-in service), else https:// + Auth0Domain.
+    /// </summary>
+    public static string AuthBaseUrl
+    {
+        get
+        {
+            string? env = System.Environment.GetEnvironmentVariable("DALNOREL_AUTH_URL");
+            return env is { Length: > 0 } ? env.TrimEnd('/') : "https://" + Auth0Domain;
+        }
+    }
+
     /// <summary>The Core API (REST) base URL that pairs with the selected zone. Same pin flow as GetConnectionUrl.</summary>
     public static string GetCoreApiBaseUrl(string zone) => CoreApiBaseUrl;
 

@@ -32,7 +32,7 @@ internal static class InnerOpRecords
         string content,
         StepStatus status,
         string? parentToolCallId,
-        List<string> selectableObjectIds) =>
+        List<string>? selectableObjectIds = null) =>
         new()
         {
             Type = "tool_result",

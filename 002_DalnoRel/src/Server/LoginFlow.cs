@@ -14,8 +14,8 @@ internal static class LoginFlow
             : hasOrgId
                 ? LoginStepOutcome.CommitAndSucceed
                 : phase == LoginPhase.SignIn
-                    ? LoginStepOutcome.ContinueToBrowserSetup
-                    : LoginStepOutcome.IncompleteCommit;
+                    ? LoginStepOutcome.RedirectToPlatform
+                    : LoginStepOutcome.Fail;
 
     /// <summary>
     /// Any phase other than these two throws instead of logging an unnamed value.

@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 
 namespace DalnoRel.Server;
 
+internal delegate string AuthorizeUrlBuilder(PkceContext ctx, bool promptNone);
+
 /// <summary>Collaborators seam for the loopback login flow.</summary>
 internal sealed class LoopbackLoginHooks
 {
@@ -12,7 +14,7 @@ internal sealed class LoopbackLoginHooks
     /// Returns the bound listener together with the port it was given.
     /// </summary>
     public required Func<(TcpListener Listener, int Port)> StartListener { get; init; }
-    public required Func<PkceContext, bool, string> BuildAuthorizeUrl { get; init; }
+    public required AuthorizeUrlBuilder BuildAuthorizeUrl { get; init; }
     public required Func<string> PlatformBaseUrl { get; init; }
     public required Action<string> OpenBrowser { get; init; }
     public required Func<string, PkceContext, CancellationToken, Task<TokenResponse?>> ExchangeCodeAsync { get; init; }

@@ -105,7 +105,7 @@ public partial class OpExecutor
             state.SceneSummaryMs,
             state.ObjectSummariesMs,
             0L);
-        return CompleteFinalize(response, totalMs, "on_thread", compact, state.Progress, state.HasMutations);
+        return CompleteFinalize(response, totalMs, "on_thread", compact, state.Progress ?? default, state.HasMutations);
     }
 
     private static BatchResponse CompleteFinalize(
@@ -343,8 +343,8 @@ public partial class OpExecutor
         var summaries = objectSummaries.Count > 0 ? objectSummaries : null;
         // The UI-thread summaries are always complete, so they are added to both counts. Progress
         // then covers every object.
-        progress.SummarizedCount += metadataCount;
-        progress.TotalCount += metadataCount;
+        progress = progress with
+            { SummarizedCount = progress.SummarizedCount + metadataCount, TotalCount = progress.TotalCount + metadataCount };
         return (summaries, progress);
     }
 

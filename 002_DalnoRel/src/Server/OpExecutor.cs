@@ -14,7 +14,7 @@ public partial class OpExecutor
     /// collecting surviving ids, and never clear an id's attributes-only mark.
     /// </summary>
     internal static readonly HashSet<string> ReadOnlyOps =
-        new(StringComparer.OrdinalIgnoreCase) { "query", "measure", "collision", "capture_viewport", "view" };
+        new(StringComparer.OrdinalIgnoreCase) { "query", "measure", "find_nearby", "analyze", "collision", "block_analysis", "capture_viewport", "view" };
     /// <summary>
     /// Ops whose output is always new geometry, so batch default layer and color may be stamped on
     /// it. mesh_subd qualifies only with type=mesh_from_points, which IsFromScratchCreator handles.
@@ -45,6 +45,7 @@ public partial class OpExecutor
         Register(new TransformOp());
         Register(new ArrayOp());
         Register(new PlaceOp());
+        Register(new OrientOp());
         Register(new DeformOp());
         Register(new BooleanOp());
         Register(new ShellOp());
@@ -59,9 +60,12 @@ public partial class OpExecutor
         Register(new SetAttributesOp());
         Register(new QueryOp());
         Register(new MeasureOp());
+        Register(new FindNearbyOp());
+        Register(new AnalyzeOp());
         Register(new LayerOp());
         Register(new BlockOp());
         Register(new CollisionOp());
+        Register(new BlockAnalysisOp());
         Register(new CaptureViewportOp());
         Register(new ViewOp());
         Register(new ManageCplaneOp());

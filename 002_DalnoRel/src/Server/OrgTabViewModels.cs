@@ -111,5 +111,5 @@ internal sealed class SettingsTabPresenter
     /// response carries no settings value.
     /// </summary>
     private static SaveOutcome ToOutcome(PlatformFetch<SettingsDto> result) =>
-        result.Status == PlatformFetchStatus.Unavailable ? SaveOutcome.Error : SaveOutcome.Success;
+        result.Status == PlatformFetchStatus.Unavailable ? SaveOutcome.Failed : SaveOutcome.Saved;
 }

@@ -48,3 +48,64 @@ public sealed record UsageTotals(double Credits, long Messages);
 
 /// <summary>One settled draw (transaction) or grant: a credit amount and when it settled.</summary>
 public sealed record ActivityRecord(double CreditCost, string? SettledAt);
+
+/// <summary>
+/// Parses Core API response bodies. Each parser returns null for a body that is not the
+/// expected JSON shape, which the caller reports as a parse failure.
+/// </summary>
+public static class PlatformParse
+{
+    private static readonly JsonSerializerOptions Options = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
+    };
+
+    /// <summary>{credits, messages}</summary>
+    public static UsageTotals? ParseUsageTotals(string body) => Parse<UsageTotals>(body);
+
+    /// <summary>[{credit_cost, settled_at}]</summary>
+    public static IReadOnlyList<ActivityRecord>? ParseTransactions(string body) => Parse<List<ActivityRecord>>(body);
+
+    /// <summary>
+    /// [{type, credit_remaining, credit_budget, expires_at}]; a grant whose type is not recognised
+    /// is left out rather than given a guessed type.
+    /// </summary>
+    public static IReadOnlyList<GrantRecord>? ParseGrants(string body)
+    {
+        var wire = Parse<List<GrantWire>>(body);
+        if (wire is null) return null;
+        var grants = new List<GrantRecord>(wire.Count);
+        foreach (var g in wire)
+        {
+            if (GrantTypeInfo.FromWire(g.Type ?? "") is { } type)
+                grants.Add(new GrantRecord(type, g.CreditRemaining, g.CreditBudget, g.ExpiresAt ?? ""));
+        }
+        return grants;
+    }
+
+    /// <summary>{voice_language, auto_approve_tools}</summary>
+    public static SettingsDto? ParseSettings(string body) => Parse<SettingsDto>(body);
+
+    /// <summary>{display_name, seat_count, zone, settings{voice_enabled}}</summary>
+    public static OrgProfileDto? ParseOrgProfile(string body) => Parse<OrgProfileDto>(body);
+
+    private static T? Parse<T>(string body) where T : class
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<T>(body, Options);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    private sealed class GrantWire
+    {
+        public string? Type { get; set; }
+        public double CreditRemaining { get; set; }
+        public double CreditBudget { get; set; }
+        public string? ExpiresAt { get; set; }
+    }
+}

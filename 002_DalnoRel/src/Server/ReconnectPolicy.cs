@@ -38,11 +38,10 @@ namespace DalnoRel.Server
         /// the ones listed here.
         /// </summary>
         public static bool ShouldAutoReconnect(ConnectionStateKind kind) =>
-            kind is not (ConnectionStateKind.LostConnection
-                 or ConnectionStateKind.PluginUnavailable
-                 or ConnectionStateKind.FocusFailed
-                 or ConnectionStateKind.SessionMismatch
-                 or ConnectionStateKind.ConnectFailed);
+            kind is not (ConnectionStateKind.Rejected
+                 or ConnectionStateKind.BusyElsewhere
+                 or ConnectionStateKind.Displaced
+                 or ConnectionStateKind.PendingActivation);
 
         /// <summary>
         /// Delay before the next reconnect attempt. <paramref name="attempt"/> counts attempts

@@ -1176,7 +1176,7 @@ internal sealed class SceneEventMonitor : IDisposable, IUndoRecordRegistry, IAge
         // Removing the record here means each agent undo record is reported at most once, even if
         // the same serial is undone again.
         var isAgentRecord = _undoRecords.TryRemove(serial, out var record);
-        var label = isAgentRecord ? record.label : "";
+        var label = isAgentRecord ? record.Label : "";
         Log.Info(new PluginLogEvent("UNDO_DETECTED", new()
         {
             ["undo_serial_id"] = serial,
@@ -1190,7 +1190,7 @@ internal sealed class SceneEventMonitor : IDisposable, IUndoRecordRegistry, IAge
         if (!_gate.ConversationActive)
             return;
 
-        var agentStep = isAgentRecord ? record.step : (int?)null;
+        var agentStep = isAgentRecord ? record.StepNumber : (int?)null;
 
         var undoPayload = new { is_agent_record = isAgentRecord, agent_undo_step = agentStep };
         Log.Info(new PluginLogEvent("SCENE_UNDO_SENT", new() { ["is_agent_record"] = isAgentRecord, ["has_agent_step"] = agentStep.HasValue }));

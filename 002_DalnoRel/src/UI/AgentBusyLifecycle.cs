@@ -226,8 +226,9 @@ public sealed class AgentBusyLifecycle
     public void OnConnectionStateChanged(ConnectionState state)
     {
         // Disconnect carries no requestId, so it always ends whatever wait is open.
-        if (state.Kind is ConnectionStateKind.Stopped or ConnectionStateKind.Closed
-            or ConnectionStateKind.Failed or ConnectionStateKind.Faulted)
+        if (state.Kind is ConnectionStateKind.ShuttingDown or ConnectionStateKind.Disconnected
+            or ConnectionStateKind.Rejected or ConnectionStateKind.BusyElsewhere
+            or ConnectionStateKind.Displaced or ConnectionStateKind.PendingActivation)
             End(AgentBusyEndReason.Disconnect);
     }
 

@@ -445,10 +445,10 @@ internal sealed class ChatController
             Id: idStr,
             Name: string.IsNullOrEmpty(obj.Name) ? null : obj.Name,
             Type: obj.ObjectType.ToString(),
-            Layer: layer?.FullPath,
-            LayerGuid: layer?.Id.ToString(),
-            NestedInBlock: isInstance ? true : null,
-            BlockName: string.IsNullOrEmpty(blockName) ? null : blockName
+            LayerPath: layer?.FullPath,
+            LayerId: layer?.Id.ToString(),
+            IsBlockInstance: isInstance ? true : null,
+            BlockDefinitionName: string.IsNullOrEmpty(blockName) ? null : blockName
         );
     }
 

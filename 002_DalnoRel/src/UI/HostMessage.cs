@@ -5,5 +5,5 @@ namespace DalnoRel.UI;
 /// </summary>
 public sealed record HostMessage(
     [property: JsonPropertyName("type")] string Type,
-    [property: JsonPropertyName("data")] object? Data
+    [property: JsonPropertyName("data")] object? Data = null
 );

@@ -10,7 +10,11 @@ namespace DalnoRel.Server.Models
     {
         Ok,
         Failed,
-        Warning
+        Warning,
+        /// <summary>A replayed record carried no status.</summary>
+        Unknown,
+        /// <summary>Same value as Ok; camelCase writes both as "ok".</summary>
+        OK = Ok
     }
 
     [JsonConverter(typeof(DocumentUnitSystemJsonConverter))]

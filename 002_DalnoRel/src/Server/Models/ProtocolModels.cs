@@ -19,6 +19,18 @@ public class BatchRequest
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? UiParentToolCallId { get; set; }
 
+    /// <summary>
+    /// Agent step this batch belongs to; registered with the batch's undo record. Null means no step.
+    /// </summary>
+    [JsonPropertyName("step_number")]
+    public int? StepNumber { get; set; }
+
+    /// <summary>
+    /// Optional layer and color fill-in for created geometry, read by BatchDefaults.From.
+    /// </summary>
+    [JsonPropertyName("defaults")]
+    public Dictionary<string, object?>? Defaults { get; set; }
+
     [JsonPropertyName("ops")]
     public List<OpRequest> Ops { get; set; } = new();
 }
@@ -40,6 +52,12 @@ public class OpRequest
     /// </summary>
     [JsonPropertyName("args")]
     public Dictionary<string, object?> Args { get; set; } = new();
+
+    /// <summary>
+    /// Shown as the op's tool-call text while it runs and after it succeeds.
+    /// </summary>
+    [JsonPropertyName("description")]
+    public string Description { get; set; } = "";
 }
 
 public class WelcomePayload
@@ -49,6 +67,9 @@ public class WelcomePayload
 
     [JsonPropertyName("connection_id")]
     public string ConnectionId { get; set; } = "";
+
+    [JsonPropertyName("protocol_version")]
+    public string ProtocolVersion { get; set; } = "";
 
     /// <summary>
     /// Omitted when null; its presence tells the plugin a different version is expected.
@@ -81,4 +102,8 @@ public class ContextUsagePayload
     /// zero.
     /// </summary>
     [JsonPropertyName("breakdown")] public ContextUsageBreakdownPayload Breakdown { get; set; } = new();
+    /// <summary>
+    /// Null when the sender omits it; the ring then keeps its own thresholds.
+    /// </summary>
+    [JsonPropertyName("thresholds")] public ContextUsageThresholdsPayload? Thresholds { get; set; }
 }

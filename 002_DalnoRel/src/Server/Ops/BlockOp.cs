@@ -211,7 +211,7 @@ namespace DalnoRel.Server.Ops
             if (ArgHelper.HasNonNull(args, "plane"))
                 return TransformHelper.ParsePlaneSpec(args, "plane");
 
-            var rotationDegrees = ArgHelper.GetOptionalDouble(args, "rotation_degrees");
+            var rotationDegrees = ArgHelper.GetOptionalDouble(args, "rotation_degrees", 0);
             var hasNormal = ArgHelper.HasNonNull(args, "normal");
             var normal = hasNormal ? ArgHelper.GetVector3d(args, "normal") : Vector3d.ZAxis;
 
@@ -360,7 +360,7 @@ namespace DalnoRel.Server.Ops
             // A null reference array is treated as no instances, so a definition without
             // placements can be deleted without the opt-in.
             var instances = definition.GetReferences(0) ?? Array.Empty<RhinoObject>();
-            var deleteInstances = ArgHelper.GetOptionalBool(args, "delete_instances");
+            var deleteInstances = ArgHelper.GetOptionalBool(args, "delete_instances", false);
 
             // Deleting a definition that still has instances requires an explicit opt-in.
             if (instances.Length > 0 && !deleteInstances)
@@ -418,7 +418,7 @@ namespace DalnoRel.Server.Ops
             RefStore refs)
         {
             var instanceIds = ArgHelper.ResolveTarget(args, refs);
-            var explodeNested = ArgHelper.GetOptionalBool(args, "explode_nested");
+            var explodeNested = ArgHelper.GetOptionalBool(args, "explode_nested", false);
 
             var createdIds = new List<string>();
             var consumedIds = new List<string>();

@@ -283,7 +283,7 @@ internal static class CollisionContainmentCore
         Action<PluginLogEvent> warn)
     {
         // Only the two input-intersection kinds can carry volume and overlap contact.
-        var solidCapable = innerKind is CollisionKind.IntersectsInputA or CollisionKind.IntersectsInputB;
+        var solidCapable = innerKind is CollisionKind.Brep or CollisionKind.Mesh;
         var contactType = solidCapable ? "overlap" : null;
 
         var enrich = new Dictionary<string, object?>();

@@ -443,9 +443,9 @@ internal static class CollisionEngine
         {
             Intersects = true,
             ContactType = CollisionShaping.ClassifyContactType(
-                geometricThickness: false, keptCount: split.KeptIndices.Count, removedCount: removed,
+                hasVolume: false, keptCount: split.KeptIndices.Count, droppedCount: removed,
                 keptInZeroAreaSharedPlane: split.KeptInZeroAreaSharedPlane,
-                hasContactPlanes: split.ContactPlanes.Count > 0, pointCount)
+                hasContactPlane: split.ContactPlanes.Count > 0, pointCount)
         };
     }
 
@@ -563,9 +563,9 @@ internal static class CollisionEngine
         var bbox = brep.GetBoundingBox(true);
         var region = new CollisionEngineCore.BooleanRegion(
             Math.Abs(WireNumeric.FiniteOr(mass?.Volume, 0.0)),
-            volumeFailedWithRealArea: mass is not null && !double.IsFinite(mass.Volume),
+            VolumeNonFinite: mass is not null && !double.IsFinite(mass.Volume),
             bbox.IsValid ? BboxFromBoundingBox(bbox) : null,
-            area: () => RegionArea(brep));
+            Area: () => RegionArea(brep));
         return (region, bbox);
     }
 

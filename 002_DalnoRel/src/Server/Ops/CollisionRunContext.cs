@@ -286,7 +286,7 @@ internal sealed class CollisionRunContext : IDisposable
     private static (CollisionParts? Adapted, CollisionKind Kind, UnsupportedSide? Failure) Borrowed(
         Rhino.Geometry.GeometryBase geometry,
         CollisionKind kind) =>
-        (CollisionParts.Single(geometry, kind, ownsGeometry: false), kind, null);
+        (CollisionParts.Single(geometry, kind, ownsSource: false), kind, null);
 
     /// <summary>
     /// On a failed conversion the kind stays Brep, not Unsupported, so the entry keeps the kind of
@@ -296,7 +296,7 @@ internal sealed class CollisionRunContext : IDisposable
         Rhino.Geometry.Brep? converted,
         Func<UnsupportedSide> failure) =>
         converted != null
-            ? (CollisionParts.Single(converted, CollisionKind.Brep, ownsGeometry: true), CollisionKind.Brep, null)
+            ? (CollisionParts.Single(converted, CollisionKind.Brep, ownsSource: true), CollisionKind.Brep, null)
             : (null, CollisionKind.Brep, failure());
 
     internal static UnsupportedSide BrepConversionFailure(

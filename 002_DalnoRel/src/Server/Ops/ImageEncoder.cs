@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using DalnoRel.Wire;
 
 namespace DalnoRel.Server.Ops;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DalnoRel.Server.Math;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;

@@ -1,8 +1,3 @@
-using DalnoRel.Geometry;
-using DalnoRel.Infrastructure;
-using DalnoRel.Logging;
-using DalnoRel.Serialization;
-using DalnoRel.App;
 using DalnoRel.Server.Models;
 using Rhino;
 using Rhino.DocObjects;
@@ -186,7 +181,7 @@ public partial class PlaceOp : IOp
             var newId = doc.Objects.Transform(pair.SourceId, pair.Xform, deleteOriginal: false);
             return newId == Guid.Empty
                 ? ListApplyCommit.Failed("OP_FAILED", $"Failed to place a copy of object {pair.SourceId}")
-                : ListApplyCommit.Committed(newId.ToString(), Data: null);
+                : ListApplyCommit.Committed(newId.ToString(), diagnostic: null);
         },
         _ => PlacementData(frames.Count, pairs.Count));
     }
@@ -213,7 +208,7 @@ public partial class PlaceOp : IOp
             var newId = doc.Objects.AddInstanceObject(def.Index, xform);
             return newId == Guid.Empty
                 ? ListApplyCommit.Failed("OP_FAILED", $"Failed to place an instance of '{definitionName}'")
-                : ListApplyCommit.Committed(newId.ToString(), Data: null);
+                : ListApplyCommit.Committed(newId.ToString(), diagnostic: null);
         },
         _ => PlacementData(frames.Count, frames.Count));
     }

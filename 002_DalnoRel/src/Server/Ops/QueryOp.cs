@@ -758,7 +758,7 @@ public class QueryOp : IOp
     };
 
     /// <summary>Match an object against a type filter, resolving friendly aliases first.</summary>
-    private static bool MatchesObjectType(RhinoObject obj, string typeFilter)
+    internal static bool MatchesObjectType(RhinoObject obj, string typeFilter)
     {
         var typeNames = ObjectTypeAliases.TryGetValue(typeFilter, out var aliasedTypes)
             ? aliasedTypes
@@ -767,6 +767,12 @@ public class QueryOp : IOp
 
         return typeNames.Any(name => string.Equals(actualTypeName, name, StringComparison.OrdinalIgnoreCase));
     }
+
+    internal static double[] FormatBbox(BoundingBox bb) => new[]
+    {
+        Math.Round(bb.Min.X, 1), Math.Round(bb.Min.Y, 1), Math.Round(bb.Min.Z, 1),
+        Math.Round(bb.Max.X, 1), Math.Round(bb.Max.Y, 1), Math.Round(bb.Max.Z, 1)
+    };
 
     private static string FormatColor(System.Drawing.Color c) =>
         $"#{c.R:X2}{c.G:X2}{c.B:X2}";

@@ -1,3 +1,5 @@
+using DalnoRel.Core.Types;
+
 namespace DalnoRel.Server.Ops;
 
 /// <summary>

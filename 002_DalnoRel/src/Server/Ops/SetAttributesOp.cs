@@ -1,6 +1,5 @@
 using System.Text.Json;
 using DalnoRel.Server.Models;
-using DalnoRel.Server.Observability;
 using Rhino.DocObjects;
 using Rhino.FileIO;
 

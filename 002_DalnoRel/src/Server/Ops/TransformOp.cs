@@ -223,7 +223,7 @@ namespace DalnoRel.Server.Ops
                 if (doc.Objects.FindId(id) == null)
                     return new OpResult { Ok = false, Error = new ErrorInfo { Code = "NOT_FOUND", Message = $"Object {id} not found" } };
             }
-            var mode = copy ? ListApplyIdKind.CopyInPlace : ListApplyIdKind.ReplaceOriginals;
+            var mode = copy ? ListApplyIdKind.Created : ListApplyIdKind.Modified;
             return ListApply.CommitAll(originIds, mode, id =>
             {
                 var newId = doc.Objects.Transform(id, xform, !copy);

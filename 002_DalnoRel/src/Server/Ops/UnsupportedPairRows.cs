@@ -149,7 +149,7 @@ internal static class UnsupportedPairRows
     /// </summary>
     internal static Dictionary<string, object?> BuildForInput(
         string idFirst, string idSecond, PairInput input, UnsupportedSide side) =>
-        input == PairInput.Adapted
+        input == PairInput.First
             ? Build(idFirst, side, idSecond, null)
             : Build(idFirst, null, idSecond, side);
 }
