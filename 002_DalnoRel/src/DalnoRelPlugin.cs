@@ -393,7 +393,7 @@ public class DalnoRelPlugin : PlugIn
     private void OnBeginCommand(object? sender, CommandEventArgs e)
     {
         var commandName = e.CommandEnglishName;
-        if (!ShutdownCommandPolicy.IsShutdownCommand(commandName, IsMacOS: !OperatingSystem.IsWindows())) return;
+        if (!ShutdownCommandPolicy.IsShutdownCommand(commandName, isMac: !OperatingSystem.IsWindows())) return;
 
         ShutdownTrace.Mark("plugin:command-begin:" + commandName);
         _rhinoClosing = true;

@@ -10,7 +10,6 @@ public enum PanelType { PerDoc, System }
 public class ShowPanelEventArgs : EventArgs
 {
     public Guid PanelId { get; init; }
-    public uint DocumentSerialNumber { get; init; }
     public bool Show { get; init; }
 }
 
@@ -37,14 +36,13 @@ public static class Panels
                 ? Activator.CreateInstance(reg.Type, doc)!
                 : Activator.CreateInstance(reg.Type)!;
         if (Visible.Add(panelId))
-            Show?.Invoke(null, new ShowPanelEventArgs { PanelId = panelId, DocumentSerialNumber = doc, Show = true });
+            Show?.Invoke(null, new ShowPanelEventArgs { PanelId = panelId, Show = true });
     }
 
     public static void ClosePanel(Guid panelId)
     {
-        if (!Visible.Remove(panelId)) return;
-        var doc = Registered.TryGetValue(panelId, out var reg) ? ActiveSerial(reg) : 0;
-        Show?.Invoke(null, new ShowPanelEventArgs { PanelId = panelId, DocumentSerialNumber = doc, Show = false });
+        if (Visible.Remove(panelId))
+            Show?.Invoke(null, new ShowPanelEventArgs { PanelId = panelId, Show = false });
     }
 
     public static bool IsPanelVisible(Guid panelId) => Visible.Contains(panelId);
@@ -63,7 +61,7 @@ public static class Panels
             var panel = Created[key];
             Created.Remove(key);
             if (Visible.Remove(key.Id))
-                Show?.Invoke(null, new ShowPanelEventArgs { PanelId = key.Id, DocumentSerialNumber = documentSerialNumber, Show = false });
+                Show?.Invoke(null, new ShowPanelEventArgs { PanelId = key.Id, Show = false });
             (panel as IDisposable)?.Dispose();
         }
     }

@@ -15,7 +15,7 @@ namespace Rhino.PlugIns
         public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
 
         /// <summary>The plug-in's name: its assembly name.</summary>
-        public string Name => GetType().Assembly.GetName().Name ?? GetType().Name;
+        internal string Name => GetType().Assembly.GetName().Name ?? GetType().Name;
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
 

@@ -12,8 +12,6 @@ public static class StandInHost
     private static readonly List<PlugIn> Loaded = new();
     private static readonly Dictionary<string, Command> Commands = new(StringComparer.OrdinalIgnoreCase);
 
-    public static IReadOnlyList<PlugIn> PlugIns => UiThread.Invoke(() => Loaded.ToArray());
-
     /// <summary>Closes the open document, if any, and opens a new empty one, raising the events
     /// Rhino raises: NewDocument, BeginOpenDocument, EndOpenDocument, ActiveDocumentChanged.</summary>
     public static RhinoDoc OpenDocument() => UiThread.Invoke(() =>

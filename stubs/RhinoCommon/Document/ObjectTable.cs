@@ -184,7 +184,7 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
     {
         var selected = Items.Where(o => o.Selected).ToList();
         selected.ForEach(o => o.Selected = false);
-        if (selected.Count > 0) _doc.OnDeselectAll(selected.Count);
+        if (selected.Count > 0) _doc.OnDeselectAll();
         return selected.Count;
     }
 

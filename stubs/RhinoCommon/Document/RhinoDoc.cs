@@ -18,7 +18,6 @@ public class DocumentEventArgs : EventArgs
 public class DocumentOpenEventArgs : DocumentEventArgs
 {
     internal DocumentOpenEventArgs(RhinoDoc doc) : base(doc) { }
-    public string FileName { get; init; } = "";
     public bool Merge { get; init; }
     public bool Reference { get; init; }
 }
@@ -98,10 +97,10 @@ public partial class RhinoDoc
         ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, o, oldAttributes, newAttributes));
     internal void OnSelect(bool selected, RhinoObject[] objects)
     {
-        var e = new RhinoObjectSelectionEventArgs(this, objects, selected);
+        var e = new RhinoObjectSelectionEventArgs(this, objects);
         (selected ? SelectObjects : DeselectObjects)?.Invoke(this, e);
     }
-    internal void OnDeselectAll(int count) => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this, count));
+    internal void OnDeselectAll() => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this));
     internal void OnBeforeTransform(RhinoTransformObjectsEventArgs e) => BeforeTransformObjects?.Invoke(this, e);
     internal void OnLayerTable(LayerTableEventArgs e) => LayerTableEvent?.Invoke(this, e);
     internal void OnGroupTable(GroupTableEventArgs e) => GroupTableEvent?.Invoke(this, e);

@@ -173,13 +173,8 @@ public class InstanceObject : RhinoObject
 /// <summary>A reference to a document object by id.</summary>
 public sealed class ObjRef : IDisposable
 {
-    public ObjRef(RhinoDoc doc, Guid id)
-    {
-        Document = doc;
-        ObjectId = id;
-    }
+    public ObjRef(RhinoDoc doc, Guid id) => ObjectId = id;
 
-    public RhinoDoc Document { get; }
     public Guid ObjectId { get; }
     public void Dispose() { }
 }
@@ -208,7 +203,6 @@ public class RhinoReplaceObjectEventArgs : EventArgs
     }
 
     public RhinoDoc Document { get; }
-    public Guid ObjectId => NewRhinoObject.Id;
     public RhinoObject OldRhinoObject { get; }
     public RhinoObject NewRhinoObject { get; }
 }
@@ -231,28 +225,21 @@ public class RhinoModifyObjectAttributesEventArgs : EventArgs
 
 public class RhinoObjectSelectionEventArgs : EventArgs
 {
-    internal RhinoObjectSelectionEventArgs(RhinoDoc doc, RhinoObject[] objects, bool selected)
+    internal RhinoObjectSelectionEventArgs(RhinoDoc doc, RhinoObject[] objects)
     {
         Document = doc;
         RhinoObjects = objects;
-        Selected = selected;
     }
 
     public RhinoDoc Document { get; }
     public RhinoObject[] RhinoObjects { get; }
-    public bool Selected { get; }
 }
 
 public class RhinoDeselectAllObjectsEventArgs : EventArgs
 {
-    internal RhinoDeselectAllObjectsEventArgs(RhinoDoc doc, int count)
-    {
-        Document = doc;
-        ObjectCount = count;
-    }
+    internal RhinoDeselectAllObjectsEventArgs(RhinoDoc doc) => Document = doc;
 
     public RhinoDoc Document { get; }
-    public int ObjectCount { get; }
 }
 
 public class RhinoTransformObjectsEventArgs : EventArgs

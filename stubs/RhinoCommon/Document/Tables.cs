@@ -11,25 +11,20 @@ public enum InstanceDefinitionTableEventType { Added, Deleted, Undeleted, Modifi
 
 public class LayerTableEventArgs : EventArgs
 {
-    public RhinoDoc Document { get; init; }
     public LayerTableEventType EventType { get; init; }
-    public int LayerIndex { get; init; }
     public Layer? OldState { get; init; }
     public Layer? NewState { get; init; }
 }
 
 public class GroupTableEventArgs : EventArgs
 {
-    public RhinoDoc Document { get; init; }
     public GroupTableEventType EventType { get; init; }
     public int GroupIndex { get; init; }
 }
 
 public class InstanceDefinitionTableEventArgs : EventArgs
 {
-    public RhinoDoc Document { get; init; }
     public InstanceDefinitionTableEventType EventType { get; init; }
-    public int InstanceDefinitionIndex { get; init; }
     public InstanceDefinition? OldState { get; init; }
     public InstanceDefinition? NewState { get; init; }
 }
@@ -148,7 +143,7 @@ public sealed class LayerTable : RhinoDocCommonTable<Layer>
     }
 
     internal void Raise(LayerTableEventType type, int index, Layer? oldState, Layer? newState) =>
-        _doc.OnLayerTable(new LayerTableEventArgs { Document = _doc, EventType = type, LayerIndex = index, OldState = oldState, NewState = newState });
+        _doc.OnLayerTable(new LayerTableEventArgs { EventType = type, OldState = oldState, NewState = newState });
 }
 
 public sealed class GroupTable : RhinoDocCommonTable<Group>
@@ -209,7 +204,7 @@ public sealed class GroupTable : RhinoDocCommonTable<Group>
     }
 
     private void Raise(GroupTableEventType type, int index) =>
-        _doc.OnGroupTable(new GroupTableEventArgs { Document = _doc, EventType = type, GroupIndex = index });
+        _doc.OnGroupTable(new GroupTableEventArgs { EventType = type, GroupIndex = index });
 }
 
 public sealed class MaterialTable : RhinoDocCommonTable<Material>
@@ -328,7 +323,7 @@ public sealed class InstanceDefinitionTable : RhinoDocCommonTable<InstanceDefini
 
     private void Raise(InstanceDefinitionTableEventType type, int index, InstanceDefinition? old, InstanceDefinition? now) =>
         _doc.OnInstanceDefinitionTable(new InstanceDefinitionTableEventArgs
-            { Document = _doc, EventType = type, InstanceDefinitionIndex = index, OldState = old, NewState = now });
+            { EventType = type, OldState = old, NewState = now });
 }
 
 public sealed class HatchPatternTable : RhinoDocCommonTable<HatchPattern>

@@ -4,6 +4,8 @@
 // construction grid, and each visible object's bounding box projected through the camera).
 using System.Drawing;
 using Rhino.DocObjects;
+// System.Drawing runs here on libgdiplus (System.Drawing.EnableUnixSupport), not only on Windows.
+#pragma warning disable CA1416
 using Rhino.Geometry;
 using Rhino.Runtime;
 
@@ -60,13 +62,11 @@ namespace Rhino.Display
         }
 
         public string Name { get; private set; } = "";
-        public Size Size { get; } = new(800, 600);
+        internal Size Size { get; } = new(800, 600);
         public Point3d CameraLocation { get; private set; }
         public Point3d CameraTarget { get; private set; }
         public Vector3d CameraUp { get; set; }
         public bool IsPerspectiveProjection { get; private set; }
-        public bool IsParallelProjection => !IsPerspectiveProjection;
-
         /// <summary>The stand-in has no two-point perspective mode.</summary>
         public bool IsTwoPointPerspectiveProjection => false;
 
@@ -77,7 +77,7 @@ namespace Rhino.Display
             {
                 var forward = CameraTarget - CameraLocation;
                 var z = _cplane.ZAxis;
-                return IsParallelProjection && forward.Unitize() && z.Unitize() && forward * z < -1 + 1e-9;
+                return !IsPerspectiveProjection && forward.Unitize() && z.Unitize() && forward * z < -1 + 1e-9;
             }
         }
 
@@ -91,7 +91,7 @@ namespace Rhino.Display
 
         public Plane ConstructionPlane() => _cplane;
 
-        public ConstructionPlane GetConstructionPlane() => new() { Name = Name, Plane = _cplane };
+        public ConstructionPlane GetConstructionPlane() => new() { Plane = _cplane };
 
         public void SetConstructionPlane(Plane plane) => _cplane = plane;
 

@@ -9,7 +9,12 @@ using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry.Collections
 {
-    public class BrepFaceList : ReadOnlyCollection<BrepFace> { internal BrepFaceList(IList<BrepFace> l) : base(l) { } }
+    public class BrepFaceList : ReadOnlyCollection<BrepFace>
+    {
+        internal BrepFaceList(IList<BrepFace> l) : base(l) { }
+        /// <summary>Faces are split at their kinks when a brep is made, so there is nothing left to split.</summary>
+        public bool SplitKinkyFaces(double kinkTolerance, bool joinIdenticalAdjacentSrfs) => true;
+    }
     public class BrepEdgeList : ReadOnlyCollection<BrepEdge> { internal BrepEdgeList(IList<BrepEdge> l) : base(l) { } }
     public class BrepVertexList : ReadOnlyCollection<BrepVertex> { internal BrepVertexList(IList<BrepVertex> l) : base(l) { } }
     public class BrepLoopList : ReadOnlyCollection<BrepLoop> { internal BrepLoopList(IList<BrepLoop> l) : base(l) { } }
@@ -41,7 +46,6 @@ namespace Rhino.Geometry
         public BrepVertex StartVertex { get; internal set; }
         public BrepVertex EndVertex { get; internal set; }
         public EdgeAdjacency Valence => TrimList.Count switch { 0 => EdgeAdjacency.None, 1 => EdgeAdjacency.Naked, 2 => EdgeAdjacency.Interior, _ => EdgeAdjacency.NonManifold };
-        public int[] AdjacentFaces() => TrimList.Select(t => t.Face.FaceIndex).ToArray();
     }
 
     public class BrepTrim : CurveProxy
@@ -106,9 +110,16 @@ namespace Rhino.Geometry
         /// <summary>Loop curves: the trim curve's segments, or the surface's non-degenerate edge iso-curves.</summary>
         internal IEnumerable<Curve> LoopCurves()
         {
-            if (TrimCurve != null)
-                return TrimCurve is PolyCurve pc ? pc.Explode() : new[] { TrimCurve.DuplicateCurve() };
-            return Enumerable.Range(0, 4).Select(Srf.Boundary).Where(c => c.GetLength() > 1e-10);
+            var curves = TrimCurve != null ? new[] { TrimCurve } : Enumerable.Range(0, 4).Select(Srf.Boundary).Where(c => !IsPoint(c));
+            return curves.SelectMany(Pieces);
+        }
+        /// <summary>A curve split at its kinks: polyline segments, polycurve segments.</summary>
+        internal static IEnumerable<Curve> Pieces(Curve c)
+        {
+            if (c is PolyCurve pc) return pc.Explode().SelectMany(Pieces);
+            if (c.Degree == 1 && c.TryGetPolyline(out var pl) && pl.Count > 2)
+                return pl.GetSegments().Where(l => l.Length > 0).Select(l => (Curve)new LineCurve(l));
+            return new[] { c.DuplicateCurve() };
         }
         internal Mesh FaceMesh()
         {
@@ -142,16 +153,14 @@ namespace Rhino.Geometry
         {
             if (TrimCurve == null)
                 return Srf.Quadrature().Select(q => (q.P, OrientationIsReversed ? -q.dA : q.dA));
-            return FaceMesh().Quadrature();
+            // The triangulated trim polygon, scaled to the exact area inside the trim curve (Green's theorem).
+            var q = FaceMesh().Quadrature().ToList();
+            double approx = q.Sum(x => x.dA.Length), exact = AreaMassProperties.Compute(TrimCurve)?.Area ?? approx;
+            double k = approx > 0 ? exact / approx : 1;
+            return q.Select(x => (x.P, x.dA * k));
         }
         internal override void Apply(Func<Point3d, Point3d> map) { Srf.Apply(map); TrimCurve?.Apply(map); }
         internal override GeometryBase Copy() => new BrepFace(Owner, (Surface)Srf.Copy(), TrimCurve?.DuplicateCurve(), OrientationIsReversed);
-        public Brep DuplicateFace(bool duplicateMeshes)
-        {
-            var b = new Brep();
-            b.AddFace((Surface)Srf.Copy(), TrimCurve?.DuplicateCurve(), OrientationIsReversed);
-            return b;
-        }
     }
 
     public class Brep : GeometryBase
@@ -169,7 +178,6 @@ namespace Rhino.Geometry
         public BrepVertexList Vertices => new(Topology().Vertices);
         public BrepLoopList Loops => new(Topology().Loops);
         public BrepTrimList Trims => new(Topology().Trims);
-        public bool IsSurface => FaceList.Count == 1;
         public bool IsSolid => FaceList.Count > 0 && Topology().Edges.All(e => e.TrimList.Count == 2);
         public bool IsManifold => Topology().Edges.All(e => e.TrimList.Count <= 2);
         public BrepSolidOrientation SolidOrientation => !IsSolid ? BrepSolidOrientation.None
@@ -185,7 +193,7 @@ namespace Rhino.Geometry
         internal static Brep FromFaces(IEnumerable<Surface> surfaces)
         {
             var b = new Brep();
-            foreach (var s in surfaces) b.AddFace(s, null, false);
+            foreach (var s in surfaces.SelectMany(x => x.SplitAtKinks())) b.AddFace(s, null, false);
             b.OrientOutward();
             return b;
         }
@@ -266,8 +274,6 @@ namespace Rhino.Geometry
         public void Flip() { foreach (var f in FaceList) f.OrientationIsReversed = !f.OrientationIsReversed; _mesh = null; }
         public bool Compact() => true;
         public double GetArea() => Quadrature().Sum(q => q.dA.Length);
-        public double GetVolume() => IsSolid ? Math.Abs(SignedVolume()) : 0;
-        public Curve[] DuplicateEdgeCurves() => DuplicateEdgeCurves(false);
         public Curve[] DuplicateEdgeCurves(bool nakedOnly) =>
             Topology().Edges.Where(e => !nakedOnly || e.TrimList.Count == 1).Select(e => e.Inner.DuplicateCurve()).ToArray();
         public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner) =>
@@ -311,19 +317,18 @@ namespace Rhino.Geometry
             var result = DuplicateBrep();
             int capped = 0;
             foreach (var loop in Curve.JoinCurves(naked, Math.Max(tolerance, 1e-7)))
-                if (loop.IsClosed && loop.TryGetPlane(out var plane, Math.Max(tolerance, 1e-7)))
-                {
-                    result.AddFace(PlanarSurfaceFor(loop, plane), loop, false);
-                    capped++;
-                }
+                if (result.AddPlanarFace(loop, tolerance)) capped++;
             if (capped == 0) return null;
             result.OrientOutward();
             return result;
         }
-        private static PlaneSurface PlanarSurfaceFor(Curve loop, Plane plane)
+        /// <summary>Adds a planar face trimmed by a closed planar curve, on a plane surface spanning it.</summary>
+        internal bool AddPlanarFace(Curve loop, double tolerance)
         {
+            if (!loop.IsClosed || !loop.TryGetPlane(out var plane, Math.Max(tolerance, 1e-7))) return false;
             var bb = loop.GetBoundingBox(plane);
-            return new PlaneSurface(plane, new Interval(bb.Min.X, bb.Max.X), new Interval(bb.Min.Y, bb.Max.Y));
+            AddFace(new PlaneSurface(plane, new Interval(bb.Min.X, bb.Max.X), new Interval(bb.Min.Y, bb.Max.Y)), loop.DuplicateCurve(), false);
+            return true;
         }
 
         public static Brep? CreateFromBox(Box box)
@@ -339,7 +344,6 @@ namespace Rhino.Geometry
             b.AddFace(Quad(c[1], c[2], c[5]), null, false);
             b.AddFace(Quad(c[2], c[3], c[6]), null, false);
             b.AddFace(Quad(c[3], c[0], c[7]), null, false);
-            if (box.Plane.ZAxis * Vector3d.CrossProduct(box.Plane.XAxis, box.Plane.YAxis) < 0) b.Flip();
             return b;
         }
         public static Brep? CreateFromBox(IEnumerable<Point3d> corners)
@@ -352,15 +356,12 @@ namespace Rhino.Geometry
         {
             var result = new List<Brep>();
             foreach (var c in inputLoops)
-                if (c.IsClosed && c.TryGetPlane(out var plane, Math.Max(tolerance, 1e-7)))
-                {
-                    var b = new Brep();
-                    b.AddFace(PlanarSurfaceFor(c, plane), c.DuplicateCurve(), false);
-                    result.Add(b);
-                }
+            {
+                var b = new Brep();
+                if (b.AddPlanarFace(c, tolerance)) result.Add(b);
+            }
             return result.ToArray();
         }
-        public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
         /// <summary>Groups breps that share an edge into one brep each.</summary>
         public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
         {

@@ -23,12 +23,10 @@ namespace Rhino.Geometry
         public abstract bool Reverse();
         public abstract Curve? Trim(double t0, double t1);
 
-        public int SpanCount => Breaks().Length - 1;
         public Point3d PointAtStart => PointAt(Domain.T0);
         public Point3d PointAtEnd => PointAt(Domain.T1);
         public virtual bool IsClosed => PointAtStart.DistanceTo(PointAtEnd) <= 1e-8;
         public Curve DuplicateCurve() => (Curve)Copy();
-        public Curve? Trim(Interval domain) => Trim(domain.T0, domain.T1);
 
         internal int PerSpan => Degree == 1 ? 1 : 32;
         internal List<double> SampleParameters(int perSpan)
@@ -56,7 +54,7 @@ namespace Rhino.Geometry
             double h = 1e-4 * Math.Max(d.Length, 1e-9);
             double m = Math.Clamp(t, d.Min + h, d.Max - h);
             var d1 = DerivativeAt(t);
-            var d2 = (PointAt(m + h) - 2 * (Vector3d)PointAt(m) + (Vector3d)PointAt(m - h)) / (h * h);
+            var d2 = ((Vector3d)PointAt(m + h) - 2 * (Vector3d)PointAt(m) + (Vector3d)PointAt(m - h)) / (h * h);
             double l2 = d1.SquareLength;
             if (l2 <= 0) return Vector3d.Zero;
             var tan = d1 / Math.Sqrt(l2);
@@ -81,7 +79,14 @@ namespace Rhino.Geometry
         private static readonly double[] GaussX = { -0.9061798459386640, -0.5384693101056831, 0, 0.5384693101056831, 0.9061798459386640 };
         private static readonly double[] GaussW = { 0.2369268850561891, 0.4786286704993665, 0.5688888888888889, 0.4786286704993665, 0.2369268850561891 };
         public double GetLength() => GetLength(Domain);
-        public virtual double GetLength(Interval subdomain) => Gauss(subdomain.Min, subdomain.Max).Sum(g => g.D.Length * g.W);
+        public virtual double GetLength(Interval subdomain)
+        {
+            if (Degree != 1) return Gauss(subdomain.Min, subdomain.Max).Sum(g => g.D.Length * g.W);
+            var ts = Breaks().Where(t => t > subdomain.Min && t < subdomain.Max).Prepend(Math.Max(subdomain.Min, Domain.Min)).Append(Math.Min(subdomain.Max, Domain.Max)).ToList();
+            double l = 0;
+            for (int i = 0; i + 1 < ts.Count; i++) l += PointAt(ts[i]).DistanceTo(PointAt(ts[i + 1]));
+            return l;
+        }
         /// <summary>Gauss-Legendre nodes over [lo, hi] (5 points on each eighth of a span): point, derivative, weight.</summary>
         internal IEnumerable<(Point3d P, Vector3d D, double W)> Gauss(double lo, double hi)
         {
@@ -148,6 +153,13 @@ namespace Rhino.Geometry
             }
             double lo = ts[Math.Max(0, best - 1)], hi = ts[Math.Min(ts.Count - 1, best + 1)];
             t = Numeric.Minimize(x => PointAt(x).DistanceToSquared(testPoint), lo, hi);
+            // Polish: bisect on (C(t) - P).C'(t), which changes sign at the minimum.
+            double F(double x) => (PointAt(x) - testPoint) * DerivativeAt(x);
+            double w = 1e-6 * Domain.Length, a = Math.Max(lo, t - w), c = Math.Min(hi, t + w);
+            if (F(a) < 0 && F(c) > 0)
+                for (int i = 0; i < 60; i++) { double m = (a + c) / 2; if (F(m) < 0) a = m; else c = m; }
+            double polished = (a + c) / 2;
+            if (PointAt(polished).DistanceToSquared(testPoint) <= PointAt(t).DistanceToSquared(testPoint) * (1 + 1e-12)) t = polished;
             if (PointAt(ts[best]).DistanceToSquared(testPoint) < PointAt(t).DistanceToSquared(testPoint)) t = ts[best];
             return true;
         }
@@ -189,7 +201,6 @@ namespace Rhino.Geometry
             }
             return new PolylineCurve(pts);
         }
-        public Curve[] Split(double t) => Split(new[] { t });
         public Curve[] Split(IEnumerable<double> t)
         {
             var d = Domain;
@@ -416,7 +427,6 @@ namespace Rhino.Geometry
             _ts = Enumerable.Range(0, _pts.Count).Select(i => (double)i).ToList();
         }
         internal PolylineCurve(List<Point3d> points, List<double> parameters) { _pts = points; _ts = parameters; }
-        public int PointCount => _pts.Count;
         public Point3d Point(int index) => _pts[index];
         public Polyline ToPolyline() => new(_pts);
         public override Interval Domain => new(_ts[0], _ts[^1]);
@@ -620,7 +630,6 @@ namespace Rhino.Geometry
         private readonly List<Curve> _segs = new();
         public PolyCurve() { }
         public int SegmentCount => _segs.Count;
-        public Curve SegmentCurve(int index) => _segs[index];
         public Curve[] Explode() => _segs.Select(s => s.DuplicateCurve()).ToArray();
         /// <summary>Appends a segment, re-parameterised to continue this curve's domain.</summary>
         public bool Append(Curve curve)

@@ -10,7 +10,6 @@ namespace Rhino.FileIO
     public class TextLog
     {
         private readonly System.Text.StringBuilder _text = new();
-        public void Print(string text) => _text.Append(text);
         public override string ToString() => _text.ToString();
     }
 }
@@ -19,7 +18,6 @@ namespace Rhino.Geometry.Intersect
 {
     public class IntersectionEvent
     {
-        public bool IsPoint => !IsOverlap;
         public bool IsOverlap { get; internal set; }
         public Point3d PointA { get; internal set; }
         public Point3d PointA2 { get; internal set; }

@@ -80,8 +80,6 @@ namespace Rhino.Geometry
             return b;
         }
         public virtual bool HasBrepForm => false;
-        public bool IsDeformable => true;
-        public bool MakeDeformable() => true;
     }
 
     public class Point : GeometryBase

@@ -18,8 +18,6 @@ namespace Rhino.Geometry.Collections
         public int Add(double x, double y, double z) => Add(new Point3d(x, y, z));
         public int Add(Point3d vertex) { _m.V.Add(vertex); return _m.V.Count - 1; }
         public int Add(Point3f vertex) => Add((Point3d)vertex);
-        public bool SetVertex(int index, Point3d vertex) { _m.V[index] = vertex; return true; }
-        public Point3d[] ToPoint3dArray() => _m.V.ToArray();
     }
 
     public class MeshFaceList
@@ -27,8 +25,6 @@ namespace Rhino.Geometry.Collections
         private readonly Mesh _m;
         internal MeshFaceList(Mesh m) { _m = m; }
         public int Count => _m.F.Count;
-        public int QuadCount => _m.F.Count(f => f.IsQuad);
-        public int TriangleCount => _m.F.Count(f => f.IsTriangle);
         public MeshFace this[int index] { get => _m.F[index]; set => _m.F[index] = value; }
         public int AddFace(MeshFace face) { _m.F.Add(face); return _m.F.Count - 1; }
         public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
@@ -82,7 +78,6 @@ namespace Rhino.Geometry.Collections
         internal MeshTopologyEdgeList(List<(Point3d, Point3d, List<int>)> edges) { _edges = edges; }
         public int Count => _edges.Count;
         public Line EdgeLine(int topologyEdgeIndex) => new(_edges[topologyEdgeIndex].A, _edges[topologyEdgeIndex].B);
-        public int[] GetConnectedFaces(int topologyEdgeIndex) => _edges[topologyEdgeIndex].Faces.ToArray();
     }
 
     public class SubDVertexList { internal SubDVertexList(int n) { Count = n; } public int Count { get; } }
@@ -99,14 +94,9 @@ namespace Rhino.Geometry
         public static MeshingParameters Default => new();
         public static MeshingParameters FastRenderMesh => new();
         public double MaximumEdgeLength { get; set; }
-        public double MinimumEdgeLength { get; set; }
-        public double Tolerance { get; set; }
     }
 
-    public class QuadRemeshParameters
-    {
-        public int TargetQuadCount { get; set; } = 2000;
-    }
+    public class QuadRemeshParameters { }
 
     public class MeshPoint
     {
@@ -368,7 +358,6 @@ namespace Rhino.Geometry
         /// <summary>One mesh per face: untrimmed faces on a grid (one cell a straight span, eight a curved one), trimmed planar faces by ear clipping.</summary>
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) =>
             brep.FaceList.Select(f => f.FaceMesh()).ToArray();
-        public static Mesh[] CreateFromBrep(Brep brep) => CreateFromBrep(brep, MeshingParameters.Default);
         /// <summary>The SubD's control net (density is not used by this stand-in).</summary>
         public static Mesh? CreateFromSubD(SubD subd, int displayDensity) => subd.Net.DuplicateMesh();
         /// <summary>Delaunay triangulation (Bowyer-Watson) of the points projected to the plane; holes and new vertices are not supported.</summary>

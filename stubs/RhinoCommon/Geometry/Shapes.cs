@@ -11,7 +11,6 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         public Point3d Center => Plane.Origin;
         public Vector3d Normal => Plane.ZAxis;
-        public double Circumference => 2 * Math.PI * Radius;
         public bool IsValid => Plane.IsValid && Radius > 0;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public NurbsCurve ToNurbsCurve() => NurbsMath.Arc(Plane, Radius, Radius, 0, 2 * Math.PI);
@@ -30,8 +29,6 @@ namespace Rhino.Geometry
         public bool IsCircle => Math.Abs(Math.Abs(Angle) - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
         public double Length => Math.Abs(Angle * Radius);
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
-        public Point3d StartPoint => PointAt(AngleDomain.T0);
-        public Point3d MidPoint => PointAt(AngleDomain.Mid);
         public Point3d EndPoint => PointAt(AngleDomain.T1);
         public NurbsCurve ToNurbsCurve() => NurbsMath.Arc(Plane, Radius, Radius, AngleDomain.T0, Angle);
     }
@@ -127,15 +124,15 @@ namespace Rhino.Geometry
         public Plane Plane { get; set; }
         public double Height { get; set; }
         public double Radius { get; set; }
-        public Point3d ApexPoint => Plane.Origin;
         public Point3d BasePoint => Plane.Origin + Plane.ZAxis * Height;
         public bool IsValid => Plane.IsValid && Height != 0 && Radius > 0;
         public Brep? ToBrep(bool capBottom)
         {
             if (!IsValid) return null;
-            var faces = new List<Surface> { NurbsSurface.CreateFromCone(this)! };
-            if (capBottom) faces.Add(NurbsSurface.Disk(BasePoint, Plane.ZAxis, Plane.XAxis, Radius));
-            return Brep.FromFaces(faces);
+            var b = Brep.FromFaces(new Surface[] { NurbsSurface.CreateFromCone(this)! });
+            if (capBottom) b.AddPlanarFace(new Circle(new Plane(BasePoint, Plane.XAxis, Plane.YAxis), Radius).ToNurbsCurve(), 0);
+            b.OrientOutward();
+            return b;
         }
     }
 
@@ -145,16 +142,16 @@ namespace Rhino.Geometry
         public Circle BaseCircle { get; set; }
         public double TotalHeight { get; set; }
         public double Radius => BaseCircle.Radius;
-        public Plane BasePlane => BaseCircle.Plane;
         public bool IsValid => BaseCircle.IsValid && TotalHeight != 0;
         public Brep? ToBrep(bool capBottom, bool capTop)
         {
             if (!IsValid) return null;
             var p = BaseCircle.Plane;
-            var faces = new List<Surface> { NurbsSurface.CreateFromCylinder(this)! };
-            if (capBottom) faces.Add(NurbsSurface.Disk(p.Origin, p.ZAxis, p.XAxis, Radius));
-            if (capTop) faces.Add(NurbsSurface.Disk(p.Origin + p.ZAxis * TotalHeight, p.ZAxis, p.XAxis, Radius));
-            return Brep.FromFaces(faces);
+            var b = Brep.FromFaces(new Surface[] { NurbsSurface.CreateFromCylinder(this)! });
+            if (capBottom) b.AddPlanarFace(BaseCircle.ToNurbsCurve(), 0);
+            if (capTop) b.AddPlanarFace(new Circle(new Plane(p.Origin + p.ZAxis * TotalHeight, p.XAxis, p.YAxis), Radius).ToNurbsCurve(), 0);
+            b.OrientOutward();
+            return b;
         }
     }
 

@@ -30,7 +30,7 @@ namespace Rhino.Geometry
             var us = Params(0, 16); var vs = Params(1, 16);
             foreach (var u in us) foreach (var v in vs) yield return PointAt(u, v);
         }
-        internal (Vector3d su, Vector3d sv) Derivatives(double u, double v)
+        internal virtual (Vector3d su, Vector3d sv) Derivatives(double u, double v)
         {
             Interval du = Domain(0), dv = Domain(1);
             double hu = 1e-6 * du.Length, hv = 1e-6 * dv.Length;
@@ -69,7 +69,7 @@ namespace Rhino.Geometry
             }
             Interval du = Domain(0), dv = Domain(1);
             double stepU = du.Length / (us.Count - 1), stepV = dv.Length / (vs.Count - 1);
-            for (int it = 0; it < 60; it++)
+            for (int it = 0; it < 400 && stepU + stepV > 1e-13 * (du.Length + dv.Length); it++)
             {
                 double bu = u, bv = v;
                 for (int i = -2; i <= 2; i++)
@@ -103,10 +103,19 @@ namespace Rhino.Geometry
             Curve a = Boundary(direction == 0 ? 3 : 0), b = Boundary(direction == 0 ? 1 : 2);
             return a.PolylinePoints().Zip(b.PolylinePoints()).All(p => p.First.DistanceTo(p.Second) < 1e-8);
         }
-        internal bool IsSingular(int side) => Boundary(side).GetLength() < 1e-10;
+        internal bool IsSingular(int side) => IsPoint(Boundary(side));
+        /// <summary>A boundary collapsed to a point (a pole or an apex).</summary>
+        internal static bool IsPoint(Curve c)
+        {
+            var s = c.PointAtStart;
+            double tol = 1e-10 * (1 + ((Vector3d)s).Length);
+            return c.PolylinePoints().All(p => p.DistanceTo(s) <= tol);
+        }
         public virtual bool IsSolid =>
             (IsClosed(0) || IsSingular(1) && IsSingular(3)) && (IsClosed(1) || IsSingular(0) && IsSingular(2));
         public Brep? ToBrep() => Brep.FromFaces(new[] { (Surface)Copy() });
+        /// <summary>The surface as brep faces: split where it has kinks.</summary>
+        internal virtual IEnumerable<Surface> SplitAtKinks() => new[] { this };
 
         private static readonly double[] Gx = { -0.9061798459386640, -0.5384693101056831, 0, 0.5384693101056831, 0.9061798459386640 };
         private static readonly double[] Gw = { 0.2369268850561891, 0.4786286704993665, 0.5688888888888889, 0.4786286704993665, 0.2369268850561891 };
@@ -150,6 +159,17 @@ namespace Rhino.Geometry
         internal override double[] Breaks(int direction) => direction == 0 ? new[] { _x.T0, _x.T1 } : new[] { _y.T0, _y.T1 };
         internal override int Degree(int direction) => 1;
         public override Vector3d NormalAt(double u, double v) => Vector3d.CrossProduct(_dx, _dy).Unit();
+        internal override (Vector3d su, Vector3d sv) Derivatives(double u, double v) => (_dx, _dy);
+        public override bool ClosestPoint(Point3d testPoint, out double u, out double v)
+        {
+            // Least squares in the (possibly sheared) parameter axes, clamped to the domain.
+            var d = testPoint - _o;
+            double a = _dx * _dx, b = _dx * _dy, c = _dy * _dy, det = a * c - b * b;
+            u = _x.T0 + (c * (d * _dx) - b * (d * _dy)) / det;
+            v = _y.T0 + (a * (d * _dy) - b * (d * _dx)) / det;
+            u = Math.Clamp(u, _x.Min, _x.Max); v = Math.Clamp(v, _y.Min, _y.Max);
+            return det > 0;
+        }
         public override bool TryGetPlane(out Plane plane, double tolerance)
         {
             plane = new Plane(PointAt(_x.Mid, _y.Mid), _dx, _dy);
@@ -246,8 +266,6 @@ namespace Rhino.Geometry
             }
             return new NurbsSurface(2, profile.P, cv, w, arc.U, profile.U);
         }
-        internal static NurbsSurface Disk(Point3d center, Vector3d normal, Vector3d xAxis, double radius) =>
-            Revolve(new LineCurve(center, center + xAxis.Unit() * radius).ToNurbsCurve(), center, normal, 0, 2 * Math.PI);
 
         public static NurbsSurface? CreateFromSphere(Sphere sphere)
         {
@@ -323,8 +341,8 @@ namespace Rhino.Geometry
             _path.Apply(p => (Point3d)(map(p) - o));
         }
         internal override GeometryBase Copy() => new Extrusion(_profile.DuplicateCurve(), _path.DuplicateCurve());
-        public new Brep? ToBrep() => base.ToBrep();
-        public Brep? ToBrep(bool splitKinkyFaces) => base.ToBrep();
+        internal override IEnumerable<Surface> SplitAtKinks() =>
+            BrepFace.Pieces(_profile).SelectMany(p => BrepFace.Pieces(_path).Select(r => (Surface)new Extrusion(p, r)));
     }
 
     /// <summary>Stand-in loft: straight (ruled) sections between consecutive curves at matching normalised parameters.</summary>

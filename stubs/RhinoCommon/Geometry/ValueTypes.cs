@@ -63,7 +63,6 @@ namespace Rhino.Geometry
         public double DistanceTo(Point3d o) => (this - o).Length;
         public double DistanceToSquared(Point3d o) => (this - o).SquareLength;
         public void Transform(Transform x) => this = x * this;
-        public bool EpsilonEquals(Point3d o, double eps) => Math.Abs(X - o.X) <= eps && Math.Abs(Y - o.Y) <= eps && Math.Abs(Z - o.Z) <= eps;
         public static Point3d operator +(Point3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator +(Point3d a, Point3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator -(Point3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
@@ -108,7 +107,6 @@ namespace Rhino.Geometry
             X /= l; Y /= l; Z /= l;
             return true;
         }
-        public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
         public void Transform(Transform x) =>
             this = new(x.M00 * X + x.M01 * Y + x.M02 * Z, x.M10 * X + x.M11 * Y + x.M12 * Z, x.M20 * X + x.M21 * Y + x.M22 * Z);
         public int IsParallelTo(Vector3d o, double angleTol)
@@ -118,7 +116,6 @@ namespace Rhino.Geometry
             double c = this * o / l;
             return c >= Math.Cos(angleTol) ? 1 : c <= -Math.Cos(angleTol) ? -1 : 0;
         }
-        public int IsParallelTo(Vector3d o) => IsParallelTo(o, Math.PI / 180);
         public bool PerpendicularTo(Vector3d v)
         {
             var a = Math.Abs(v.X) <= Math.Abs(v.Y) && Math.Abs(v.X) <= Math.Abs(v.Z) ? XAxis : Math.Abs(v.Y) <= Math.Abs(v.Z) ? YAxis : ZAxis;
@@ -160,11 +157,9 @@ namespace Rhino.Geometry
         public double Mid => (T0 + T1) / 2;
         public double Length => T1 - T0;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
-        public bool IsIncreasing => T0 < T1;
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
         public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
         public bool IncludesParameter(double t) => t >= Min && t <= Max;
-        public void Swap() => (T0, T1) = (T1, T0);
         public override string ToString() => $"{T0},{T1}";
     }
 
@@ -185,7 +180,6 @@ namespace Rhino.Geometry
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => new((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2);
         public Vector3d Diagonal => Max - Min;
-        public double Volume => Diagonal.X * Diagonal.Y * Diagonal.Z;
         public double Area => 2 * (Diagonal.X * Diagonal.Y + Diagonal.Y * Diagonal.Z + Diagonal.Z * Diagonal.X);
         /// <summary>Number of box dimensions not longer than the tolerance (0 = a real box).</summary>
         public int IsDegenerate(double tolerance)
@@ -202,13 +196,6 @@ namespace Rhino.Geometry
                 new Point3d(a.X, a.Y, a.Z), new Point3d(b.X, a.Y, a.Z), new Point3d(b.X, b.Y, a.Z), new Point3d(a.X, b.Y, a.Z),
                 new Point3d(a.X, a.Y, b.Z), new Point3d(b.X, a.Y, b.Z), new Point3d(b.X, b.Y, b.Z), new Point3d(a.X, b.Y, b.Z),
             };
-        }
-        public Line[] GetEdges()
-        {
-            var c = GetCorners();
-            return new[] { new Line(c[0], c[1]), new Line(c[1], c[2]), new Line(c[2], c[3]), new Line(c[3], c[0]),
-                new Line(c[4], c[5]), new Line(c[5], c[6]), new Line(c[6], c[7]), new Line(c[7], c[4]),
-                new Line(c[0], c[4]), new Line(c[1], c[5]), new Line(c[2], c[6]), new Line(c[3], c[7]) };
         }
         public void Inflate(double amount) => Inflate(amount, amount, amount);
         public void Inflate(double x, double y, double z)
@@ -229,8 +216,6 @@ namespace Rhino.Geometry
             if (!b.IsValid) return;
             Union(b.Min); Union(b.Max);
         }
-        public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
-        public static BoundingBox Union(BoundingBox a, Point3d p) { a.Union(p); return a; }
         public static BoundingBox Intersection(BoundingBox a, BoundingBox b)
         {
             if (!a.IsValid || !b.IsValid) return Empty;
@@ -239,11 +224,9 @@ namespace Rhino.Geometry
                 new Point3d(Math.Min(a.Max.X, b.Max.X), Math.Min(a.Max.Y, b.Max.Y), Math.Min(a.Max.Z, b.Max.Z)));
             return r.IsValid ? r : Empty;
         }
-        public bool Contains(Point3d p) => Contains(p, false);
         public bool Contains(Point3d p, bool strict) => IsValid && (strict
             ? p.X > Min.X && p.X < Max.X && p.Y > Min.Y && p.Y < Max.Y && p.Z > Min.Z && p.Z < Max.Z
             : p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y && p.Z >= Min.Z && p.Z <= Max.Z);
-        public bool Contains(BoundingBox b) => Contains(b.Min) && Contains(b.Max);
         public Point3d ClosestPoint(Point3d p) => new(Math.Clamp(p.X, Min.X, Max.X), Math.Clamp(p.Y, Min.Y, Max.Y), Math.Clamp(p.Z, Min.Z, Max.Z));
         public Point3d PointAt(double tx, double ty, double tz) =>
             new(Min.X + tx * (Max.X - Min.X), Min.Y + ty * (Max.Y - Min.Y), Min.Z + tz * (Max.Z - Min.Z));
@@ -284,8 +267,6 @@ namespace Rhino.Geometry
         public Vector3d ZAxis { get => _z; set => _z = value; }
         public Vector3d Normal => _z;
         public static Plane WorldXY => new(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-        public static Plane WorldYZ => new(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis);
-        public static Plane WorldZX => new(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
         public static Plane Unset => new() { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
         public bool IsValid => Origin.IsValid && _z.IsValid && Math.Abs(_x.Length - 1) < 1e-8 && Math.Abs(_y.Length - 1) < 1e-8
             && Math.Abs(_z.Length - 1) < 1e-8 && Math.Abs(_x * _y) < 1e-8;
@@ -323,9 +304,9 @@ namespace Rhino.Geometry
             foreach (var p in pts)
             {
                 var d = p - c;
-                for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) m[i, j] += d[i] * d[j];
+                for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) m[i, j] += d.Get(i) * d.Get(j);
             }
-            Transform.Eigen(m, out var values, out var vectors);
+            Geometry.Transform.Eigen(m, out var values, out var vectors);
             int k = values[0] <= values[1] && values[0] <= values[2] ? 0 : values[1] <= values[2] ? 1 : 2;
             var n = new Vector3d(vectors[0, k], vectors[1, k], vectors[2, k]);
             if (n.IsTiny()) return PlaneFitResult.Failure;
@@ -404,7 +385,6 @@ namespace Rhino.Geometry
             r.M20 = z * x * k - y * s; r.M21 = z * y * k + x * s; r.M22 = c + z * z * k;
             return Translation((Vector3d)center) * r * Translation(-(Vector3d)center);
         }
-        public static Transform Rotation(double angle, Point3d center) => Rotation(angle, Vector3d.ZAxis, center);
         public static Transform Rotation(Vector3d start, Vector3d end, Point3d center)
         {
             var axis = Vector3d.CrossProduct(start, end);
@@ -437,7 +417,6 @@ namespace Rhino.Geometry
             }
             return b * a * Translation(-(Vector3d)from.Origin);
         }
-        public static Transform ChangeBasis(Plane from, Plane to) => PlaneToPlane(to, Plane.WorldXY) * PlaneToPlane(Plane.WorldXY, from);
 
         public static Transform operator *(Transform a, Transform b)
         {
@@ -597,7 +576,6 @@ namespace Rhino.Geometry
         public Point3d From { get; set; }
         public Point3d To { get; set; }
         public Vector3d Direction => To - From;
-        public Vector3d UnitTangent => Direction.Unit();
         public double Length => Direction.Length;
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public BoundingBox BoundingBox => new(new[] { From, To });

@@ -351,7 +351,7 @@ public class BooleanOp : IOp
         foreach (var id in ids)
         {
             var obj = doc.Objects.FindId(id) ?? throw new ArgumentException($"Object {id} not found");
-            if (obj is not BrepObject bo)
+            if (obj is not Rhino.DocObjects.BrepObject bo)
                 throw new ArgumentException($"Object {id} is {obj.ObjectType}, expected a Brep (solid). Boolean operations only work on closed polysurfaces.");
 
             // Works on a copy, so splitting, flipping and compacting never change the objects in

@@ -786,7 +786,7 @@ internal static class DiscoverPipeline
         var outcome = (kindA, kindB) switch
         {
             (CollisionKind.Brep, CollisionKind.Brep) => CollisionEngine.CheckBrepBrep(
-                (Brep)geomA, (Brep)geomB, tolerance, lengthDecimals, DetailMode.Verdict),
+                (Brep)geomA, (Brep)geomB, tolerance, lengthDecimals, DetailMode.Verdict, default),
             (CollisionKind.Mesh, CollisionKind.Mesh) => CollisionEngine.CheckMeshMesh(
                 (Mesh)geomA, (Mesh)geomB, tolerance, lengthDecimals, DetailMode.Verdict,
                 default, exactA, exactB),

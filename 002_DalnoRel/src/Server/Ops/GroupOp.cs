@@ -282,7 +282,7 @@ public class GroupOp : IOp
             row["geometry"] = desc;
 
         // Block instance fields for block members.
-        ResultHelper.AttachBlockInstanceFields(row, obj, readAttributes: true, lengthDecimals, axisOffsetCache);
+        ResultHelper.AttachBlockInstanceFields(row, obj, compact: true, lengthDecimals, axisOffsetCache);
 
         return row;
     }

@@ -73,7 +73,7 @@ public static class ObjectRowBuilder
         if (descriptor != null) row["geometry"] = descriptor;
 
         ResultHelper.AttachBlockInstanceFields(
-            row, obj, includeAxisOffset: true, lengthDecimals, axisOffsetCache);
+            row, obj, compact: true, lengthDecimals, axisOffsetCache);
 
         return row;
     }
