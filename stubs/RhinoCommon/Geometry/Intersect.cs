@@ -282,7 +282,6 @@ namespace Rhino.Geometry
     public class RTree : IDisposable
     {
         private readonly List<(BoundingBox Box, int Id)> _items = new();
-        public int Count => _items.Count;
         public bool Insert(BoundingBox box, int elementId) { _items.Add((box, elementId)); return true; }
         public bool Insert(Point3d point, int elementId) => Insert(new BoundingBox(point, point), elementId);
         public bool Search(BoundingBox box, EventHandler<RTreeEventArgs> callback)

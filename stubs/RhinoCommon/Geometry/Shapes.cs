@@ -10,7 +10,6 @@ namespace Rhino.Geometry
         public Plane Plane { get; set; }
         public double Radius { get; set; }
         public Point3d Center => Plane.Origin;
-        public Vector3d Normal => Plane.ZAxis;
         public bool IsValid => Plane.IsValid && Radius > 0;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public NurbsCurve ToNurbsCurve() => NurbsMath.Arc(Plane, Radius, Radius, 0, 2 * Math.PI);
@@ -25,7 +24,6 @@ namespace Rhino.Geometry
         public Interval AngleDomain { get; set; }
         public double Angle => AngleDomain.Length;
         public Point3d Center => Plane.Origin;
-        public bool IsValid => Plane.IsValid && Radius > 0 && Angle > 0;
         public bool IsCircle => Math.Abs(Math.Abs(Angle) - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
         public double Length => Math.Abs(Angle * Radius);
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
@@ -51,7 +49,6 @@ namespace Rhino.Geometry
         public Interval Y { get; set; }
         public double Width => Math.Abs(X.Length);
         public double Height => Math.Abs(Y.Length);
-        public double Area => Width * Height;
         public Point3d Corner(int index) => index switch
         {
             0 => Plane.PointAt(X.T0, Y.T0), 1 => Plane.PointAt(X.T1, Y.T0), 2 => Plane.PointAt(X.T1, Y.T1), _ => Plane.PointAt(X.T0, Y.T1),
@@ -72,10 +69,8 @@ namespace Rhino.Geometry
         public Interval X { get; set; }
         public Interval Y { get; set; }
         public Interval Z { get; set; }
-        public static Box Empty => new(Plane.WorldXY, new Interval(0, 0), new Interval(0, 0), new Interval(0, 0));
         public bool IsValid => Plane.IsValid && X.IsValid && Y.IsValid && Z.IsValid && X.Min <= X.Max && Y.Min <= Y.Max && Z.Min <= Z.Max;
         public Point3d Center => Plane.PointAt(X.Mid, Y.Mid, Z.Mid);
-        public double Volume => Math.Abs(X.Length * Y.Length * Z.Length);
         public double Area => 2 * (Math.Abs(X.Length * Y.Length) + Math.Abs(Y.Length * Z.Length) + Math.Abs(Z.Length * X.Length));
         public BoundingBox BoundingBox => new(GetCorners());
         public Point3d PointAt(double x, double y, double z) => Plane.PointAt(X.ParameterAt(x), Y.ParameterAt(y), Z.ParameterAt(z));
@@ -170,7 +165,6 @@ namespace Rhino.Geometry
     {
         public Polyline() { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
-        public bool IsValid => Count >= 2;
         public bool IsClosed => Count > 2 && this[0].DistanceTo(this[^1]) <= RhinoMath.ZeroTolerance;
         public int SegmentCount => Math.Max(0, Count - 1);
         public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i].DistanceTo(this[i - 1]); return l; } }

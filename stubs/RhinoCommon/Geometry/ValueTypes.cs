@@ -109,13 +109,6 @@ namespace Rhino.Geometry
         }
         public void Transform(Transform x) =>
             this = new(x.M00 * X + x.M01 * Y + x.M02 * Z, x.M10 * X + x.M11 * Y + x.M12 * Z, x.M20 * X + x.M21 * Y + x.M22 * Z);
-        public int IsParallelTo(Vector3d o, double angleTol)
-        {
-            double l = Length * o.Length;
-            if (l <= 0) return 0;
-            double c = this * o / l;
-            return c >= Math.Cos(angleTol) ? 1 : c <= -Math.Cos(angleTol) ? -1 : 0;
-        }
         public bool PerpendicularTo(Vector3d v)
         {
             var a = Math.Abs(v.X) <= Math.Abs(v.Y) && Math.Abs(v.X) <= Math.Abs(v.Z) ? XAxis : Math.Abs(v.Y) <= Math.Abs(v.Z) ? YAxis : ZAxis;
@@ -180,7 +173,6 @@ namespace Rhino.Geometry
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => new((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2);
         public Vector3d Diagonal => Max - Min;
-        public double Area => 2 * (Diagonal.X * Diagonal.Y + Diagonal.Y * Diagonal.Z + Diagonal.Z * Diagonal.X);
         /// <summary>Number of box dimensions not longer than the tolerance (0 = a real box).</summary>
         public int IsDegenerate(double tolerance)
         {
@@ -224,12 +216,6 @@ namespace Rhino.Geometry
                 new Point3d(Math.Min(a.Max.X, b.Max.X), Math.Min(a.Max.Y, b.Max.Y), Math.Min(a.Max.Z, b.Max.Z)));
             return r.IsValid ? r : Empty;
         }
-        public bool Contains(Point3d p, bool strict) => IsValid && (strict
-            ? p.X > Min.X && p.X < Max.X && p.Y > Min.Y && p.Y < Max.Y && p.Z > Min.Z && p.Z < Max.Z
-            : p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y && p.Z >= Min.Z && p.Z <= Max.Z);
-        public Point3d ClosestPoint(Point3d p) => new(Math.Clamp(p.X, Min.X, Max.X), Math.Clamp(p.Y, Min.Y, Max.Y), Math.Clamp(p.Z, Min.Z, Max.Z));
-        public Point3d PointAt(double tx, double ty, double tz) =>
-            new(Min.X + tx * (Max.X - Min.X), Min.Y + ty * (Max.Y - Min.Y), Min.Z + tz * (Max.Z - Min.Z));
         public bool Transform(Transform x)
         {
             if (!IsValid) return false;
@@ -593,6 +579,5 @@ namespace Rhino.Geometry
         public double DistanceTo(Point3d p, bool limitToFiniteSegment) => p.DistanceTo(ClosestPoint(p, limitToFiniteSegment));
         public bool Transform(Transform x) { From = x * From; To = x * To; return true; }
         public void Flip() => (From, To) = (To, From);
-        public LineCurve ToNurbsCurve() => new(this);
     }
 }
