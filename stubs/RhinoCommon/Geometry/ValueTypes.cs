@@ -216,6 +216,8 @@ namespace Rhino.Geometry
                 new Point3d(Math.Min(a.Max.X, b.Max.X), Math.Min(a.Max.Y, b.Max.Y), Math.Min(a.Max.Z, b.Max.Z)));
             return r.IsValid ? r : Empty;
         }
+        public Point3d PointAt(double tx, double ty, double tz) =>
+            new(Min.X + tx * (Max.X - Min.X), Min.Y + ty * (Max.Y - Min.Y), Min.Z + tz * (Max.Z - Min.Z));
         public bool Transform(Transform x)
         {
             if (!IsValid) return false;
@@ -224,7 +226,6 @@ namespace Rhino.Geometry
             this = b;
             return true;
         }
-        public Brep ToBrep() => Brep.CreateFromBox(new Box(this));
         public override string ToString() => $"{Min} - {Max}";
     }
 
@@ -264,7 +265,6 @@ namespace Rhino.Geometry
             s = d * _x; t = d * _y;
             return true;
         }
-        public Point3d ClosestPoint(Point3d p) { ClosestParameter(p, out var s, out var t); return PointAt(s, t); }
         public double DistanceTo(Point3d p) => (p - Origin) * _z;
         /// <summary>Local (x, y, z) coordinates of a world point.</summary>
         internal Point3d ToLocal(Point3d p) { var d = p - Origin; return new Point3d(d * _x, d * _y, d * _z); }
