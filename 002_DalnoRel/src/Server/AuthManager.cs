@@ -292,6 +292,8 @@ internal sealed class AuthManager : IDisposable
 
     public void Logout()
     {
+        // A login still in flight is superseded, so it cannot sign in after the log out.
+        _loopbackLogin.Cancel();
         // The local session is cleared before the state event fires, so listeners never see
         // NotAuthenticated with token material still present.
         ClearSession();

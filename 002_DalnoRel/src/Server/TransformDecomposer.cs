@@ -47,7 +47,7 @@ internal static class TransformDecomposer
             return new TransformDiffResult { Kind = "mirror" };
 
         // Ignoring the out parameter discards the non-rotational part of the decomposition.
-        xform.DecomposeAffine(out var linear, out _, out var rot, out var translate);
+        xform.DecomposeAffine(out var translate, out var rot, out _, out var linear);
 
         var isNoScale    = Math.Abs(linear.X - 1) < Tol && Math.Abs(linear.Y - 1) < Tol && Math.Abs(linear.Z - 1) < Tol;
         var hasTranslate = Math.Abs(translate.X) > Tol || Math.Abs(translate.Y) > Tol || Math.Abs(translate.Z) > Tol;

@@ -30,7 +30,6 @@ namespace Rhino.Collections
     public class Point3dList : List<Point3d>
     {
         public Point3dList() { }
-        public Point3dList(IEnumerable<Point3d> points) : base(points) { }
     }
 }
 
@@ -66,19 +65,11 @@ namespace Rhino.Geometry
             return true;
         }
         public bool Translate(Vector3d v) => Transform(Geometry.Transform.Translation(v));
-        public bool Rotate(double angle, Vector3d axis, Point3d center) => Transform(Geometry.Transform.Rotation(angle, axis, center));
-        public bool Scale(double factor) => Transform(Geometry.Transform.Scale(Point3d.Origin, factor));
         public GeometryBase Duplicate() => Copy();
         public BoundingBox GetBoundingBox(bool accurate) => new(Samples());
         public BoundingBox GetBoundingBox(Transform xform) => new(Samples().Select(p => xform * p));
         /// <summary>The box in the plane's own coordinates.</summary>
         public BoundingBox GetBoundingBox(Plane plane) => new(Samples().Select(plane.ToLocal));
-        public BoundingBox GetBoundingBox(Plane plane, out Box worldBox)
-        {
-            var b = GetBoundingBox(plane);
-            worldBox = new Box(plane, b);
-            return b;
-        }
         public virtual bool HasBrepForm => false;
     }
 

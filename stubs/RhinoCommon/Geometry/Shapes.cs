@@ -73,7 +73,6 @@ namespace Rhino.Geometry
         public Point3d Center => Plane.PointAt(X.Mid, Y.Mid, Z.Mid);
         public double Area => 2 * (Math.Abs(X.Length * Y.Length) + Math.Abs(Y.Length * Z.Length) + Math.Abs(Z.Length * X.Length));
         public BoundingBox BoundingBox => new(GetCorners());
-        public Point3d PointAt(double x, double y, double z) => Plane.PointAt(X.ParameterAt(x), Y.ParameterAt(y), Z.ParameterAt(z));
         /// <summary>Corners 0-3 counter-clockwise at Z.Min, 4-7 above them.</summary>
         public Point3d[] GetCorners()
         {
@@ -85,26 +84,12 @@ namespace Rhino.Geometry
                 p.PointAt(x0, y0, z1), p.PointAt(x1, y0, z1), p.PointAt(x1, y1, z1), p.PointAt(x0, y1, z1),
             };
         }
-        public bool Contains(Point3d point)
-        {
-            var l = Plane.ToLocal(point);
-            return X.IncludesParameter(l.X) && Y.IncludesParameter(l.Y) && Z.IncludesParameter(l.Z);
-        }
-        public bool Transform(Transform xform)
-        {
-            var c = GetCorners().Select(p => xform * p).ToArray();
-            Vector3d dx = c[1] - c[0], dy = c[3] - c[0], dz = c[4] - c[0];
-            Plane = new Plane(c[0], dx, dy);
-            X = new Interval(0, dx.Length); Y = new Interval(0, dy.Length); Z = new Interval(0, Math.Abs(dz * Plane.ZAxis));
-            return true;
-        }
         public Brep? ToBrep() => Brep.CreateFromBox(this);
     }
 
     public struct Sphere
     {
         public Sphere(Point3d center, double radius) { EquatorialPlane = new Plane(center, Vector3d.XAxis, Vector3d.YAxis); Radius = radius; }
-        public Sphere(Plane equatorialPlane, double radius) { EquatorialPlane = equatorialPlane; Radius = radius; }
         public Plane EquatorialPlane { get; set; }
         public Point3d Center => EquatorialPlane.Origin;
         public double Radius { get; set; }
@@ -187,9 +172,7 @@ namespace Rhino.Geometry
             }
             return bt;
         }
-        public Point3d ClosestPoint(Point3d p) => PointAt(ClosestParameter(p));
         public PolylineCurve ToPolylineCurve() => new(this);
-        public NurbsCurve ToNurbsCurve() => ToPolylineCurve().ToNurbsCurve();
     }
 
     public struct MeshFace
@@ -203,6 +186,5 @@ namespace Rhino.Geometry
         public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
         public bool IsValid() => A >= 0 && B >= 0 && C >= 0 && D >= 0 && A != B && B != C && A != C;
-        public int this[int i] => i switch { 0 => A, 1 => B, 2 => C, _ => D };
     }
 }

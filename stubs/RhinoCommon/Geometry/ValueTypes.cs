@@ -52,7 +52,6 @@ namespace Rhino.Geometry
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(Point3f p) : this(p.X, p.Y, p.Z) { }
         public Point3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
-        public Point3d(Point3d p) : this(p.X, p.Y, p.Z) { }
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
@@ -84,8 +83,6 @@ namespace Rhino.Geometry
     public struct Vector3d : IEquatable<Vector3d>
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Vector3d(Point3d p) : this(p.X, p.Y, p.Z) { }
-        public Vector3d(Vector3f v) : this(v.X, v.Y, v.Z) { }
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
@@ -159,8 +156,6 @@ namespace Rhino.Geometry
     public struct BoundingBox
     {
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
-        public BoundingBox(double minX, double minY, double minZ, double maxX, double maxY, double maxZ)
-            : this(new Point3d(minX, minY, minZ), new Point3d(maxX, maxY, maxZ)) { }
         public BoundingBox(IEnumerable<Point3d> points)
         {
             this = Empty;
@@ -247,7 +242,6 @@ namespace Rhino.Geometry
             _y = Vector3d.CrossProduct(_z, _x);
         }
         public Plane(Point3d origin, Point3d xPoint, Point3d yPoint) : this(origin, xPoint - origin, yPoint - origin) { }
-        public Plane(Plane other) { this = other; }
         public Point3d Origin { get; set; }
         public Vector3d XAxis { get => _x; set => _x = value; }
         public Vector3d YAxis { get => _y; set => _y = value; }
@@ -277,7 +271,6 @@ namespace Rhino.Geometry
         }
         public bool Rotate(double angle, Vector3d axis, Point3d center) => Transform(Geometry.Transform.Rotation(angle, axis, center));
         public bool Rotate(double angle, Vector3d axis) => Rotate(angle, axis, Origin);
-        public void Flip() { (_x, _y) = (_y, _x); _z = -_z; }
         public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane)
         {
             var pts = points.ToList();
@@ -370,13 +363,6 @@ namespace Rhino.Geometry
             r.M10 = y * x * k + z * s; r.M11 = c + y * y * k; r.M12 = y * z * k - x * s;
             r.M20 = z * x * k - y * s; r.M21 = z * y * k + x * s; r.M22 = c + z * z * k;
             return Translation((Vector3d)center) * r * Translation(-(Vector3d)center);
-        }
-        public static Transform Rotation(Vector3d start, Vector3d end, Point3d center)
-        {
-            var axis = Vector3d.CrossProduct(start, end);
-            double angle = Vector3d.VectorAngle(start, end);
-            if (axis.IsTiny()) { if (start * end > 0) return Identity; axis.PerpendicularTo(start); }
-            return Rotation(angle, axis, center);
         }
         public static Transform Scale(Point3d anchor, double factor) => Scale(new Plane(anchor, Vector3d.XAxis, Vector3d.YAxis), factor, factor, factor);
         public static Transform Scale(Plane plane, double x, double y, double z)
@@ -576,8 +562,6 @@ namespace Rhino.Geometry
             double t = ClosestParameter(p);
             return PointAt(limitToFiniteSegment ? Math.Clamp(t, 0, 1) : t);
         }
-        public double DistanceTo(Point3d p, bool limitToFiniteSegment) => p.DistanceTo(ClosestPoint(p, limitToFiniteSegment));
-        public bool Transform(Transform x) { From = x * From; To = x * To; return true; }
         public void Flip() => (From, To) = (To, From);
     }
 }

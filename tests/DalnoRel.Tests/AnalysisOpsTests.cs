@@ -1,0 +1,453 @@
+using System.Text.Json;
+using DalnoRel.Server;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+
+namespace DalnoRel.Tests;
+
+/// <summary>Solid editing, mesh/SubD, brep, query, measure, collision, capture and the 001 ops,
+/// each through an ops/commit batch on a fresh document.</summary>
+public sealed class AnalysisOpsTests : IDisposable
+{
+    private readonly AgentSession _s = new();
+
+    public void Dispose() => _s.Dispose();
+
+    private JsonElement Run(params string[] ops) => _s.Commit($"{{\"ops\":[{string.Join(",", ops)}]}}");
+
+    private static string Op(string op, string args, string? @as = null) =>
+        $"{{\"op\":\"{op}\"{(@as == null ? "" : $",\"as\":\"{@as}\"")},\"args\":{args}}}";
+
+    private static string T(string id) => $"{{\"ids\":[\"{id}\"]}}";
+
+    /// <summary>Runs one op in its own batch; asserts the batch succeeded and returns the op's result.</summary>
+    private JsonElement Ok(string op, string args)
+    {
+        var r = Run(Op(op, args));
+        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+        return r.GetProperty("results")[0];
+    }
+
+    /// <summary>Runs one op in its own batch, expects it to fail and returns the batch error code.</summary>
+    private string Fails(string op, string args)
+    {
+        var r = Run(Op(op, args));
+        Assert.False(r.GetProperty("ok").GetBoolean(), r.ToString());
+        return r.GetProperty("error").GetProperty("code").GetString()!;
+    }
+
+    private static string[] Ids(JsonElement result, string key = "created_ids") =>
+        result.TryGetProperty(key, out var a) && a.ValueKind == JsonValueKind.Array
+            ? a.EnumerateArray().Select(e => e.GetString()!).ToArray() : [];
+
+    private string Box(int x, int y = 0, int z = 0, int size = 10, string name = "") =>
+        Ids(Ok("create_primitive", $$"""{"type":"box","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[{{x}},{{y}},{{z}}],"size":[{{size}},{{size}},{{size}}],"name":"{{name}}"}"""))[0];
+
+    private string Line(int x0, int y0, int x1, int y1) =>
+        Ids(Ok("create_primitive", $$"""{"type":"line","from":[{{x0}},{{y0}},0],"to":[{{x1}},{{y1}},0]}"""))[0];
+
+    private RhinoObject? Find(string id) => TestHost.Ui(() => _s.Doc.Objects.FindId(Guid.Parse(id)));
+
+    private BoundingBox Bbox(string id) => TestHost.Ui(() => Find(id)!.Geometry.GetBoundingBox(true));
+
+    private static double[] Vec(JsonElement a) => a.EnumerateArray().Select(e => e.GetDouble()).ToArray();
+
+    // ── boolean ──
+
+    [Theory]
+    [InlineData("union", 0, 15)]
+    [InlineData("intersection", 5, 10)]
+    public void Boolean_of_two_overlapping_boxes_replaces_them_with_the_result(string type, int min, int max)
+    {
+        var a = Box(0); var b = Box(5);
+        var r = Ok("boolean", $$"""{"type":"{{type}}","targets":[{{T(a)}},{{T(b)}}]}""");
+        var made = Assert.Single(Ids(r));
+        Assert.Equal(new[] { a, b }, Ids(r, "consumed_ids"));
+        Assert.Null(Find(a)); Assert.Null(Find(b));
+        var box = Bbox(made);
+        Assert.Equal(new Point3d(min, min, min), box.Min);
+        Assert.Equal(new Point3d(max, max, max), box.Max);
+    }
+
+    [Fact]
+    public void Boolean_difference_cuts_the_target_and_consumes_target_and_cutter()
+    {
+        var a = Box(0); var c = Box(5);
+        var r = Ok("boolean", $$"""{"type":"difference","target":{{T(a)}},"cutters":[{{T(c)}}]}""");
+        var made = Assert.Single(Ids(r));
+        Assert.Equal(new[] { a, c }, Ids(r, "consumed_ids"));
+        var box = Bbox(made);
+        Assert.Equal(new Point3d(0, 0, 0), box.Min);
+        Assert.True(box.Max.X <= 10 && box.Max.Y <= 10 && box.Max.Z <= 10);
+    }
+
+    [Fact]
+    public void Boolean_keep_inputs_leaves_the_inputs_in_the_document()
+    {
+        var a = Box(0); var b = Box(5);
+        var r = Ok("boolean", $$"""{"type":"union","keep_inputs":true,"targets":[{{T(a)}},{{T(b)}}]}""");
+        Assert.Single(Ids(r));
+        Assert.Empty(Ids(r, "consumed_ids"));
+        Assert.NotNull(Find(a)); Assert.NotNull(Find(b));
+    }
+
+    [Fact]
+    public void Boolean_rejects_a_curve_and_a_single_intersection_target()
+    {
+        var a = Box(0); var l = Line(0, 0, 5, 5);
+        Assert.Equal("BAD_ARGS", Fails("boolean", $$"""{"type":"union","targets":[{{T(a)}},{{T(l)}}]}"""));
+        Assert.Equal("BAD_ARGS", Fails("boolean", $$"""{"type":"intersection","targets":[{{T(a)}}]}"""));
+    }
+
+    // ── shell ──
+
+    [Theory]
+    [InlineData("top")]
+    [InlineData("none")]
+    public void Shell_replaces_a_solid_with_a_hollow_solid_of_the_same_extent(string openFace)
+    {
+        var a = Box(0);
+        var r = Ok("shell", $$"""{"target":{{T(a)}},"thickness":1,"open_face":"{{openFace}}"}""");
+        var made = Assert.Single(Ids(r));
+        Assert.Null(Find(a));
+        var info = r.GetProperty("data").GetProperty("results")[0];
+        Assert.True(info.GetProperty("is_solid").GetBoolean());
+        Assert.True(info.GetProperty("face_count").GetInt32() > 6);
+        Assert.Equal(new BoundingBox(new Point3d(0, 0, 0), new Point3d(10, 10, 10)), Bbox(made));
+    }
+
+    [Fact]
+    public void Shell_rejects_an_open_surface_and_a_non_positive_thickness()
+    {
+        var s = Ids(Ok("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":5,"height":5}"""))[0];
+        var a = Box(20);
+        Assert.Equal("BAD_ARGS", Fails("shell", $$"""{"target":{{T(s)}},"thickness":1}"""));
+        Assert.Equal("BAD_ARGS", Fails("shell", $$"""{"target":{{T(a)}},"thickness":0}"""));
+        Assert.NotNull(Find(a));
+    }
+
+    // ── mesh_subd ──
+
+    private const string Square = """{"type":"mesh_from_points","vertices":[[0,0,0],[10,0,0],[10,10,0],[0,10,0]]""";
+
+    [Theory]
+    [InlineData("", Square + ",\"faces\":[[0,1,2,3]]}", ObjectType.Mesh)]
+    [InlineData("", Square + "}", ObjectType.Mesh)]
+    [InlineData("""{"op":"create_primitive","as":"src","args":{"type":"box","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"size":[10,10,10]}}""",
+        """{"type":"mesh_from_brep","target":{"ref":"src"}}""", ObjectType.Mesh)]
+    [InlineData("""{"op":"mesh_subd","as":"src","args":""" + Square + ",\"faces\":[[0,1,2,3]]}}",
+        """{"type":"subd_from_mesh","target":{"ref":"src"}}""", ObjectType.SubD)]
+    [InlineData("""{"op":"create_primitive","as":"p0","args":{"type":"circle","center":[0,0,0],"radius":5}},{"op":"create_primitive","as":"p1","args":{"type":"circle","center":[0,0,10],"radius":5}}""",
+        """{"type":"subd_from_loft","profiles":[{"ref":"p0"},{"ref":"p1"}]}""", ObjectType.SubD)]
+    [InlineData("""{"op":"create_primitive","as":"src","args":{"type":"box","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"size":[10,10,10]}}""",
+        """{"type":"subd_from_brep","target":{"ref":"src"}}""", ObjectType.SubD)]
+    [InlineData("""{"op":"create_primitive","as":"b","args":{"type":"box","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"size":[10,10,10]}},{"op":"mesh_subd","as":"src","args":{"type":"subd_from_brep","target":{"ref":"b"}}}""",
+        """{"type":"subd_to_brep","target":{"ref":"src"}}""", ObjectType.Brep)]
+    public void Mesh_subd_makes_an_object_of_the_converted_kind(string setup, string args, ObjectType expected)
+    {
+        var r = Run((setup == "" ? "" : setup + ",") + Op("mesh_subd", args));
+        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+        var results = r.GetProperty("results");
+        var made = Assert.Single(Ids(results[results.GetArrayLength() - 1]));
+        var obj = Find(made)!;
+        Assert.Equal(expected, obj.ObjectType);
+        var box = obj.Geometry.GetBoundingBox(true);
+        Assert.Equal(10, box.Max.X - box.Min.X, 1e-6);
+    }
+
+    [Fact]
+    public void Mesh_from_points_keeps_the_given_vertices_and_faces()
+    {
+        var r = Ok("mesh_subd", Square + ",\"faces\":[[0,1,2],[0,2,3]]}");
+        var mesh = Assert.IsType<Mesh>(Find(Ids(r)[0])!.Geometry);
+        Assert.Equal(4, mesh.Vertices.Count);
+        Assert.Equal(2, mesh.Faces.Count);
+    }
+
+    [Fact]
+    public void Mesh_from_points_needs_exactly_one_point_source_and_three_points()
+    {
+        Assert.Equal("BAD_ARGS", Fails("mesh_subd", """{"type":"mesh_from_points","vertices":[[0,0,0],[1,0,0]]}"""));
+        Assert.Equal("BAD_ARGS", Fails("mesh_subd", """{"type":"mesh_from_points"}"""));
+    }
+
+    // ── brep ──
+
+    [Fact]
+    public void Brep_join_merges_surfaces_that_share_an_edge()
+    {
+        var s1 = Ids(Ok("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":5,"height":5}"""))[0];
+        var s2 = Ids(Ok("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[5,0,0],"width":5,"height":5}"""))[0];
+        var r = Ok("brep", $$"""{"type":"join","targets":[{{T(s1)}},{{T(s2)}}]}""");
+        var joined = Assert.IsType<Brep>(Find(Assert.Single(Ids(r)))!.Geometry);
+        Assert.Equal(2, joined.Faces.Count);
+        Assert.Null(Find(s1)); Assert.Null(Find(s2));
+    }
+
+    /// <summary>A 10 x 10 square tube, 10 tall, open at both ends.</summary>
+    private string OpenTube()
+    {
+        var rect = Ids(Ok("create_primitive", """{"type":"rectangle","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":10,"height":10}"""))[0];
+        return Ids(Ok("extrude", $$"""{"type":"straight","target":{{T(rect)}},"direction":[0,0,1],"distance":10,"cap_mode":"none"}"""))[0];
+    }
+
+    [Fact]
+    public void Brep_cap_closes_the_planar_holes_in_place()
+    {
+        var tube = OpenTube();
+        Assert.False(((Brep)Find(tube)!.Geometry).IsSolid);
+        var r = Ok("brep", $$"""{"type":"cap","target":{{T(tube)}}}""");
+        Assert.Equal(new[] { tube }, Ids(r, "modified_ids"));
+        var capped = (Brep)Find(tube)!.Geometry;
+        Assert.True(capped.IsSolid);
+        Assert.Equal(6, capped.Faces.Count);
+    }
+
+    [Fact]
+    public void Brep_extract_edges_adds_the_joined_naked_edges_and_keeps_the_source()
+    {
+        var tube = OpenTube();
+        var r = Ok("brep", $$"""{"type":"extract_edges","target":{{T(tube)}},"edge_type":"naked"}""");
+        var loops = Ids(r).Select(id => (Curve)Find(id)!.Geometry).ToList();
+        Assert.Equal(2, loops.Count);
+        Assert.All(loops, c => { Assert.True(c.IsClosed); Assert.Equal(40, c.GetLength(), 1e-6); });
+        Assert.NotNull(Find(tube));
+    }
+
+    [Theory]
+    [InlineData("fillet_edges", "radius")]
+    [InlineData("chamfer_edges", "distance")]
+    public void Brep_edge_blend_treats_every_interior_edge_in_place(string type, string amountKey)
+    {
+        var a = Box(0);
+        var r = Ok("brep", $$"""{"type":"{{type}}","target":{{T(a)}},"{{amountKey}}":1}""");
+        Assert.Equal(new[] { a }, Ids(r, "modified_ids"));
+        Assert.Equal(12, r.GetProperty("data").GetProperty("results")[0].GetProperty("edges_treated").GetInt32());
+        Assert.True(((Brep)Find(a)!.Geometry).IsSolid);
+    }
+
+    [Fact]
+    public void Brep_edge_blend_of_an_open_surface_fails_without_touching_it()
+    {
+        var s = Ids(Ok("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":5,"height":5}"""))[0];
+        Assert.Equal("BAD_ARGS", Fails("brep", $$"""{"type":"fillet_edges","target":{{T(s)}},"radius":1}"""));
+        Assert.NotNull(Find(s));
+    }
+
+    // ── query ──
+
+    /// <summary>A named box on the default layer and a named line on layer Parts carrying user text k=v.</summary>
+    private (string Box, string Line) Scene()
+    {
+        var box = Box(0, name: "alpha");
+        var line = Ids(Ok("create_primitive", """{"type":"line","from":[20,0,0],"to":[30,0,0],"name":"beta","layer":"Parts"}"""))[0];
+        Ok("set_attributes", $$"""{"target":{{T(line)}},"user_text":{"k":"v"} }""");
+        return (box, line);
+    }
+
+    [Theory]
+    [InlineData("""{"name_regex":"^AL"}""", "alpha")]
+    [InlineData("""{"object_type":"curve"}""", "beta")]
+    [InlineData("""{"layer_regex":"^Parts$"}""", "beta")]
+    [InlineData("""{"user_text":{"key":"k","value":"v"}}""", "beta")]
+    [InlineData("""{"user_text":{"key":"k","value":"V"}}""", "")]
+    [InlineData("{}", "alpha,beta")]
+    public void Query_list_objects_applies_its_filter(string filter, string expectedNames)
+    {
+        Scene();
+        var data = Ok("query", $$"""{"type":"list_objects","filter":{{filter}}}""").GetProperty("data");
+        var names = data.GetProperty("objects").EnumerateArray().Select(o => o.GetProperty("name").GetString()).Order();
+        Assert.Equal(expectedNames, string.Join(",", names));
+        Assert.Equal(names.Count(), data.GetProperty("_meta").GetProperty("total_matching").GetInt32());
+    }
+
+    [Fact]
+    public void Query_list_objects_by_layer_id_and_limit()
+    {
+        var (_, line) = Scene();
+        var layerId = TestHost.Ui(() => _s.Doc.Layers[Find(line)!.Attributes.LayerIndex].Id);
+        var byLayer = Ok("query", $$"""{"type":"list_objects","filter":{"layer_id":"{{layerId}}"} }""").GetProperty("data");
+        Assert.Equal(line, byLayer.GetProperty("objects")[0].GetProperty("id").GetString());
+        Assert.Equal(1, byLayer.GetProperty("objects").GetArrayLength());
+        var meta = Ok("query", """{"type":"list_objects","limit":1}""").GetProperty("data").GetProperty("_meta");
+        Assert.Equal(1, meta.GetProperty("returned").GetInt32());
+        Assert.Equal(2, meta.GetProperty("total_matching").GetInt32());
+        Assert.True(meta.GetProperty("truncated").GetBoolean());
+    }
+
+    [Fact]
+    public void Query_get_object_describes_the_target()
+    {
+        var (box, _) = Scene();
+        var obj = Ok("query", $$"""{"type":"get_object","target":{{T(box)}},"detail":"full"}""")
+            .GetProperty("data").GetProperty("objects")[0];
+        Assert.Equal(box, obj.GetProperty("id").GetString());
+        Assert.Equal("alpha", obj.GetProperty("name").GetString());
+        Assert.Equal("Brep", obj.GetProperty("type").GetString());
+        Assert.Equal(600, obj.GetProperty("geometry").GetProperty("surface_area").GetDouble(), 1e-6);
+    }
+
+    [Fact]
+    public void Query_scene_summary_counts_objects_and_layers()
+    {
+        Scene();
+        var data = Ok("query", """{"type":"scene_summary"}""").GetProperty("data");
+        Assert.Equal(2, data.GetProperty("total_objects").GetInt32());
+        Assert.Contains(data.GetProperty("layers").EnumerateArray(), l => l.ToString().Contains("Parts"));
+    }
+
+    [Fact]
+    public void Query_selection_returns_the_snapshot_and_the_live_selection_when_it_changed()
+    {
+        var (box, line) = Scene();
+        TestHost.Ui(() =>
+        {
+            SelectionSnapshotStore.Capture([Guid.Parse(box)], DocumentIdentity.GetDocumentId(_s.Doc));
+            _s.Doc.Objects.UnselectAll();
+            Find(line)!.Select(true);
+        });
+        var data = Ok("query", """{"type":"selection"}""").GetProperty("data");
+        Assert.True(data.GetProperty("has_snapshot").GetBoolean());
+        Assert.Equal(box, data.GetProperty("selection").GetProperty("objects")[0].GetProperty("id").GetString());
+        Assert.True(data.GetProperty("changed_since_send").GetBoolean());
+        Assert.Equal(line, data.GetProperty("live").GetProperty("objects")[0].GetProperty("id").GetString());
+    }
+
+    [Fact]
+    public void Query_visible_lists_the_objects_in_the_view_cone()
+    {
+        var near = Box(0);
+        var behind = Box(1000);
+        var data = Ok("query", """{"type":"visible"}""").GetProperty("data");
+        var ids = data.GetProperty("objects").EnumerateArray().Select(o => o.GetProperty("id").GetString()).ToList();
+        Assert.Contains(near, ids);
+        Assert.DoesNotContain(behind, ids);
+    }
+
+    // ── measure ──
+
+    [Fact]
+    public void Measure_min_distance_between_two_boxes()
+    {
+        var a = Box(0); var b = Box(20);
+        var data = Ok("measure", $$"""{"type":"min_distance","from":{{T(a)}},"to":{{T(b)}}}""").GetProperty("data");
+        Assert.Equal(10, data.GetProperty("distance").GetDouble(), 1e-6);
+        Assert.Equal(10, Vec(data.GetProperty("point_on_from"))[0], 1e-6);
+        Assert.Equal(20, Vec(data.GetProperty("point_on_to"))[0], 1e-6);
+    }
+
+    [Fact]
+    public void Measure_point_to_object_finds_the_closest_point()
+    {
+        var a = Box(0);
+        var data = Ok("measure", $$"""{"type":"point_to_object","point":[5,5,30],"target":{{T(a)}}}""").GetProperty("data");
+        Assert.Equal(20, data.GetProperty("distance").GetDouble(), 1e-6);
+        Assert.Equal(new[] { 5.0, 5, 10 }, Vec(data.GetProperty("closest_point")));
+        Assert.Equal("closest_point", data.GetProperty("method").GetString());
+    }
+
+    [Fact]
+    public void Measure_curve_intersections_reports_crossing_pairs_only()
+    {
+        var l1 = Line(0, 0, 10, 10); var l2 = Line(0, 10, 10, 0); var far = Line(50, 50, 60, 50);
+        var data = Ok("measure", $$"""{"type":"curve_intersections","targets":[{{T(l1)}},{{T(l2)}},{{T(far)}}]}""").GetProperty("data");
+        Assert.Equal(3, data.GetProperty("pairs_checked").GetInt32());
+        var pair = Assert.Single(data.GetProperty("pairs").EnumerateArray());
+        Assert.Equal(new[] { 5.0, 5, 0 }, Vec(pair.GetProperty("points")[0]));
+    }
+
+    [Fact]
+    public void Measure_rejects_a_ref_of_two_objects_and_a_single_curve()
+    {
+        var r = Run(Op("create_primitive", """{"type":"line","from":[0,0,0],"to":[1,0,0]}""", "l"),
+            Op("create_primitive", """{"type":"line","from":[0,1,0],"to":[1,1,0]}""", "m"));
+        var l = Ids(r.GetProperty("results")[0])[0];
+        Assert.Equal("BAD_ARGS", Fails("measure", $$"""{"type":"min_distance","from":{"ids":["{{l}}","{{Ids(r.GetProperty("results")[1])[0]}}"]},"to":{{T(l)}}}"""));
+        Assert.Equal("BAD_ARGS", Fails("measure", $$"""{"type":"curve_intersections","targets":[{{T(l)}}]}"""));
+    }
+
+    // ── collision ──
+
+    [Fact]
+    public void Collision_discover_finds_what_touches_the_seed()
+    {
+        var seed = Box(0); var hit = Box(5); var clear = Box(100);
+        var data = Ok("collision", $$"""{"type":"discover","seed_ids":["{{seed}}"],"timeout_ms":5000,"per_pair_budget_ms":2000,"max_pairs":10}""")
+            .GetProperty("data");
+        var verdicts = data.GetProperty("verdicts").EnumerateArray().ToList();
+        var v = Assert.Single(verdicts, x => x.GetProperty("verdict").GetString() == "intersects");
+        Assert.Contains(hit, v.ToString());
+        Assert.DoesNotContain(clear, data.GetProperty("verdicts").ToString());
+    }
+
+    [Fact]
+    public void Collision_discover_rejects_bad_seeds()
+    {
+        var code = Fails("collision", """{"type":"discover","seed_ids":["nope"],"timeout_ms":5000,"per_pair_budget_ms":2000,"max_pairs":10}""");
+        Assert.Equal("BAD_ARGS", code);
+    }
+
+    // ── capture_viewport ──
+
+    [Fact]
+    public void Capture_viewport_returns_an_image_of_the_framed_objects()
+    {
+        var a = Box(0);
+        var data = Ok("capture_viewport", $$"""{"mode":"frame_objects","target":{{T(a)}},"view":"top"}""").GetProperty("data");
+        var res = data.GetProperty("resolution");
+        using var image = new System.Drawing.Bitmap(new MemoryStream(Convert.FromBase64String(data.GetProperty("image_base64").GetString()!)));
+        Assert.Equal(res[0].GetInt32(), image.Width);
+        Assert.Equal(res[1].GetInt32(), image.Height);
+        Assert.Equal(new[] { 0.0, 0, 0 }, Vec(data.GetProperty("framed_bbox").GetProperty("min")));
+        Assert.Equal("top", data.GetProperty("view").GetString());
+    }
+
+    // ── 001 ops ──
+
+    [Fact]
+    public void Analyze_reports_the_geometry_of_a_solid()
+    {
+        var a = Box(0, name: "alpha");
+        var data = Ok("analyze", $$"""{"target":{{T(a)}}}""").GetProperty("data");
+        Assert.Equal("alpha", data.GetProperty("name").GetString());
+        var geo = data.GetProperty("geometry");
+        Assert.True(geo.GetProperty("is_solid").GetBoolean());
+        Assert.Equal(6, geo.GetProperty("face_count").GetInt32());
+        Assert.Equal(600, geo.GetProperty("surface_area").GetDouble(), 1e-6);
+    }
+
+    [Theory]
+    [InlineData("by_point", """ "point":[0,0,15],"radius":10 """)]
+    [InlineData("by_target", """ "targets":[{"ref":"seed"}],"radius":10 """)]
+    public void Find_nearby_returns_objects_within_the_radius(string type, string args)
+    {
+        var r = Run(Op("create_primitive", """{"type":"point","location":[0,0,15]}""", "seed"));
+        var seed = Ids(r.GetProperty("results")[0])[0];
+        var near = Box(0); var far = Box(100);
+        var data = Ok("find_nearby", $$"""{"type":"{{type}}",{{args}}}""").GetProperty("data");
+        var ids = data.GetProperty("objects").EnumerateArray().Select(o => o.GetProperty("id").GetString()).ToList();
+        Assert.Contains(near, ids);
+        Assert.DoesNotContain(far, ids);
+        if (type == "by_target") Assert.DoesNotContain(seed, ids);
+    }
+
+    [Fact]
+    public void Orient_two_point_moves_the_target()
+    {
+        var a = Box(0);
+        var r = Ok("orient", $$"""{"type":"two_point","target":{{T(a)}},"from_pt":[0,0,0],"to_pt":[5,0,2]}""");
+        var moved = Assert.Single(Ids(r, "modified_ids"));
+        Assert.Equal(new BoundingBox(new Point3d(5, 0, 2), new Point3d(15, 10, 12)), Bbox(moved));
+    }
+
+    [Fact]
+    public void Block_analysis_describes_each_named_definition()
+    {
+        var a = Box(0);
+        Ok("block", $$"""{"action":"create_definition","definition_name":"B1","base_point":[0,0,0],"target":{{T(a)}}}""");
+        var results = Ok("block_analysis", """{"definitions":["B1","missing"]}""").GetProperty("data").GetProperty("results");
+        Assert.Equal(1, results[0].GetProperty("object_count").GetInt32());
+        Assert.True(results[0].GetProperty("is_solid").GetBoolean());
+        Assert.Equal("Definition not found", results[1].GetProperty("error").GetString());
+    }
+}
