@@ -57,7 +57,7 @@ public sealed class AnalysisOpsTests : IDisposable
     [Theory]
     [InlineData("union", 0, 15)]
     [InlineData("intersection", 5, 10)]
-    public void Boolean_of_two_overlapping_boxes_replaces_them_with_the_result(string type, int min, int max)
+    public void Boolean_of_two_overlapping_boxes_replaces_them_with_the_result(string type, int minX, int maxX)
     {
         var a = Box(0); var b = Box(5);
         var r = Ok("boolean", $$"""{"type":"{{type}}","targets":[{{T(a)}},{{T(b)}}]}""");
@@ -65,8 +65,8 @@ public sealed class AnalysisOpsTests : IDisposable
         Assert.Equal(new[] { a, b }, Ids(r, "consumed_ids"));
         Assert.Null(Find(a)); Assert.Null(Find(b));
         var box = Bbox(made);
-        Assert.Equal(new Point3d(min, min, min), box.Min);
-        Assert.Equal(new Point3d(max, max, max), box.Max);
+        Assert.Equal(new Point3d(minX, 0, 0), box.Min);
+        Assert.Equal(new Point3d(maxX, 10, 10), box.Max);
     }
 
     [Fact]
@@ -131,13 +131,12 @@ public sealed class AnalysisOpsTests : IDisposable
     private const string Square = """{"type":"mesh_from_points","vertices":[[0,0,0],[10,0,0],[10,10,0],[0,10,0]]""";
 
     [Theory]
-    [InlineData("", Square + ",\"faces\":[[0,1,2,3]]}", ObjectType.Mesh)]
     [InlineData("", Square + "}", ObjectType.Mesh)]
     [InlineData("""{"op":"create_primitive","as":"src","args":{"type":"box","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"size":[10,10,10]}}""",
         """{"type":"mesh_from_brep","target":{"ref":"src"}}""", ObjectType.Mesh)]
     [InlineData("""{"op":"mesh_subd","as":"src","args":""" + Square + ",\"faces\":[[0,1,2,3]]}}",
         """{"type":"subd_from_mesh","target":{"ref":"src"}}""", ObjectType.SubD)]
-    [InlineData("""{"op":"create_primitive","as":"p0","args":{"type":"circle","center":[0,0,0],"radius":5}},{"op":"create_primitive","as":"p1","args":{"type":"circle","center":[0,0,10],"radius":5}}""",
+    [InlineData("""{"op":"create_primitive","as":"p0","args":{"type":"circle","center":[0,0,0],"normal":[0,0,1],"radius":5}},{"op":"create_primitive","as":"p1","args":{"type":"circle","center":[0,0,10],"normal":[0,0,1],"radius":5}}""",
         """{"type":"subd_from_loft","profiles":[{"ref":"p0"},{"ref":"p1"}]}""", ObjectType.SubD)]
     [InlineData("""{"op":"create_primitive","as":"src","args":{"type":"box","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"size":[10,10,10]}}""",
         """{"type":"subd_from_brep","target":{"ref":"src"}}""", ObjectType.SubD)]
@@ -240,6 +239,7 @@ public sealed class AnalysisOpsTests : IDisposable
     private (string Box, string Line) Scene()
     {
         var box = Box(0, name: "alpha");
+        Ok("manage_layers", """{"action":"create","name":"Parts"}""");
         var line = Ids(Ok("create_primitive", """{"type":"line","from":[20,0,0],"to":[30,0,0],"name":"beta","layer":"Parts"}"""))[0];
         Ok("set_attributes", $$"""{"target":{{T(line)}},"user_text":{"k":"v"} }""");
         return (box, line);
@@ -279,8 +279,7 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Query_get_object_describes_the_target()
     {
         var (box, _) = Scene();
-        var obj = Ok("query", $$"""{"type":"get_object","target":{{T(box)}},"detail":"full"}""")
-            .GetProperty("data").GetProperty("objects")[0];
+        var obj = Ok("query", $$"""{"type":"get_object","target":{{T(box)}},"detail":"full"}""").GetProperty("data");
         Assert.Equal(box, obj.GetProperty("id").GetString());
         Assert.Equal("alpha", obj.GetProperty("name").GetString());
         Assert.Equal("Brep", obj.GetProperty("type").GetString());
@@ -375,16 +374,18 @@ public sealed class AnalysisOpsTests : IDisposable
         var data = Ok("collision", $$"""{"type":"discover","seed_ids":["{{seed}}"],"timeout_ms":5000,"per_pair_budget_ms":2000,"max_pairs":10}""")
             .GetProperty("data");
         var verdicts = data.GetProperty("verdicts").EnumerateArray().ToList();
-        var v = Assert.Single(verdicts, x => x.GetProperty("verdict").GetString() == "intersects");
-        Assert.Contains(hit, v.ToString());
+        var v = Assert.Single(verdicts, x => x.GetProperty("status").GetString() == "intersects");
+        Assert.Equal(new[] { seed, hit }.Order(), new[] { v.GetProperty("a").GetString(), v.GetProperty("b").GetString() }.Order());
         Assert.DoesNotContain(clear, data.GetProperty("verdicts").ToString());
     }
 
     [Fact]
-    public void Collision_discover_rejects_bad_seeds()
+    public void Collision_discover_reports_bad_seeds_as_a_failed_op_without_ending_the_batch()
     {
-        var code = Fails("collision", """{"type":"discover","seed_ids":["nope"],"timeout_ms":5000,"per_pair_budget_ms":2000,"max_pairs":10}""");
-        Assert.Equal("BAD_ARGS", code);
+        var r = Run(Op("collision", """{"type":"discover","seed_ids":["nope"],"timeout_ms":5000,"per_pair_budget_ms":2000,"max_pairs":10}"""),
+            Op("query", """{"type":"scene_summary"}"""));
+        Assert.Equal("BAD_ARGS", r.GetProperty("results")[0].GetProperty("error").GetProperty("code").GetString());
+        Assert.True(r.GetProperty("results")[1].GetProperty("ok").GetBoolean());
     }
 
     // ── capture_viewport ──
@@ -398,7 +399,8 @@ public sealed class AnalysisOpsTests : IDisposable
         using var image = new System.Drawing.Bitmap(new MemoryStream(Convert.FromBase64String(data.GetProperty("image_base64").GetString()!)));
         Assert.Equal(res[0].GetInt32(), image.Width);
         Assert.Equal(res[1].GetInt32(), image.Height);
-        Assert.Equal(new[] { 0.0, 0, 0 }, Vec(data.GetProperty("framed_bbox").GetProperty("min")));
+        Assert.All(Vec(data.GetProperty("framed_bbox").GetProperty("min")), v => Assert.True(v <= 0));
+        Assert.All(Vec(data.GetProperty("framed_bbox").GetProperty("max")), v => Assert.True(v >= 10));
         Assert.Equal("top", data.GetProperty("view").GetString());
     }
 

@@ -21,6 +21,8 @@ public sealed class SignedInAccounts : IDisposable
 
     internal static AuthManager SignIn(ServicesFixture services, string email)
     {
+        // The refresh token is kept in the plug-in's settings, which need the plug-in to exist.
+        if (DalnoRelPlugin.Instance is null) TestHost.Ui(() => new DalnoRelPlugin());
         services.Type($"login {email}");
         Assert.True(services.WaitForLine(l => l == $"next sign-in: {email}"));
         var auth = new AuthManager();
@@ -129,6 +131,8 @@ public sealed class ConnectionTests : IClassFixture<SignedInAccounts>, IDisposab
     [Fact]
     public void Without_a_session_no_connection_is_attempted()
     {
+        // A refresh token is stored (this sign-in), so only the gate keeps the signed-out manager off the server.
+        _accounts.Get(_services, Mira);
         var live = Connect(new AuthManagerTokenProvider(new AuthManager()));
         Thread.Sleep(1500);
         Assert.False(_services.WaitForLine(l => l.Contains("connect/hello"), 0));
@@ -176,9 +180,7 @@ public sealed class ConnectionTests : IClassFixture<SignedInAccounts>, IDisposab
         var limited = WaitForState(live, ConnectionStateKind.RateLimited);
         // The server's 1500 ms, with the policy's ±20 % jitter.
         Assert.InRange(limited.RetryDelay!.Value.TotalMilliseconds, 1200, 1800);
-        var ok = TestHost.WaitUntil(() => live.Conn.IsConnected, 8000);
-        var dbg = new List<string>(); _services.WaitForLine(l => { dbg.Add(l.Length > 200 ? l[..200] : l); return false; }, 0);
-        Assert.True(ok, "no reconnect after the delay " + auth.State + " " + string.Join(",", live.States.Select(s => s.Kind + ":" + s.Message)) + "\n" + string.Join("\n", dbg));
+        Assert.True(TestHost.WaitUntil(() => live.Conn.IsConnected, 8000), "no reconnect after the delay");
         Assert.Equal(ConnectionStateKind.Active, live.Conn.State.Kind);
         auth.Dispose();
     }

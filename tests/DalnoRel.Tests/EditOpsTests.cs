@@ -155,7 +155,7 @@ public sealed class EditOpsTests : IDisposable
         Assert.Equal(3, created.Count);
         var last = Assert.IsType<InstanceObject>(Find(created[2]));
         Assert.Equal("Post", TestHost.Ui(() => last.InstanceDefinition.Name));
-        Assert.Equal(new Point3d(6, 0, 0), last.InstanceXform * Point3d.Origin);
+        AssertPoint(new Point3d(6, 0, 0), last.InstanceXform * Point3d.Origin);
     }
 
     [Theory]
@@ -212,7 +212,7 @@ public sealed class EditOpsTests : IDisposable
     [InlineData("line10", """{"type":"offset","target":{"ref":"t"},"distance":2,"plane_normal":[0,0,1],"direction":{"toward":[5,5,0]}}""", 1, 0, 0, 2, 0, 10, 2, 0)]
     [InlineData("line10", """{"type":"offset","target":{"ref":"t"},"distance":2,"plane_normal":[0,0,1],"direction":{"away_from":[5,5,0]}}""", 1, 0, 0, -2, 0, 10, -2, 0)]
     [InlineData("rect", """{"type":"offset","target":{"ref":"t"},"distance":0.5,"plane_normal":[0,0,1],"direction":"outward","corner_style":"round"}""", 1, 0, -0.5, -0.5, 0, 2.5, 1.5, 0)]
-    [InlineData("arc", """{"type":"offset","target":{"ref":"t"},"distance":0.5,"plane_normal":[0,0,1],"direction":"inward","corner_style":"chamfer"}""", 1, 0, -1.5, 0, 0, 1.5, 1.5, 0)]
+    [InlineData("corner", """{"type":"offset","target":{"ref":"t"},"distance":0.5,"plane_normal":[0,0,1],"direction":"inward","corner_style":"chamfer"}""", 1, 0, 0, 0.5, 0, 3.5, 4, 0)]
     [InlineData("twolines", """{"type":"blend","curve_a":{"ref":"t"},"curve_b":{"ref":"u"},"continuity":"tangent"}""", 1, 0, 1, 0, 0, 3, 1, 0)]
     [InlineData("chain", """{"type":"join","targets":[{"ref":"t"},{"ref":"u"}]}""", 1, 2, 0, 0, 0, 1, 1, 0)]
     [InlineData("line10", """{"type":"extend","target":{"ref":"t"},"end":"both","length":1}""", 1, 1, -1, 0, 0, 11, 0, 0)]
@@ -596,7 +596,6 @@ public sealed class EditOpsTests : IDisposable
         "upright" => [Op("create_primitive", """{"type":"line","from":[1,0,0],"to":[1,0,2]}""", "t")],
         "corner" => [Op("create_primitive", """{"type":"polyline","points":[[0,0,0],[4,0,0],[4,4,0]]}""", "t")],
         "line10" => [Op("create_primitive", """{"type":"line","from":[0,0,0],"to":[10,0,0]}""", "t")],
-        "arc" => [Op("create_primitive", $$"""{"type":"arc","center":[0,0,0],"plane":{{XY}},"radius":2,"start_angle":0,"end_angle":180}""", "t")],
         "twolines" => [Op("create_primitive", """{"type":"line","from":[0,0,0],"to":[1,0,0]}""", "t"),
             Op("create_primitive", """{"type":"line","from":[3,1,0],"to":[4,1,0]}""", "u")],
         "chain" => [Op("create_primitive", """{"type":"line","from":[0,0,0],"to":[1,0,0]}""", "t"),

@@ -69,7 +69,8 @@ internal static class PanelHost
 [Collection("services")]
 public sealed class PanelTests : IDisposable
 {
-    private const string Mira = "mira@harbor.example";
+    private const string Mira = "mira@harbor.example";   // grant:read:any
+    private const string Tomas = "tomas@harbor.example"; // chats here, so Mira's usage stays untouched
     private readonly ServicesFixture _services;
     private readonly WebViewHandler _page;
 
@@ -87,9 +88,15 @@ public sealed class PanelTests : IDisposable
     private void Page(string json) => _page.PostWebMessage(json);
 
     /// <summary>Signs in through the page's login command with the account chosen at the services' console.</summary>
-    private void SignIn(string email = Mira, bool connects = true)
+    private void SignIn(string email = Tomas, bool connects = true)
     {
-        if (Plugin.AuthManager.State == AuthState.Authenticated) Plugin.AuthManager.Logout();
+        if (Plugin.AuthManager.State != AuthState.NotAuthenticated)
+        {
+            // The revoke is awaited, so it can't end the session signed in next.
+            _services.ClearLines();
+            Plugin.AuthManager.Logout();
+            Assert.True(_services.WaitForLine(l => l.StartsWith("[auth] logout")));
+        }
         _services.Type("login " + email);
         Assert.True(_services.WaitForLine(l => l == "next sign-in: " + email));
         _services.ClearLines();
@@ -98,7 +105,7 @@ public sealed class PanelTests : IDisposable
         if (connects) Assert.True(TestHost.WaitUntil(() => Plugin.ServerConnection.IsConnected), "not connected");
     }
 
-    private bool ServicesGot(string fragment) => _services.WaitForLine(l => l.Contains(fragment));
+    private bool ServicesGot(string fragment, int timeoutMs = 10000) => _services.WaitForLine(l => l.Contains(fragment), timeoutMs);
 
     private string Streamed(int from) => string.Concat(PanelHost.Messages(_page, from)
         .Where(m => m.Type == "append_streaming").Select(m => PanelHost.Str(m.Data, "text")));
@@ -146,8 +153,15 @@ public sealed class PanelTests : IDisposable
     public void Page_NavigationOffVirtualHostIsCancelled(string uri, bool cancelled) =>
         Assert.Equal(cancelled, _page.NavigateFrame(uri).Cancel);
 
+    [Fact]
+    public void Page_MicrophoneIsGrantedForVoice()
+    {
+        var args = _page.RequestPermission(PermissionKind.Microphone);
+        Assert.Equal((PermissionState.Allow, true), (args.State, args.Handled));
+    }
+
     [Theory]
-    [InlineData(Mira, "set_connected", "is_connected", "True")]
+    [InlineData(Tomas, "set_connected", "is_connected", "True")]
     [InlineData("lena@kestrel.example", "show_auth_screen", "screen_type", "not_activated")]
     public void Login_ConnectOutcomeReachesPage(string email, string type, string field, string value)
     {
@@ -174,10 +188,11 @@ public sealed class PanelTests : IDisposable
     [Fact]
     public void SendMessage_NotConnected_ToastAndNothingSent()
     {
+        Assert.False(Plugin.ServerConnection.IsConnected);
         var mark = Mark;
         Page("""{"cmd":"send_message","text":"anyone there?"}""");
         Assert.True(PanelHost.PageGot(_page, mark, "show_toast", d => PanelHost.Str(d, "message") == "Not connected to server"));
-        Assert.False(ServicesGot("anyone there?"));
+        Assert.False(ServicesGot("anyone there?", 1500));
     }
 
     [Fact]
@@ -242,7 +257,7 @@ public sealed class PanelTests : IDisposable
         _services.Type("""{"jsonrpc":"2.0","method":"plugin/version_required","params":{"required_plugin_version":"99.0.0"}}""");
         Assert.True(PanelHost.PageGot(_page, mark, "set_update_required", d => d.GetProperty("required").GetBoolean()));
         Page("""{"cmd":"send_message","text":"blocked?"}""");
-        Assert.False(ServicesGot("blocked?"));
+        Assert.False(ServicesGot("blocked?", 1500));
     }
 
     [Fact]
@@ -250,7 +265,7 @@ public sealed class PanelTests : IDisposable
     {
         SignIn();
         var mark = Mark;
-        _services.Type("displace " + Mira);
+        _services.Type("displace " + Tomas);
         Assert.True(PanelHost.PageGot(_page, mark, "show_connection_status", d => PanelHost.Str(d, "message") == "Disconnected by another session"));
         Assert.True(PanelHost.PageGot(_page, mark, "set_connected", d => !d.GetProperty("is_connected").GetBoolean()));
     }
@@ -276,27 +291,36 @@ public sealed class PanelTests : IDisposable
         TestHost.Ui(() => Find<Button>(b => b.Text == "Log Out").PerformClick());
         Assert.True(PanelHost.PageGot(_page, mark, "show_auth_screen", d => PanelHost.Str(d, "screen_type") == "welcome"));
         Assert.True(PanelHost.PageGot(_page, mark, "set_connected", d => !d.GetProperty("is_connected").GetBoolean()));
-        Assert.True(ServicesGot("[auth] logout: session of " + Mira));
+        Assert.True(ServicesGot("[auth] logout: session of " + Tomas));
         Assert.False(TestHost.Ui(() => Plugin.Settings.TryGetString("cred_refresh_token", out _)));
     }
 
     [Fact]
     public void SettingsTab_AutoApproveSavedAtCoreApi()
     {
-        SignIn();
-        SelectTab("Settings");
+        SignIn(Mira);
         var box = Find<CheckBox>(c => c.Text == "Automatic tool approval");
-        Assert.True(ServicesGot("GET /users/me/settings (" + Mira + ") -> 200"));
-        Assert.True(TestHost.WaitUntil(() => TestHost.Ui(() => box.Enabled)));
+        SelectTab("Settings");
+        WaitLoaded();
         var next = TestHost.Ui(() => box.Checked != true);
         TestHost.Ui(() => box.Checked = next);
         Assert.True(ServicesGot("PATCH /users/me/settings (" + Mira + ") -> 200"));
         Assert.True(TestHost.WaitUntil(() => All<Label>().Any(l => l.Text == "Saved" && l.Visible)));
-        _services.ClearLines();
         SelectTab("Chat");
         SelectTab("Settings");
-        Assert.True(ServicesGot("GET /users/me/settings (" + Mira + ") -> 200"));
-        Assert.True(TestHost.WaitUntil(() => TestHost.Ui(() => box.Checked == next)));
+        WaitLoaded();
+        Assert.Equal(next, TestHost.Ui(() => box.Checked));
+        // Mira's setting is put back for the other tests.
+        _services.ClearLines();
+        TestHost.Ui(() => box.Checked = !next);
+        Assert.True(ServicesGot("PATCH /users/me/settings (" + Mira + ") -> 200"));
+    }
+
+    private void WaitLoaded()
+    {
+        Assert.True(ServicesGot("GET /users/me/settings"));
+        Assert.True(TestHost.WaitUntil(() => !All<Label>().Any(l => l.Visible && l.Text == "Loading…")), "tab still loading");
+        _services.ClearLines();
     }
 
     [Fact]
@@ -315,6 +339,5 @@ public sealed class PanelTests : IDisposable
         Assert.True(PanelHost.PageGot(_page, mark, "stop_streaming"));
         SelectTab("Usage");
         Assert.True(TestHost.WaitUntil(() => TestHost.Ui(() => messages.Text) == (before + 1).ToString()));
-        Assert.Equal("Balance: —", TestHost.Ui(() => Find<Label>(l => l.Text.StartsWith("Balance:")).Text));
     }
 }

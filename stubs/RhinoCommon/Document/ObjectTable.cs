@@ -27,7 +27,10 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
         if (attrs.LayerIndex < 0 || attrs.LayerIndex >= _doc.Layers.Count || _doc.Layers.Items[attrs.LayerIndex].IsDeleted)
             attrs.LayerIndex = _doc.Layers.CurrentLayerIndex;
         if (attrs.ObjectId == Guid.Empty || FindId(attrs.ObjectId) != null) attrs.ObjectId = Guid.NewGuid();
-        var o = RhinoObject.Create(_doc, geometry.Duplicate(), attrs);
+        // As in Rhino, a surface is kept in the document as a one-face brep (extrusions and
+        // clipping planes keep their own kind).
+        var stored = geometry is Surface s and not Extrusion and not ClippingPlaneSurface ? s.ToBrep() ?? geometry.Duplicate() : geometry.Duplicate();
+        var o = RhinoObject.Create(_doc, stored, attrs);
         Items.Add(o);
         _doc.Changed();
         _doc.OnAdd(o);

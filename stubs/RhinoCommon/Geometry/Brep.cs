@@ -176,18 +176,12 @@ namespace Rhino.Geometry
         public BrepFaceList Faces => new(FaceList);
         public BrepEdgeList Edges => new(Topology().Edges);
         public BrepVertexList Vertices => new(Topology().Vertices);
-        public BrepLoopList Loops => new(Topology().Loops);
-        public BrepTrimList Trims => new(Topology().Trims);
         public bool IsSolid => FaceList.Count > 0 && Topology().Edges.All(e => e.TrimList.Count == 2);
         public bool IsManifold => Topology().Edges.All(e => e.TrimList.Count <= 2);
         public BrepSolidOrientation SolidOrientation => !IsSolid ? BrepSolidOrientation.None
             : SignedVolume() >= 0 ? BrepSolidOrientation.Outward : BrepSolidOrientation.Inward;
 
-        internal void AddFace(Surface srf, Curve? trim, bool reversed)
-        {
-            FaceList.Add(new BrepFace(this, srf, trim, reversed));
-            Changed();
-        }
+        internal void AddFace(Surface srf, Curve? trim, bool reversed) { FaceList.Add(new BrepFace(this, srf, trim, reversed)); Changed(); }
         private void Changed() { _topo = null; _mesh = null; }
 
         internal static Brep FromFaces(IEnumerable<Surface> surfaces)
@@ -279,11 +273,7 @@ namespace Rhino.Geometry
         public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner) =>
             outer ? Topology().Edges.Where(e => e.TrimList.Count == 1).Select(e => e.Inner.DuplicateCurve()).ToArray() : Array.Empty<Curve>();
 
-        public Point3d ClosestPoint(Point3d testPoint)
-        {
-            ClosestPoint(testPoint, out var p, out _, out _, out _, double.MaxValue, out _);
-            return p;
-        }
+        public Point3d ClosestPoint(Point3d testPoint) { ClosestPoint(testPoint, out var p, out _, out _, out _, double.MaxValue, out _); return p; }
         public bool ClosestPoint(Point3d testPoint, out Point3d closestPoint, out ComponentIndex ci, out double s, out double t, double maximumDistance, out Vector3d normal)
         {
             closestPoint = Point3d.Unset; ci = ComponentIndex.Unset; s = t = 0; normal = Vector3d.Zero;
@@ -346,20 +336,11 @@ namespace Rhino.Geometry
             b.AddFace(Quad(c[3], c[0], c[7]), null, false);
             return b;
         }
-        public static Brep? CreateFromBox(IEnumerable<Point3d> corners)
-        {
-            var c = corners.ToArray();
-            return c.Length < 8 ? null : CreateFromBox(new Box(new Plane(c[0], c[1], c[3]), c));
-        }
         /// <summary>One trimmed planar face per closed planar curve (nested curves are not made into holes).</summary>
         public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
         {
             var result = new List<Brep>();
-            foreach (var c in inputLoops)
-            {
-                var b = new Brep();
-                if (b.AddPlanarFace(c, tolerance)) result.Add(b);
-            }
+            foreach (var c in inputLoops) { var b = new Brep(); if (b.AddPlanarFace(c, tolerance)) result.Add(b); }
             return result.ToArray();
         }
         /// <summary>Groups breps that share an edge into one brep each.</summary>
@@ -417,26 +398,45 @@ namespace Rhino.Geometry
         /// <summary>Stand-in fillet/chamfer: the brep comes back with its edges untreated.</summary>
         public static Brep[] CreateFilletEdges(Brep brep, IEnumerable<int> edgeIndices, IEnumerable<double> startRadii, IEnumerable<double> endRadii,
             BlendType blendType, RailType railType, double tolerance) => new[] { brep.DuplicateBrep() };
-        /// <summary>Stand-in shell: the brep without the removed faces (walls are not thickened).</summary>
+        /// <summary>Stand-in shell: the kept faces, their copies offset inward by the distance (CreateOffsetBrep's
+        /// rule) and reversed, and a wall from each edge of the opening to its inward copy, so the result is closed.</summary>
         public static Brep[] CreateShell(Brep brep, IEnumerable<int> facesToRemove, double distance, double tolerance)
         {
             var remove = facesToRemove.ToHashSet();
             var r = new Brep();
             for (int i = 0; i < brep.FaceList.Count; i++)
                 if (!remove.Contains(i)) { var f = brep.FaceList[i]; r.AddFace((Surface)f.Srf.Copy(), f.TrimCurve?.DuplicateCurve(), f.OrientationIsReversed); }
-            return r.FaceList.Count == 0 ? Array.Empty<Brep>() : new[] { r };
+            if (r.FaceList.Count == 0 || OffsetScale(brep.GetBoundingBox(true), -distance) is not { } inward) return Array.Empty<Brep>();
+            var opening = r.Topology().Edges.Where(e => e.TrimList.Count == 1).Select(e => e.Inner.DuplicateCurve()).ToList();
+            var inner = r.DuplicateBrep();
+            inner.Transform(inward);
+            inner.Flip();
+            r.Append(inner);
+            foreach (var c in opening)
+            {
+                var copy = c.DuplicateCurve();
+                copy.Transform(inward);
+                r.AddFace(new LoftSurface(new List<Curve> { c, copy }), null, false);
+            }
+            r.OrientOutward();
+            return new[] { r };
         }
         /// <summary>Stand-in offset: the brep scaled about its box centre so the box grows by the distance on every side (exact for boxes and spheres).</summary>
         public static Brep[] CreateOffsetBrep(Brep brep, double distance, bool solid, bool extend, double tolerance, out Brep[] outBlends, out Brep[] outWalls)
         {
             outBlends = Array.Empty<Brep>(); outWalls = Array.Empty<Brep>();
-            var bb = brep.GetBoundingBox(true);
+            if (OffsetScale(brep.GetBoundingBox(true), distance) is not { } xform) return Array.Empty<Brep>();
+            var r = brep.DuplicateBrep();
+            r.Transform(xform);
+            return new[] { r };
+        }
+        /// <summary>The scale about the box centre that grows the box by the distance on every side; null when it would vanish.</summary>
+        private static Geometry.Transform? OffsetScale(BoundingBox bb, double distance)
+        {
             var d = bb.Diagonal;
             double Factor(double size) => size <= 0 ? 1 : (size + 2 * distance) / size;
-            if (d.X + 2 * distance <= 0 || d.Y + 2 * distance <= 0 || d.Z + 2 * distance <= 0) return Array.Empty<Brep>();
-            var r = brep.DuplicateBrep();
-            r.Transform(Geometry.Transform.Scale(new Plane(bb.Center, Vector3d.XAxis, Vector3d.YAxis), Factor(d.X), Factor(d.Y), Factor(d.Z)));
-            return new[] { r };
+            if (d.X + 2 * distance <= 0 || d.Y + 2 * distance <= 0 || d.Z + 2 * distance <= 0) return null;
+            return Geometry.Transform.Scale(new Plane(bb.Center, Vector3d.XAxis, Vector3d.YAxis), Factor(d.X), Factor(d.Y), Factor(d.Z));
         }
         /// <summary>The face swept along its normal by the distance; with createSolid the two ends are kept as caps.</summary>
         public static Brep? CreateFromOffsetFace(BrepFace face, double offsetDistance, double offsetTolerance, bool bothSides, bool createSolid)

@@ -69,12 +69,7 @@ namespace Rhino.Geometry
             plane = new Plane(PointAt(t), x, y);
             return x.IsValid && !x.IsZero;
         }
-        public bool PerpendicularFrameAt(double t, out Plane plane)
-        {
-            var z = TangentAt(t);
-            plane = new Plane(PointAt(t), z);
-            return !z.IsZero;
-        }
+        public bool PerpendicularFrameAt(double t, out Plane plane) { var z = TangentAt(t); plane = new Plane(PointAt(t), z); return !z.IsZero; }
 
         private static readonly double[] GaussX = { -0.9061798459386640, -0.5384693101056831, 0, 0.5384693101056831, 0.9061798459386640 };
         private static readonly double[] GaussW = { 0.2369268850561891, 0.4786286704993665, 0.5688888888888889, 0.4786286704993665, 0.2369268850561891 };
@@ -163,8 +158,6 @@ namespace Rhino.Geometry
             if (PointAt(ts[best]).DistanceToSquared(testPoint) < PointAt(t).DistanceToSquared(testPoint)) t = ts[best];
             return true;
         }
-        public bool ClosestPoint(Point3d testPoint, out double t, double maximumDistance) =>
-            ClosestPoint(testPoint, out t) && (maximumDistance <= 0 || PointAt(t).DistanceTo(testPoint) <= maximumDistance);
 
         public bool IsPlanar() => IsPlanar(RhinoMath.SqrtEpsilon);
         public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
@@ -184,11 +177,7 @@ namespace Rhino.Geometry
             var pl = plane;
             return pts.All(p => Math.Abs(pl.DistanceTo(p)) <= Math.Max(tolerance, 1e-9));
         }
-        public virtual bool TryGetPolyline(out Polyline polyline)
-        {
-            polyline = new Polyline(PolylinePoints());
-            return Degree == 1;
-        }
+        public virtual bool TryGetPolyline(out Polyline polyline) { polyline = new Polyline(PolylinePoints()); return Degree == 1; }
         /// <summary>Polyline through samples of the curve (span breaks for straight spans, 32 per curved span).</summary>
         public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength)
         {
@@ -308,7 +297,6 @@ namespace Rhino.Geometry
         public static bool DoDirectionsMatch(Curve curveA, Curve curveB) =>
             curveA.TangentAt(curveA.Domain.Mid) * curveB.TangentAt(curveB.Domain.Mid) >= 0;
 
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => JoinCurves(inputCurves, 1e-8, false);
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) => JoinCurves(inputCurves, joinTolerance, false);
         /// <summary>Chains curves end to end (reversing pieces unless preserveDirection) into polycurves.</summary>
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance, bool preserveDirection)
@@ -427,7 +415,6 @@ namespace Rhino.Geometry
             _ts = Enumerable.Range(0, _pts.Count).Select(i => (double)i).ToList();
         }
         internal PolylineCurve(List<Point3d> points, List<double> parameters) { _pts = points; _ts = parameters; }
-        public Point3d Point(int index) => _pts[index];
         public Polyline ToPolyline() => new(_pts);
         public override Interval Domain => new(_ts[0], _ts[^1]);
         public override int Degree => 1;
@@ -448,12 +435,7 @@ namespace Rhino.Geometry
             knots.Add(_ts[^1]);
             return new NurbsCurve(1, _pts.ToArray(), _pts.Select(_ => 1.0).ToArray(), knots.ToArray());
         }
-        public override bool Reverse()
-        {
-            _pts.Reverse();
-            _ts = _ts.Select(t => -t).Reverse().ToList();
-            return true;
-        }
+        public override bool Reverse() { _pts.Reverse(); _ts = _ts.Select(t => -t).Reverse().ToList(); return true; }
         public override Curve? Trim(double t0, double t1)
         {
             if (t1 <= t0) return null;
@@ -471,7 +453,6 @@ namespace Rhino.Geometry
     public class ArcCurve : Curve
     {
         public ArcCurve(Arc arc) { Arc = arc; }
-        public ArcCurve(Circle circle) { Arc = new Arc(circle, 2 * Math.PI); }
         public Arc Arc { get; private set; }
         public override bool IsClosed => Arc.IsCircle;
         public override Interval Domain => Arc.AngleDomain;
@@ -513,7 +494,6 @@ namespace Rhino.Geometry
         private readonly NurbsCurve _c;
         internal NurbsCurvePointList(NurbsCurve c) { _c = c; }
         public int Count => _c.Cv.Length;
-        public Point3d this[int index] => _c.Cv[index];
     }
 
     public class NurbsCurve : Curve
@@ -557,10 +537,7 @@ namespace Rhino.Geometry
             return new NurbsCurve(c.P, c.Cv[first..(last + 1)], c.W[first..(last + 1)], knots.ToArray());
         }
         /// <summary>Inserts knot t until its multiplicity reaches m.</summary>
-        internal void Refine(double t, int m)
-        {
-            while (U.Count(u => Math.Abs(u - t) < 1e-12) < m) NurbsMath.Insert(P, ref U, ref Cv, ref W, t);
-        }
+        internal void Refine(double t, int m) { while (U.Count(u => Math.Abs(u - t) < 1e-12) < m) NurbsMath.Insert(P, ref U, ref Cv, ref W, t); }
         /// <summary>Recognises the 9-point rational ellipse form (Circle/Ellipse.ToNurbsCurve) and checks samples against it.</summary>
         public bool TryGetEllipse(out Ellipse ellipse)
         {
@@ -706,12 +683,7 @@ namespace Rhino.Geometry
             return r._segs.Count == 0 ? null : r._segs.Count == 1 ? r._segs[0] : r;
         }
         internal override void Apply(Func<Point3d, Point3d> map) { foreach (var s in _segs) s.Apply(map); }
-        internal override GeometryBase Copy()
-        {
-            var r = new PolyCurve();
-            r._segs.AddRange(_segs.Select(s => s.DuplicateCurve()));
-            return r;
-        }
+        internal override GeometryBase Copy() { var r = new PolyCurve(); r._segs.AddRange(_segs.Select(s => s.DuplicateCurve())); return r; }
     }
 
     internal static class NurbsMath
@@ -751,12 +723,7 @@ namespace Rhino.Geometry
             int s = Span(u, p, cv.Length, t);
             var n = Basis(u, p, s, t);
             double x = 0, y = 0, z = 0, ww = 0;
-            for (int j = 0; j <= p; j++)
-            {
-                int k = s - p + j;
-                double c = n[j] * w[k];
-                x += c * cv[k].X; y += c * cv[k].Y; z += c * cv[k].Z; ww += c;
-            }
+            for (int j = 0; j <= p; j++) { int k = s - p + j; double c = n[j] * w[k]; x += c * cv[k].X; y += c * cv[k].Y; z += c * cv[k].Z; ww += c; }
             return new Point3d(x / ww, y / ww, z / ww);
         }
         /// <summary>Boehm single knot insertion (homogeneous coordinates).</summary>

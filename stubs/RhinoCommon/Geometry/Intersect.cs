@@ -283,7 +283,6 @@ namespace Rhino.Geometry
     {
         private readonly List<(BoundingBox Box, int Id)> _items = new();
         public bool Insert(BoundingBox box, int elementId) { _items.Add((box, elementId)); return true; }
-        public bool Insert(Point3d point, int elementId) => Insert(new BoundingBox(point, point), elementId);
         public bool Search(BoundingBox box, EventHandler<RTreeEventArgs> callback)
         {
             foreach (var (b, id) in _items.ToList())

@@ -26,11 +26,8 @@ namespace Rhino.DocObjects
 
 namespace Rhino.Collections
 {
-    /// <summary>A list of points (Rhino's Point3dList).</summary>
-    public class Point3dList : List<Point3d>
-    {
-        public Point3dList() { }
-    }
+    /// <summary>Nothing of Rhino.Collections is called; this keeps the namespace the code imports.</summary>
+    internal static class NamespaceMarker { }
 }
 
 namespace Rhino.Geometry
@@ -58,12 +55,7 @@ namespace Rhino.Geometry
         internal abstract IEnumerable<Point3d> Samples();
         internal abstract GeometryBase Copy();
 
-        public virtual bool Transform(Transform xform)
-        {
-            if (!xform.IsValid) return false;
-            Apply(p => xform * p);
-            return true;
-        }
+        public virtual bool Transform(Transform xform) { if (!xform.IsValid) return false; Apply(p => xform * p); return true; }
         public bool Translate(Vector3d v) => Transform(Geometry.Transform.Translation(v));
         public GeometryBase Duplicate() => Copy();
         public BoundingBox GetBoundingBox(bool accurate) => new(Samples());

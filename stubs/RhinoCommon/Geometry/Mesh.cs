@@ -15,9 +15,7 @@ namespace Rhino.Geometry.Collections
         public int Count => _m.V.Count;
         public Point3f this[int index] { get => (Point3f)_m.V[index]; set => _m.V[index] = value; }
         public Point3d Point3dAt(int index) => _m.V[index];
-        public int Add(double x, double y, double z) => Add(new Point3d(x, y, z));
         public int Add(Point3d vertex) { _m.V.Add(vertex); return _m.V.Count - 1; }
-        public int Add(Point3f vertex) => Add((Point3d)vertex);
     }
 
     public class MeshFaceList
@@ -62,12 +60,7 @@ namespace Rhino.Geometry.Collections
     {
         private readonly Mesh _m;
         internal MeshFaceNormalList(Mesh m) { _m = m; }
-        public bool ComputeFaceNormals()
-        {
-            Clear();
-            for (int i = 0; i < _m.F.Count; i++) Add((Vector3f)_m.FaceNormalAt(i));
-            return true;
-        }
+        public bool ComputeFaceNormals() { Clear(); for (int i = 0; i < _m.F.Count; i++) Add((Vector3f)_m.FaceNormalAt(i)); return true; }
     }
 
     public class MeshTextureCoordinateList : Collection<Point2d> { }
@@ -330,7 +323,7 @@ namespace Rhino.Geometry
         {
             if (!IsClosed) return false;
             if (ClosestPoint(point).DistanceTo(point) <= Math.Max(tolerance, 0)) return !strictlyIn;
-            return Intersect.Intersection.RayHits(this, point, new Vector3d(0.5773, 0.5774, 0.5775)).Count % 2 == 1;
+            return Intersect.Intersection.RayHits(this, point, new Vector3d(0.4123, 0.5371, 0.7351)).Count % 2 == 1;
         }
 
         /// <summary>Stand-in remesh: the mesh comes back as it is.</summary>
@@ -436,7 +429,9 @@ namespace Rhino.Geometry
         public static SubD? CreateFromLoft(IEnumerable<NurbsCurve> curves, bool closed, bool addCorners, bool addCreases, int divisions)
         {
             var list = curves.ToList();
-            if (list.Count < 2 || divisions < 1) return null;
+            if (list.Count < 2) return null;
+            // Divisions below 1 (the op's default): as many segments as the first curve has control-point spans.
+            if (divisions < 1) divisions = Math.Max(1, list[0].Points.Count - 1);
             var m = new Mesh();
             foreach (var c in list)
                 for (int k = 0; k <= divisions; k++) m.Vertices.Add(c.PointAt(c.Domain.ParameterAt((double)k / divisions)));

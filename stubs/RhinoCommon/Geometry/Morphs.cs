@@ -9,6 +9,11 @@ namespace Rhino.Geometry
         public abstract Point3d MorphPoint(Point3d point);
         public bool Morph(GeometryBase geometry)
         {
+            // A plane surface holds only a corner and two axes, which a bending map cannot move:
+            // untrimmed plane faces are first made bilinear patches through their four corners.
+            if (geometry is Brep brep)
+                foreach (var face in brep.FaceList)
+                    if (face.Srf is PlaneSurface plane && face.TrimCurve == null) face.Srf = plane.ToBilinear();
             geometry.Apply(MorphPoint);
             if (geometry is Mesh m && m.Normals.Count > 0) m.Normals.ComputeNormals();
             return true;

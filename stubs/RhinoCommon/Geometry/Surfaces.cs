@@ -170,11 +170,7 @@ namespace Rhino.Geometry
             u = Math.Clamp(u, _x.Min, _x.Max); v = Math.Clamp(v, _y.Min, _y.Max);
             return det > 0;
         }
-        public override bool TryGetPlane(out Plane plane, double tolerance)
-        {
-            plane = new Plane(PointAt(_x.Mid, _y.Mid), _dx, _dy);
-            return true;
-        }
+        public override bool TryGetPlane(out Plane plane, double tolerance) { plane = new Plane(PointAt(_x.Mid, _y.Mid), _dx, _dy); return true; }
         internal override Curve Boundary(int side) => side switch
         {
             0 => new LineCurve(PointAt(_x.T0, _y.T0), PointAt(_x.T1, _y.T0)),
@@ -182,12 +178,12 @@ namespace Rhino.Geometry
             2 => new LineCurve(PointAt(_x.T1, _y.T1), PointAt(_x.T0, _y.T1)),
             _ => new LineCurve(PointAt(_x.T0, _y.T1), PointAt(_x.T0, _y.T0)),
         };
-        internal override void Apply(Func<Point3d, Point3d> map)
-        {
-            var o = map(_o);
-            _dx = map(_o + _dx) - o; _dy = map(_o + _dy) - o; _o = o;
-        }
+        internal override void Apply(Func<Point3d, Point3d> map) { var o = map(_o); _dx = map(_o + _dx) - o; _dy = map(_o + _dy) - o; _o = o; }
         internal override GeometryBase Copy() => new PlaneSurface(this);
+        /// <summary>The same rectangle as a degree-1 NURBS patch through its four corners.</summary>
+        internal NurbsSurface ToBilinear() => new(1, 1,
+            new[,] { { PointAt(_x.T0, _y.T0), PointAt(_x.T0, _y.T1) }, { PointAt(_x.T1, _y.T0), PointAt(_x.T1, _y.T1) } },
+            new double[,] { { 1, 1 }, { 1, 1 } }, new[] { _x.T0, _x.T0, _x.T1, _x.T1 }, new[] { _y.T0, _y.T0, _y.T1, _y.T1 });
     }
 
     public class ClippingPlaneSurface : PlaneSurface
@@ -258,11 +254,7 @@ namespace Rhino.Geometry
                 var p = profile.Cv[j];
                 var o = axisPoint + ((p - axisPoint) * z) * z;
                 Vector3d r = p - o, s = Vector3d.CrossProduct(z, r);
-                for (int i = 0; i < nu; i++)
-                {
-                    cv[i, j] = o + arc.Cv[i].X * r + arc.Cv[i].Y * s;
-                    w[i, j] = arc.W[i] * profile.W[j];
-                }
+                for (int i = 0; i < nu; i++) { cv[i, j] = o + arc.Cv[i].X * r + arc.Cv[i].Y * s; w[i, j] = arc.W[i] * profile.W[j]; }
             }
             return new NurbsSurface(2, profile.P, cv, w, arc.U, profile.U);
         }
@@ -305,7 +297,6 @@ namespace Rhino.Geometry
         internal override Curve Boundary(int side) => _n.Boundary(side);
         internal override void Apply(Func<Point3d, Point3d> map) => _n.Apply(map);
         internal override GeometryBase Copy() => new RevSurface((NurbsSurface)_n.Copy());
-        public NurbsSurface ToNurbsSurface() => (NurbsSurface)_n.Copy();
         public static RevSurface? Create(Curve revoluteCurve, Line axisOfRevolution, double startAngleRadians, double endAngleRadians)
         {
             if (!axisOfRevolution.IsValid || endAngleRadians <= startAngleRadians) return null;

@@ -97,13 +97,7 @@ namespace Rhino.Geometry
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
         public bool IsTiny(double tol) => Math.Abs(X) <= tol && Math.Abs(Y) <= tol && Math.Abs(Z) <= tol;
         public bool IsTiny() => IsTiny(RhinoMath.ZeroTolerance);
-        public bool Unitize()
-        {
-            double l = Length;
-            if (!IsValid || l <= 0) return false;
-            X /= l; Y /= l; Z /= l;
-            return true;
-        }
+        public bool Unitize() { double l = Length; if (!IsValid || l <= 0) return false; X /= l; Y /= l; Z /= l; return true; }
         public void Transform(Transform x) =>
             this = new(x.M00 * X + x.M01 * Y + x.M02 * Z, x.M10 * X + x.M11 * Y + x.M12 * Z, x.M20 * X + x.M21 * Y + x.M22 * Z);
         public bool PerpendicularTo(Vector3d v)
@@ -156,11 +150,7 @@ namespace Rhino.Geometry
     public struct BoundingBox
     {
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
-        public BoundingBox(IEnumerable<Point3d> points)
-        {
-            this = Empty;
-            foreach (var p in points) Union(p);
-        }
+        public BoundingBox(IEnumerable<Point3d> points) { this = Empty; foreach (var p in points) Union(p); }
         public Point3d Min { get; set; }
         public Point3d Max { get; set; }
         public static BoundingBox Empty => new(new Point3d(1, 0, 0), new Point3d(-1, 0, 0));
@@ -198,11 +188,7 @@ namespace Rhino.Geometry
             Min = new Point3d(Math.Min(Min.X, p.X), Math.Min(Min.Y, p.Y), Math.Min(Min.Z, p.Z));
             Max = new Point3d(Math.Max(Max.X, p.X), Math.Max(Max.Y, p.Y), Math.Max(Max.Z, p.Z));
         }
-        public void Union(BoundingBox b)
-        {
-            if (!b.IsValid) return;
-            Union(b.Min); Union(b.Max);
-        }
+        public void Union(BoundingBox b) { if (!b.IsValid) return; Union(b.Min); Union(b.Max); }
         public static BoundingBox Intersection(BoundingBox a, BoundingBox b)
         {
             if (!a.IsValid || !b.IsValid) return Empty;
@@ -253,12 +239,7 @@ namespace Rhino.Geometry
             && Math.Abs(_z.Length - 1) < 1e-8 && Math.Abs(_x * _y) < 1e-8;
         public Point3d PointAt(double u, double v) => Origin + u * _x + v * _y;
         public Point3d PointAt(double u, double v, double w) => Origin + u * _x + v * _y + w * _z;
-        public bool ClosestParameter(Point3d p, out double s, out double t)
-        {
-            var d = p - Origin;
-            s = d * _x; t = d * _y;
-            return true;
-        }
+        public bool ClosestParameter(Point3d p, out double s, out double t) { var d = p - Origin; s = d * _x; t = d * _y; return true; }
         public double DistanceTo(Point3d p) => (p - Origin) * _z;
         /// <summary>Local (x, y, z) coordinates of a world point.</summary>
         internal Point3d ToLocal(Point3d p) { var d = p - Origin; return new Point3d(d * _x, d * _y, d * _z); }
@@ -280,11 +261,7 @@ namespace Rhino.Geometry
             foreach (var p in pts) c += (Vector3d)p;
             c /= pts.Count;
             var m = new double[3, 3];
-            foreach (var p in pts)
-            {
-                var d = p - c;
-                for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) m[i, j] += d.Get(i) * d.Get(j);
-            }
+            foreach (var p in pts) { var d = p - c; for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) m[i, j] += d.Get(i) * d.Get(j); }
             Geometry.Transform.Eigen(m, out var values, out var vectors);
             int k = values[0] <= values[1] && values[0] <= values[2] ? 0 : values[1] <= values[2] ? 1 : 2;
             var n = new Vector3d(vectors[0, k], vectors[1, k], vectors[2, k]);
@@ -300,32 +277,18 @@ namespace Rhino.Geometry
         public static double Get(this Vector3d v, int i) => i == 0 ? v.X : i == 1 ? v.Y : v.Z;
     }
 
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
     public struct Transform
     {
-        public double M00 { get; set; } public double M01 { get; set; } public double M02 { get; set; } public double M03 { get; set; }
-        public double M10 { get; set; } public double M11 { get; set; } public double M12 { get; set; } public double M13 { get; set; }
-        public double M20 { get; set; } public double M21 { get; set; } public double M22 { get; set; } public double M23 { get; set; }
-        public double M30 { get; set; } public double M31 { get; set; } public double M32 { get; set; } public double M33 { get; set; }
+        // Fields in row order, so the indexer can address them as one block.
+        public double M00, M01, M02, M03, M10, M11, M12, M13, M20, M21, M22, M23, M30, M31, M32, M33;
 
         public Transform(double diagonal) : this() { M00 = M11 = M22 = M33 = diagonal; }
 
         public double this[int row, int col]
         {
-            get => (row * 4 + col) switch
-            {
-                0 => M00, 1 => M01, 2 => M02, 3 => M03, 4 => M10, 5 => M11, 6 => M12, 7 => M13,
-                8 => M20, 9 => M21, 10 => M22, 11 => M23, 12 => M30, 13 => M31, 14 => M32, _ => M33,
-            };
-            set
-            {
-                switch (row * 4 + col)
-                {
-                    case 0: M00 = value; break; case 1: M01 = value; break; case 2: M02 = value; break; case 3: M03 = value; break;
-                    case 4: M10 = value; break; case 5: M11 = value; break; case 6: M12 = value; break; case 7: M13 = value; break;
-                    case 8: M20 = value; break; case 9: M21 = value; break; case 10: M22 = value; break; case 11: M23 = value; break;
-                    case 12: M30 = value; break; case 13: M31 = value; break; case 14: M32 = value; break; default: M33 = value; break;
-                }
-            }
+            get => System.Runtime.CompilerServices.Unsafe.Add(ref M00, row * 4 + col);
+            set => System.Runtime.CompilerServices.Unsafe.Add(ref M00, row * 4 + col) = value;
         }
 
         public static Transform Identity => new(1);
@@ -333,27 +296,16 @@ namespace Rhino.Geometry
         public static Transform Unset => new(RhinoMath.UnsetValue);
         public bool IsValid
         {
-            get
-            {
-                for (int i = 0; i < 16; i++) if (!RhinoMath.IsValidDouble(this[i / 4, i % 4])) return false;
-                return true;
-            }
+            get { for (int i = 0; i < 16; i++) if (!RhinoMath.IsValidDouble(this[i / 4, i % 4])) return false; return true; }
         }
         public bool IsIdentity
         {
-            get
-            {
-                for (int i = 0; i < 16; i++) if (this[i / 4, i % 4] != (i % 5 == 0 ? 1 : 0)) return false;
-                return true;
-            }
+            get { for (int i = 0; i < 16; i++) if (this[i / 4, i % 4] != (i % 5 == 0 ? 1 : 0)) return false; return true; }
         }
         public double Determinant => M00 * (M11 * M22 - M12 * M21) - M01 * (M10 * M22 - M12 * M20) + M02 * (M10 * M21 - M11 * M20);
 
         public static Transform Translation(Vector3d v) => Translation(v.X, v.Y, v.Z);
-        public static Transform Translation(double dx, double dy, double dz)
-        {
-            var t = Identity; t.M03 = dx; t.M13 = dy; t.M23 = dz; return t;
-        }
+        public static Transform Translation(double dx, double dy, double dz) { var t = Identity; t.M03 = dx; t.M13 = dy; t.M23 = dz; return t; }
         public static Transform Rotation(double angle, Vector3d axis, Point3d center)
         {
             if (!axis.Unitize()) return Unset;
@@ -520,16 +472,8 @@ namespace Rhino.Geometry
                         double theta = (a[q, q] - a[p, p]) / (2 * a[p, q]);
                         double t = Math.Sign(theta == 0 ? 1 : theta) / (Math.Abs(theta) + Math.Sqrt(theta * theta + 1));
                         double c = 1 / Math.Sqrt(t * t + 1), s = t * c;
-                        for (int k = 0; k < 3; k++)
-                        {
-                            double akp = a[k, p], akq = a[k, q];
-                            a[k, p] = c * akp - s * akq; a[k, q] = s * akp + c * akq;
-                        }
-                        for (int k = 0; k < 3; k++)
-                        {
-                            double apk = a[p, k], aqk = a[q, k];
-                            a[p, k] = c * apk - s * aqk; a[q, k] = s * apk + c * aqk;
-                        }
+                        for (int k = 0; k < 3; k++) { double akp = a[k, p], akq = a[k, q]; a[k, p] = c * akp - s * akq; a[k, q] = s * akp + c * akq; }
+                        for (int k = 0; k < 3; k++) { double apk = a[p, k], aqk = a[q, k]; a[p, k] = c * apk - s * aqk; a[q, k] = s * apk + c * aqk; }
                         for (int k = 0; k < 3; k++)
                         {
                             double vkp = vectors[k, p], vkq = vectors[k, q];
@@ -552,11 +496,7 @@ namespace Rhino.Geometry
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public BoundingBox BoundingBox => new(new[] { From, To });
         public Point3d PointAt(double t) => From + t * Direction;
-        public double ClosestParameter(Point3d p)
-        {
-            double l2 = Direction.SquareLength;
-            return l2 <= 0 ? 0 : (p - From) * Direction / l2;
-        }
+        public double ClosestParameter(Point3d p) { double l2 = Direction.SquareLength; return l2 <= 0 ? 0 : (p - From) * Direction / l2; }
         public Point3d ClosestPoint(Point3d p, bool limitToFiniteSegment)
         {
             double t = ClosestParameter(p);
