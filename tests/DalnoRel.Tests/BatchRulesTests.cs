@@ -121,7 +121,7 @@ public sealed class BatchRulesTests : IDisposable
     [Theory]
     [InlineData("""{"ops":5}""")]
     [InlineData("""{"ops":[{"op":"query","args":[]}]}""")]
-    [InlineData("null")]
+    [InlineData("{}")]
     public void Bad_params_are_answered_with_INVALID_PARAMS(string @params)
     {
         var r = _s.Commit(@params);

@@ -41,6 +41,7 @@ public sealed class SignedInAccounts : IDisposable
 public sealed class ConnectionTests : IClassFixture<SignedInAccounts>, IDisposable
 {
     private const string Mira = "mira@harbor.example";
+    private const string Tomas = "tomas@harbor.example"; // chats here, so Mira's usage stays untouched
     private readonly ServicesFixture _services;
     private readonly SignedInAccounts _accounts;
     private readonly List<Live> _open = new();
@@ -76,9 +77,11 @@ public sealed class ConnectionTests : IClassFixture<SignedInAccounts>, IDisposab
         return live;
     }
 
-    private Live ConnectMira()
+    private Live ConnectMira() => ConnectAs(Mira);
+
+    private Live ConnectAs(string email)
     {
-        var live = Connect(Tokens(Mira));
+        var live = Connect(Tokens(email));
         Assert.True(TestHost.WaitUntil(() => live.Conn.IsConnected), "no welcome");
         return live;
     }
@@ -173,7 +176,7 @@ public sealed class ConnectionTests : IClassFixture<SignedInAccounts>, IDisposab
     {
         // Signed in here, so the refresh after the rate limit drops the cached token uses this
         // account's own stored refresh token.
-        var auth = SignedInAccounts.SignIn(_services, "tomas@harbor.example");
+        var auth = SignedInAccounts.SignIn(_services, Tomas);
         _services.Type("ratelimit 1500");
         Assert.True(_services.WaitForLine(l => l.StartsWith("next hello gets RATE_LIMITED")));
         var live = Connect(new AuthManagerTokenProvider(auth));
@@ -215,11 +218,11 @@ public sealed class ConnectionTests : IClassFixture<SignedInAccounts>, IDisposab
     public void A_batch_sent_as_a_chat_message_is_committed_and_answered()
     {
         var doc = TestHost.NewDoc();
-        var live = ConnectMira();
+        var live = ConnectAs(Tomas);
         var batch = """{"ops":[{"op":"create_primitive","args":{"type":"line","from":[0,0,0],"to":[5,0,0]}}]}""";
         Assert.True(live.Conn.SendNotificationAsync("chat/user_message", new { content = batch, request_id = "r1" }).Result);
 
-        var response = SentByPlugin(Mira, l => l.Contains("\"id\":\"ops-"));
+        var response = SentByPlugin(Tomas, l => l.Contains("\"id\":\"ops-"));
         var result = response.GetProperty("result");
         Assert.True(result.GetProperty("ok").GetBoolean());
         var id = Guid.Parse(result.GetProperty("results")[0].GetProperty("created_ids")[0].GetString()!);

@@ -32,7 +32,7 @@ public class BatchRequest
     public Dictionary<string, object?>? Defaults { get; set; }
 
     [JsonPropertyName("ops")]
-    public List<OpRequest> Ops { get; set; } = new();
+    public List<OpRequest> Ops { get; set; }
 }
 
 public class OpRequest
