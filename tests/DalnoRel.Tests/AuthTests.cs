@@ -216,8 +216,14 @@ public sealed class AuthTests
         {
             var view = new UsageTabPresenter(plugin.CorePlatformApi)
                 .LoadAsync(plugin.AuthManager.Profile!.CanReadGrants).Result;
+            // The totals the services counted for this account (other tests may have chatted as it).
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new("Bearer", plugin.AuthManager.GetAccessToken().Result);
+            var usage = System.Text.Json.JsonDocument.Parse(
+                http.GetStringAsync(Config.CoreApiBaseUrl + "/users/me/usage").Result).RootElement;
             Assert.Equal(SectionStatus.Ready, view.MyUsage.TilesStatus);
-            Assert.Equal(new UsageTiles("0", "0"), view.MyUsage.Tiles);
+            Assert.Equal(new UsageTiles(usage.GetProperty("credits").GetDouble().ToString("N0", System.Globalization.CultureInfo.InvariantCulture),
+                usage.GetProperty("messages").GetInt64().ToString("N0", System.Globalization.CultureInfo.InvariantCulture)), view.MyUsage.Tiles);
             Assert.Equal(SectionStatus.Empty, view.MyUsage.ActivityStatus); // billing unpaid: no transactions
             Assert.Equal((true, SectionStatus.Empty), (view.Org.Visible, view.Org.Status));
             Assert.True(_services.WaitForLine(l => l == $"[core] GET /org/credit-grants ({Mira}) -> 200"));
