@@ -162,6 +162,7 @@ internal sealed class AgentServer
             case "agent/abort": await AbortAsync(conn); break;
             case "chat/reset": await ResetAsync(conn); break;
             case "chat/compact": await CompactAsync(conn); break;
+            case "chat/answer_question": AnswerQuestion(conn, p); break;
             case null when root.TryGetProperty("id", out var id): await BatchAnsweredAsync(conn, id.ToString(), root); break;
         }
     }
@@ -177,16 +178,7 @@ internal sealed class AgentServer
             account.Transcript.Add(content);
         }
 
-        Run run;
-        int n;
-        lock (conn.Lock)
-        {
-            // A new message supersedes a run still in flight.
-            conn.Run?.Cts.Cancel();
-            run = conn.Run = new Run(requestId);
-            n = ++conn.Counter;
-        }
-
+        var run = StartRun(conn, requestId, out var n);
         var batch = ParseBatch(content);
         if (batch is null)
         {
@@ -207,6 +199,29 @@ internal sealed class AgentServer
             content = $"{ops.Count} op(s): {string.Join(", ", ops)}",
         });
         await conn.SendAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id = rpcId, method = "ops/commit", @params = batch.Value }, Json));
+    }
+
+    private static Run StartRun(Connection conn, string requestId, out int n)
+    {
+        lock (conn.Lock)
+        {
+            // A new message supersedes a run still in flight.
+            conn.Run?.Cts.Cancel();
+            n = ++conn.Counter;
+            return conn.Run = new Run(requestId);
+        }
+    }
+
+    /// <summary>The answers to a question card resume the run: they are streamed back as its answer.</summary>
+    private void AnswerQuestion(Connection conn, JsonElement p)
+    {
+        var answers = p.TryGetProperty("answers", out var a) && a.ValueKind == JsonValueKind.Array
+            ? a.EnumerateArray().Select(x => x.TryGetProperty("skipped", out var s) && s.ValueKind == JsonValueKind.True ? "skipped"
+                : string.Join(", ", (x.TryGetProperty("selected_labels", out var l) && l.ValueKind == JsonValueKind.Array
+                    ? l.EnumerateArray().Select(v => v.GetString() ?? "") : []).Append(Str(x, "custom_text") ?? "").Where(v => v.Length > 0)))
+            : [];
+        var run = StartRun(conn, Str(p, "request_id") ?? "", out var n);
+        Guard(conn, () => StreamAnswerAsync(conn, run, $"You answered: {string.Join("; ", answers)}.", $"stream-{n}"));
     }
 
     /// <summary>The answer to a plain chat message: the message itself, with what came along.</summary>

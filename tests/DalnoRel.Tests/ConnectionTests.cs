@@ -134,7 +134,7 @@ public sealed class ConnectionTests : IClassFixture<SignedInAccounts>, IDisposab
     [Fact]
     public void Without_a_session_no_connection_is_attempted()
     {
-        // A refresh token is stored (this sign-in), so only the gate keeps the signed-out manager off the server.
+        // A sign-in stored a refresh token, so only the gate keeps the signed-out manager off the server.
         _accounts.Get(_services, Mira);
         var live = Connect(new AuthManagerTokenProvider(new AuthManager()));
         Thread.Sleep(1500);
@@ -176,7 +176,7 @@ public sealed class ConnectionTests : IClassFixture<SignedInAccounts>, IDisposab
     {
         // Signed in here, so the refresh after the rate limit drops the cached token uses this
         // account's own stored refresh token.
-        var auth = SignedInAccounts.SignIn(_services, Tomas);
+        using var auth = SignedInAccounts.SignIn(_services, Tomas);
         _services.Type("ratelimit 1500");
         Assert.True(_services.WaitForLine(l => l.StartsWith("next hello gets RATE_LIMITED")));
         var live = Connect(new AuthManagerTokenProvider(auth));
@@ -185,7 +185,6 @@ public sealed class ConnectionTests : IClassFixture<SignedInAccounts>, IDisposab
         Assert.InRange(limited.RetryDelay!.Value.TotalMilliseconds, 1200, 1800);
         Assert.True(TestHost.WaitUntil(() => live.Conn.IsConnected, 8000), "no reconnect after the delay");
         Assert.Equal(ConnectionStateKind.Active, live.Conn.State.Kind);
-        auth.Dispose();
     }
 
     [Fact]
