@@ -22,6 +22,8 @@ internal sealed class FakeTransport : IWebSocketTransport
 
     public Task ConnectAsync(Uri uri, CancellationToken cancellationToken)
     {
+        // A new connection starts with nothing in flight (e.g. the close of the one before).
+        while (_incoming.Reader.TryRead(out _)) { }
         State = WebSocketState.Open;
         return Task.CompletedTask;
     }
