@@ -18,12 +18,7 @@ public sealed class AuthTests
     /// <summary>A plug-in as Rhino creates it: its settings are read from the settings file on first use.</summary>
     private static DalnoRelPlugin NewPlugin() => TestHost.Ui(() => new DalnoRelPlugin());
 
-    private void ChooseAccount(string email)
-    {
-        _services.ClearLines();
-        _services.Type("login " + email);
-        Assert.True(_services.WaitForLine(l => l == "next sign-in: " + email));
-    }
+    private void ChooseAccount(string email) => _services.ChooseAccount(email);
 
     private DalnoRelPlugin LogIn(string email)
     {

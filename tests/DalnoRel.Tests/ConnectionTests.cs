@@ -23,8 +23,7 @@ public sealed class SignedInAccounts : IDisposable
     {
         // The refresh token is kept in the plug-in's settings, which need the plug-in to exist.
         if (DalnoRelPlugin.Instance is null) TestHost.Ui(() => new DalnoRelPlugin());
-        services.Type($"login {email}");
-        Assert.True(services.WaitForLine(l => l == $"next sign-in: {email}"));
+        services.ChooseAccount(email);
         var auth = new AuthManager();
         Assert.True(auth.StartLogin().Wait(30000), "sign-in did not finish");
         Assert.Equal(AuthState.Authenticated, auth.State);

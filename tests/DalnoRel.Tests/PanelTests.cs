@@ -97,8 +97,7 @@ public sealed class PanelTests : IDisposable
             Plugin.AuthManager.Logout();
             Assert.True(_services.WaitForLine(l => l.StartsWith("[auth] logout")));
         }
-        _services.Type("login " + email);
-        Assert.True(_services.WaitForLine(l => l == "next sign-in: " + email));
+        _services.ChooseAccount(email);
         _services.ClearLines();
         Page("""{"cmd":"login"}""");
         Assert.True(TestHost.WaitUntil(() => Plugin.AuthManager.State == AuthState.Authenticated), "not signed in");

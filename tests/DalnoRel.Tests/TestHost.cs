@@ -82,6 +82,14 @@ public sealed class ServicesFixture : IDisposable
         _process.StandardInput.Flush();
     }
 
+    /// <summary>Picks the account the next sign-in uses, at the console, and waits until it is taken.</summary>
+    public void ChooseAccount(string email)
+    {
+        ClearLines();
+        Type("login " + email);
+        Assert.True(WaitForLine(l => l == "next sign-in: " + email));
+    }
+
     public bool WaitForLine(Func<string, bool> match, int timeoutMs = 10000) =>
         TestHost.WaitUntil(() => { lock (_lines) return _lines.Any(match); }, timeoutMs);
 
