@@ -83,7 +83,7 @@ internal sealed class AgentServer
 
         var (account, rejection) = CheckHello(hello, out var protocolVersion);
         var conn = account is null ? null : new Connection(ws, account, id);
-        if (conn is not null && !_live.TryAdd(conn.Account, conn))
+        if (conn is not null && !await TakeSlotAsync(conn))
             rejection = ConnectError("BUSY_ELSEWHERE", $"{conn.Account.Email} already has a live connection");
         if (rejection is not null || conn is null)
         {
@@ -114,6 +114,18 @@ internal sealed class AgentServer
             lock (conn.Lock) conn.Run?.Cts.Cancel();
             Out.Line($"[ws {id}] {conn.Account.Email} disconnected");
         }
+    }
+
+    /// <summary>Takes the account's slot. A connection still holding it gets a moment to end: the
+    /// plug-in's own previous one, on a quick reconnect, closes while the new hello arrives.</summary>
+    private async Task<bool> TakeSlotAsync(Connection conn)
+    {
+        for (var waitedMs = 0; !_live.TryAdd(conn.Account, conn); waitedMs += 50)
+        {
+            if (waitedMs >= 1000) return false;
+            await Task.Delay(50);
+        }
+        return true;
     }
 
     /// <summary>Decides the answer to a hello: the account it signs in, or the refusal to send.</summary>
@@ -219,6 +231,7 @@ internal sealed class AgentServer
             ? a.EnumerateArray().Select(x => x.TryGetProperty("skipped", out var s) && s.ValueKind == JsonValueKind.True ? "skipped"
                 : string.Join(", ", (x.TryGetProperty("selected_labels", out var l) && l.ValueKind == JsonValueKind.Array
                     ? l.EnumerateArray().Select(v => v.GetString() ?? "") : []).Append(Str(x, "custom_text") ?? "").Where(v => v.Length > 0)))
+                .ToList()
             : [];
         var run = StartRun(conn, Str(p, "request_id") ?? "", out var n);
         Guard(conn, () => StreamAnswerAsync(conn, run, $"You answered: {string.Join("; ", answers)}.", $"stream-{n}"));
