@@ -18,8 +18,10 @@ public class Layer : ModelComponent
     /// <summary>Reference layers come from linked files (worksessions), which the stand-in has not.</summary>
     public bool IsReference => false;
 
-    /// <summary>Names joined with "::" from the root; fixed when the table hands the layer out.</summary>
-    public string FullPath { get; internal set; } = "";
+    internal LayerTable? Table;
+
+    /// <summary>Names joined with "::" from the root, following the layer's name and parent.</summary>
+    public string FullPath => Table?.PathOf(this) ?? Name;
 }
 
 public class Group : ModelComponent

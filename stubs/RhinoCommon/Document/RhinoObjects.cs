@@ -152,7 +152,8 @@ public class BrepObject : RhinoObject
 
 public class InstanceObject : RhinoObject
 {
-    internal InstanceObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes) : base(doc, geometry, attributes) { }
+    internal InstanceObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes) : base(doc, geometry, attributes) =>
+        ((InstanceReferenceGeometry)geometry).Document = doc;
     private InstanceReferenceGeometry Reference => (InstanceReferenceGeometry)Geometry;
     public InstanceDefinition InstanceDefinition => Document.InstanceDefinitions.FindId(Reference.ParentIdefId)!;
     public Transform InstanceXform => Reference.Xform;

@@ -72,11 +72,11 @@ public sealed class LayerTable : RhinoDocCommonTable<Layer>
     internal override Layer Handout(Layer stored)
     {
         var copy = (Layer)stored.Clone();
-        copy.FullPath = PathOf(stored);
+        copy.Table = this;
         return copy;
     }
 
-    private string PathOf(Layer layer)
+    internal string PathOf(Layer layer)
     {
         var parent = layer.ParentLayerId == Guid.Empty ? null : Items.Find(l => l.Id == layer.ParentLayerId);
         return parent == null ? layer.Name : PathOf(parent) + "::" + layer.Name;

@@ -316,6 +316,8 @@ namespace Rhino.Geometry
         internal bool AddPlanarFace(Curve loop, double tolerance)
         {
             if (!loop.IsClosed || !loop.TryGetPlane(out var plane, Math.Max(tolerance, 1e-7))) return false;
+            // The surface's normal follows the loop's winding, as the face mesh's triangles do.
+            if (Poly2D.Area(Poly2D.Flatten(loop, out _)) < 0) plane = new Plane(plane.Origin, plane.YAxis, plane.XAxis);
             var bb = loop.GetBoundingBox(plane);
             AddFace(new PlaneSurface(plane, new Interval(bb.Min.X, bb.Max.X), new Interval(bb.Min.Y, bb.Max.Y)), loop.DuplicateCurve(), false);
             return true;

@@ -186,10 +186,16 @@ namespace Rhino.Geometry
         public Transform Xform { get; private set; }
         public override ObjectType ObjectType => ObjectType.InstanceReference;
         public override bool Transform(Transform xform) { Xform = xform * Xform; return true; }
+        /// <summary>The document whose definition table holds the definition; set when the instance is made an object.</summary>
+        internal RhinoDoc? Document;
         internal override void Apply(Func<Point3d, Point3d> map) { }
-        /// <summary>Only the insertion point: the definition's objects live in the document.</summary>
-        internal override IEnumerable<Point3d> Samples() => new[] { Xform * Point3d.Origin };
-        internal override GeometryBase Copy() => new InstanceReferenceGeometry(ParentIdefId, Xform);
+        /// <summary>The definition's geometry placed by the instance transform (the insertion point
+        /// while the definition is not found).</summary>
+        internal override IEnumerable<Point3d> Samples() =>
+            Document?.InstanceDefinitions.FindId(ParentIdefId)?.GetObjects() is { Length: > 0 } parts
+                ? parts.SelectMany(part => part.Geometry.Samples()).Select(p => Xform * p)
+                : new[] { Xform * Point3d.Origin };
+        internal override GeometryBase Copy() => new InstanceReferenceGeometry(ParentIdefId, Xform) { Document = Document };
     }
 
     public enum LightStyle { None = 0, CameraDirectional = 4, CameraPoint = 5, CameraSpot = 6, WorldDirectional = 7, WorldPoint = 8, WorldSpot = 9, Ambient = 10, WorldLinear = 11, WorldRectangular = 12 }

@@ -349,7 +349,7 @@ public partial class CaptureViewportOp : IOp
             // there instead; every other named view keeps Z up.
             var up = Math.Abs(dir.Z) > 0.9 ? Vector3d.YAxis : Vector3d.ZAxis;
             vp.SetCameraDirection(dir, false);
-            vp.SetCameraTarget(center, false);
+            vp.SetCameraTarget(center, true);
             vp.CameraUp = up;
             vp.ChangeToParallelProjection(true);
             vp.ZoomBoundingBox(bbox);

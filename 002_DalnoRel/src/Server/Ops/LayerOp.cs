@@ -326,10 +326,10 @@ public class LayerOp : IOp
             ["objects_rehomed"] = counts.Rehomed,
             ["objects_deleted"] = counts.Deleted,
         }));
-        // TouchedDocument is left unset here even though layers were removed.
         return new OpResult
         {
             Ok = true,
+            TouchedDocument = true,
             Data = new Dictionary<string, object>
             {
                 ["deleted_layers"] = deletedLayers,

@@ -84,7 +84,7 @@ public class ViewOp : IOp
 
         // Top-down parallel projection looking along -Z with Y up.
         viewport.SetCameraDirection(new Vector3d(0, 0, -1), updateTargetLocation: false);
-        viewport.SetCameraTarget(bb.Center, updateCameraLocation: false);
+        viewport.SetCameraTarget(bb.Center, updateCameraLocation: true);
         viewport.CameraUp = Vector3d.YAxis;
         viewport.ChangeToParallelProjection(true);
 
