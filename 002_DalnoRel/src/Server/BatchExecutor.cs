@@ -1084,7 +1084,7 @@ internal sealed class BatchExecutor
     /// <summary>
     /// Must run on the UI thread. On success the record is ended and forgotten if nothing changed.
     /// Otherwise the record is ended and undone only when the policy classifies the batch as
-    /// Success or Partial rollback.
+    /// RolledBack or RolledBackAssetsKept.
     /// </summary>
     private static BatchRollbackStatus? CloseUndoRecordOnUiThread(BatchCloseContext close,
         BatchTerminalStatus terminalStatus)

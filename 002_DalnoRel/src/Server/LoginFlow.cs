@@ -5,8 +5,8 @@ namespace DalnoRel.Server;
 internal static class LoginFlow
 {
     /// <summary>
-    /// Failed exchange always fails; an org id always commits. Without one, sign-in moves on to
-    /// browser setup, while browser setup commits incomplete.
+    /// Failed exchange always fails; an org id always commits. Without one, sign-in redirects to
+    /// the platform for browser setup, while browser setup fails.
     /// </summary>
     public static LoginStepOutcome Decide(LoginPhase phase, bool exchangeSucceeded, bool hasOrgId) =>
         !exchangeSucceeded

@@ -435,8 +435,8 @@ internal sealed class ChatController
 
         var layer = doc.Layers.FindIndex(obj.Attributes.LayerIndex);
         var isInstance = obj is InstanceObject;
-        // Only block instances carry a block name; NestedInBlock is true for them and null, not
-        // false, otherwise.
+        // Only block instances carry a block definition name; IsBlockInstance is true for them and
+        // null, not false, otherwise.
         var blockName = isInstance
             ? ((InstanceObject)obj).InstanceDefinition?.Name
             : null;

@@ -760,7 +760,7 @@ public class CollisionOp : IOp
     {
         if (outcome.FailedConversion is { } failed)
         {
-            // Side.A in the outcome refers to lo, because every engine call receives lo first.
+            // PairInput.First in the outcome refers to lo, as every engine call receives lo first.
             var failing = (failed.Input == PairInput.First ? lo : hi);
             var failingFailure = failed.Describe(
                 failing.GeometryType, failing.Geometry.IsValid);
