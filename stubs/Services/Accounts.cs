@@ -1,3 +1,5 @@
+// Stand-in for the user and org records behind the sign-in service, the agent server and the
+// Core API: the accounts file, loaded at start, and the store the three look accounts up in.
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

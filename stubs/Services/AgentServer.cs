@@ -1,3 +1,8 @@
+// Stand-in for the agent server. Handshake: {type, payload} envelopes (hello -> welcome,
+// pending_activation or error). Then JSON-RPC 2.0 both ways. It has no model: a chat message
+// whose text is a batch ({"ops":[...]}) goes to the plug-in as an ops/commit request and its
+// result comes back as a tool result; any other text is streamed back as the answer. Console
+// lines starting with { go to the plug-in as they are.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.WebSockets;
@@ -6,13 +11,6 @@ using System.Text.Json;
 
 namespace DalnoRel.Services;
 
-/// <summary>
-/// Stand-in for the agent server. Handshake: <c>{type, payload}</c> envelopes (hello -> welcome,
-/// pending_activation or error). Then JSON-RPC 2.0 both ways. It has no model: a chat message
-/// whose text is a batch (<c>{"ops":[...]}</c>) goes to the plug-in as an <c>ops/commit</c>
-/// request and its result comes back as a tool result; any other text is streamed back as the
-/// answer. Console lines starting with <c>{</c> go to the plug-in as they are.
-/// </summary>
 internal sealed class AgentServer
 {
     // Relaxed escaping keeps quotes in relayed texts readable on the console; null members are left out.

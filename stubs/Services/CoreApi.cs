@@ -1,12 +1,10 @@
+// Stand-in for the Core API (REST) the Usage and Settings tabs read: every call needs a bearer
+// access token from the sign-in service. Usage is what the agent server counted for the account;
+// billing is unpaid (no transactions, no grants); settings are kept per account in memory.
 using System.Text.Json;
 
 namespace DalnoRel.Services;
 
-/// <summary>
-/// Stand-in for the Core API (REST) the Usage and Settings tabs read: every call needs a bearer
-/// access token from the sign-in service. Usage is what the agent server counted for the account;
-/// billing is unpaid (no transactions, no grants); settings are kept per account in memory.
-/// </summary>
 internal sealed class CoreApi
 {
     private const string GrantReadPermission = "grant:read:any";

@@ -1,15 +1,13 @@
+// Stand-in for the sign-in service (an OAuth 2.0 authorization server): authorization code +
+// PKCE (S256) for a native app on a loopback redirect, refresh tokens, logout. It has no login
+// page: the account that signs in is the login_hint the plug-in sends, else the one chosen at the
+// console (login <email>), else the first in the file.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 
 namespace DalnoRel.Services;
 
-/// <summary>
-/// Stand-in for the sign-in service (an OAuth 2.0 authorization server, Auth0 in the product):
-/// authorization code + PKCE (S256) for a native app on a loopback redirect, refresh tokens,
-/// logout. It has no login page: the account that signs in is the login_hint the plug-in sends,
-/// else the one chosen at the console (<c>login &lt;email&gt;</c>), else the first in the file.
-/// </summary>
 internal sealed partial class SignInService
 {
     /// <summary>Must equal Config.Auth0ClientId in the plug-in.</summary>
