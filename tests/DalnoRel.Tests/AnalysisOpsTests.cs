@@ -7,27 +7,8 @@ namespace DalnoRel.Tests;
 
 /// <summary>Solid editing, mesh/SubD, brep, query, measure, collision, capture and the 001 ops,
 /// each through an ops/commit batch on a fresh document.</summary>
-public sealed class AnalysisOpsTests : IDisposable
+public sealed class AnalysisOpsTests : OpsTestBase
 {
-    private readonly AgentSession _s = new();
-
-    public void Dispose() => _s.Dispose();
-
-    private JsonElement Run(params string[] ops) => _s.Commit($"{{\"ops\":[{string.Join(",", ops)}]}}");
-
-    private static string Op(string op, string args, string? @as = null) =>
-        $"{{\"op\":\"{op}\"{(@as == null ? "" : $",\"as\":\"{@as}\"")},\"args\":{args}}}";
-
-    private static string T(string id) => $"{{\"ids\":[\"{id}\"]}}";
-
-    /// <summary>Runs one op in its own batch; asserts the batch succeeded and returns the op's result.</summary>
-    private JsonElement Ok(string op, string args)
-    {
-        var r = Run(Op(op, args));
-        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
-        return r.GetProperty("results")[0];
-    }
-
     /// <summary>Runs one op in its own batch, expects it to fail and returns the batch error code.</summary>
     private string Fails(string op, string args)
     {
@@ -36,17 +17,11 @@ public sealed class AnalysisOpsTests : IDisposable
         return r.GetProperty("error").GetProperty("code").GetString()!;
     }
 
-    private static string[] Ids(JsonElement result, string key = "created_ids") =>
-        result.TryGetProperty(key, out var a) && a.ValueKind == JsonValueKind.Array
-            ? a.EnumerateArray().Select(e => e.GetString()!).ToArray() : [];
-
     private string Box(int x, int y = 0, int z = 0, int size = 10, string name = "") =>
-        Ids(Ok("create_primitive", $$"""{"type":"box","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[{{x}},{{y}},{{z}}],"size":[{{size}},{{size}},{{size}}],"name":"{{name}}"}"""))[0];
+        Ids(Ok(Op("create_primitive", $$"""{"type":"box","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[{{x}},{{y}},{{z}}],"size":[{{size}},{{size}},{{size}}],"name":"{{name}}"}""")), 0)[0];
 
     private string Line(int x0, int y0, int x1, int y1) =>
-        Ids(Ok("create_primitive", $$"""{"type":"line","from":[{{x0}},{{y0}},0],"to":[{{x1}},{{y1}},0]}"""))[0];
-
-    private RhinoObject? Find(string id) => TestHost.Ui(() => _s.Doc.Objects.FindId(Guid.Parse(id)));
+        Ids(Ok(Op("create_primitive", $$"""{"type":"line","from":[{{x0}},{{y0}},0],"to":[{{x1}},{{y1}},0]}""")), 0)[0];
 
     private BoundingBox Bbox(string id) => TestHost.Ui(() => Find(id)!.Geometry.GetBoundingBox(true));
 
@@ -60,9 +35,9 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Boolean_of_two_overlapping_boxes_replaces_them_with_the_result(string type, int minX, int maxX)
     {
         var a = Box(0); var b = Box(5);
-        var r = Ok("boolean", $$"""{"type":"{{type}}","targets":[{{T(a)}},{{T(b)}}]}""");
-        var made = Assert.Single(Ids(r));
-        Assert.Equal(new[] { a, b }, Ids(r, "consumed_ids"));
+        var r = Ok(Op("boolean", $$"""{"type":"{{type}}","targets":[{{Target(a)}},{{Target(b)}}]}"""));
+        var made = Assert.Single(Ids(r, 0));
+        Assert.Equal(new[] { a, b }, Ids(r, 0, "consumed_ids"));
         Assert.Null(Find(a)); Assert.Null(Find(b));
         var box = Bbox(made);
         Assert.Equal(new Point3d(minX, 0, 0), box.Min);
@@ -73,9 +48,9 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Boolean_difference_cuts_the_target_and_consumes_target_and_cutter()
     {
         var a = Box(0); var c = Box(5);
-        var r = Ok("boolean", $$"""{"type":"difference","target":{{T(a)}},"cutters":[{{T(c)}}]}""");
-        var made = Assert.Single(Ids(r));
-        Assert.Equal(new[] { a, c }, Ids(r, "consumed_ids"));
+        var r = Ok(Op("boolean", $$"""{"type":"difference","target":{{Target(a)}},"cutters":[{{Target(c)}}]}"""));
+        var made = Assert.Single(Ids(r, 0));
+        Assert.Equal(new[] { a, c }, Ids(r, 0, "consumed_ids"));
         var box = Bbox(made);
         Assert.Equal(new Point3d(0, 0, 0), box.Min);
         Assert.True(box.Max.X <= 10 && box.Max.Y <= 10 && box.Max.Z <= 10);
@@ -85,9 +60,9 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Boolean_keep_inputs_leaves_the_inputs_in_the_document()
     {
         var a = Box(0); var b = Box(5);
-        var r = Ok("boolean", $$"""{"type":"union","keep_inputs":true,"targets":[{{T(a)}},{{T(b)}}]}""");
-        Assert.Single(Ids(r));
-        Assert.Empty(Ids(r, "consumed_ids"));
+        var r = Ok(Op("boolean", $$"""{"type":"union","keep_inputs":true,"targets":[{{Target(a)}},{{Target(b)}}]}"""));
+        Assert.Single(Ids(r, 0));
+        Assert.Empty(Ids(r, 0, "consumed_ids"));
         Assert.NotNull(Find(a)); Assert.NotNull(Find(b));
     }
 
@@ -95,8 +70,8 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Boolean_rejects_a_curve_and_a_single_intersection_target()
     {
         var a = Box(0); var l = Line(0, 0, 5, 5);
-        Assert.Equal("BAD_ARGS", Fails("boolean", $$"""{"type":"union","targets":[{{T(a)}},{{T(l)}}]}"""));
-        Assert.Equal("BAD_ARGS", Fails("boolean", $$"""{"type":"intersection","targets":[{{T(a)}}]}"""));
+        Assert.Equal("BAD_ARGS", Fails("boolean", $$"""{"type":"union","targets":[{{Target(a)}},{{Target(l)}}]}"""));
+        Assert.Equal("BAD_ARGS", Fails("boolean", $$"""{"type":"intersection","targets":[{{Target(a)}}]}"""));
     }
 
     // ── shell ──
@@ -107,10 +82,10 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Shell_replaces_a_solid_with_a_hollow_solid_of_the_same_extent(string openFace)
     {
         var a = Box(0);
-        var r = Ok("shell", $$"""{"target":{{T(a)}},"thickness":1,"open_face":"{{openFace}}"}""");
-        var made = Assert.Single(Ids(r));
+        var r = Ok(Op("shell", $$"""{"target":{{Target(a)}},"thickness":1,"open_face":"{{openFace}}"}"""));
+        var made = Assert.Single(Ids(r, 0));
         Assert.Null(Find(a));
-        var info = r.GetProperty("data").GetProperty("results")[0];
+        var info = Data(r, 0).GetProperty("results")[0];
         Assert.True(info.GetProperty("is_solid").GetBoolean());
         Assert.True(info.GetProperty("face_count").GetInt32() > 6);
         Assert.Equal(new BoundingBox(new Point3d(0, 0, 0), new Point3d(10, 10, 10)), Bbox(made));
@@ -119,10 +94,10 @@ public sealed class AnalysisOpsTests : IDisposable
     [Fact]
     public void Shell_rejects_an_open_surface_and_a_non_positive_thickness()
     {
-        var s = Ids(Ok("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":5,"height":5}"""))[0];
+        var s = Ids(Ok(Op("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":5,"height":5}""")), 0)[0];
         var a = Box(20);
-        Assert.Equal("BAD_ARGS", Fails("shell", $$"""{"target":{{T(s)}},"thickness":1}"""));
-        Assert.Equal("BAD_ARGS", Fails("shell", $$"""{"target":{{T(a)}},"thickness":0}"""));
+        Assert.Equal("BAD_ARGS", Fails("shell", $$"""{"target":{{Target(s)}},"thickness":1}"""));
+        Assert.Equal("BAD_ARGS", Fails("shell", $$"""{"target":{{Target(a)}},"thickness":0}"""));
         Assert.NotNull(Find(a));
     }
 
@@ -147,7 +122,7 @@ public sealed class AnalysisOpsTests : IDisposable
         var r = Run((setup == "" ? "" : setup + ",") + Op("mesh_subd", args));
         Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
         var results = r.GetProperty("results");
-        var made = Assert.Single(Ids(results[results.GetArrayLength() - 1]));
+        var made = Assert.Single(Ids(r, results.GetArrayLength() - 1));
         var obj = Find(made)!;
         Assert.Equal(expected, obj.ObjectType);
         var box = obj.Geometry.GetBoundingBox(true);
@@ -157,8 +132,8 @@ public sealed class AnalysisOpsTests : IDisposable
     [Fact]
     public void Mesh_from_points_keeps_the_given_vertices_and_faces()
     {
-        var r = Ok("mesh_subd", Square + ",\"faces\":[[0,1,2],[0,2,3]]}");
-        var mesh = Assert.IsType<Mesh>(Find(Ids(r)[0])!.Geometry);
+        var r = Ok(Op("mesh_subd", Square + ",\"faces\":[[0,1,2],[0,2,3]]}"));
+        var mesh = Assert.IsType<Mesh>(Find(Ids(r, 0)[0])!.Geometry);
         Assert.Equal(4, mesh.Vertices.Count);
         Assert.Equal(2, mesh.Faces.Count);
     }
@@ -175,10 +150,10 @@ public sealed class AnalysisOpsTests : IDisposable
     [Fact]
     public void Brep_join_merges_surfaces_that_share_an_edge()
     {
-        var s1 = Ids(Ok("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":5,"height":5}"""))[0];
-        var s2 = Ids(Ok("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[5,0,0],"width":5,"height":5}"""))[0];
-        var r = Ok("brep", $$"""{"type":"join","targets":[{{T(s1)}},{{T(s2)}}]}""");
-        var joined = Assert.IsType<Brep>(Find(Assert.Single(Ids(r)))!.Geometry);
+        var s1 = Ids(Ok(Op("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":5,"height":5}""")), 0)[0];
+        var s2 = Ids(Ok(Op("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[5,0,0],"width":5,"height":5}""")), 0)[0];
+        var r = Ok(Op("brep", $$"""{"type":"join","targets":[{{Target(s1)}},{{Target(s2)}}]}"""));
+        var joined = Assert.IsType<Brep>(Find(Assert.Single(Ids(r, 0)))!.Geometry);
         Assert.Equal(2, joined.Faces.Count);
         Assert.Null(Find(s1)); Assert.Null(Find(s2));
     }
@@ -186,8 +161,8 @@ public sealed class AnalysisOpsTests : IDisposable
     /// <summary>A 10 x 10 square tube, 10 tall, open at both ends.</summary>
     private string OpenTube()
     {
-        var rect = Ids(Ok("create_primitive", """{"type":"rectangle","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":10,"height":10}"""))[0];
-        return Ids(Ok("extrude", $$"""{"type":"straight","target":{{T(rect)}},"direction":[0,0,1],"distance":10,"cap_mode":"none"}"""))[0];
+        var rect = Ids(Ok(Op("create_primitive", """{"type":"rectangle","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":10,"height":10}""")), 0)[0];
+        return Ids(Ok(Op("extrude", $$"""{"type":"straight","target":{{Target(rect)}},"direction":[0,0,1],"distance":10,"cap_mode":"none"}""")), 0)[0];
     }
 
     [Fact]
@@ -195,8 +170,8 @@ public sealed class AnalysisOpsTests : IDisposable
     {
         var tube = OpenTube();
         Assert.False(((Brep)Find(tube)!.Geometry).IsSolid);
-        var r = Ok("brep", $$"""{"type":"cap","target":{{T(tube)}}}""");
-        Assert.Equal(new[] { tube }, Ids(r, "modified_ids"));
+        var r = Ok(Op("brep", $$"""{"type":"cap","target":{{Target(tube)}}}"""));
+        Assert.Equal(new[] { tube }, Ids(r, 0, "modified_ids"));
         var capped = (Brep)Find(tube)!.Geometry;
         Assert.True(capped.IsSolid);
         Assert.Equal(6, capped.Faces.Count);
@@ -206,8 +181,8 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Brep_extract_edges_adds_the_joined_naked_edges_and_keeps_the_source()
     {
         var tube = OpenTube();
-        var r = Ok("brep", $$"""{"type":"extract_edges","target":{{T(tube)}},"edge_type":"naked"}""");
-        var loops = Ids(r).Select(id => (Curve)Find(id)!.Geometry).ToList();
+        var r = Ok(Op("brep", $$"""{"type":"extract_edges","target":{{Target(tube)}},"edge_type":"naked"}"""));
+        var loops = Ids(r, 0).Select(id => (Curve)Find(id)!.Geometry).ToList();
         Assert.Equal(2, loops.Count);
         Assert.All(loops, c => { Assert.True(c.IsClosed); Assert.Equal(40, c.GetLength(), 1e-6); });
         Assert.NotNull(Find(tube));
@@ -219,17 +194,17 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Brep_edge_blend_treats_every_interior_edge_in_place(string type, string amountKey)
     {
         var a = Box(0);
-        var r = Ok("brep", $$"""{"type":"{{type}}","target":{{T(a)}},"{{amountKey}}":1}""");
-        Assert.Equal(new[] { a }, Ids(r, "modified_ids"));
-        Assert.Equal(12, r.GetProperty("data").GetProperty("results")[0].GetProperty("edges_treated").GetInt32());
+        var r = Ok(Op("brep", $$"""{"type":"{{type}}","target":{{Target(a)}},"{{amountKey}}":1}"""));
+        Assert.Equal(new[] { a }, Ids(r, 0, "modified_ids"));
+        Assert.Equal(12, Data(r, 0).GetProperty("results")[0].GetProperty("edges_treated").GetInt32());
         Assert.True(((Brep)Find(a)!.Geometry).IsSolid);
     }
 
     [Fact]
     public void Brep_edge_blend_of_an_open_surface_fails_without_touching_it()
     {
-        var s = Ids(Ok("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":5,"height":5}"""))[0];
-        Assert.Equal("BAD_ARGS", Fails("brep", $$"""{"type":"fillet_edges","target":{{T(s)}},"radius":1}"""));
+        var s = Ids(Ok(Op("create_primitive", """{"type":"rectangle_surface","plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"origin":[0,0,0],"width":5,"height":5}""")), 0)[0];
+        Assert.Equal("BAD_ARGS", Fails("brep", $$"""{"type":"fillet_edges","target":{{Target(s)}},"radius":1}"""));
         Assert.NotNull(Find(s));
     }
 
@@ -239,9 +214,9 @@ public sealed class AnalysisOpsTests : IDisposable
     private (string Box, string Line) Scene()
     {
         var box = Box(0, name: "alpha");
-        Ok("manage_layers", """{"action":"create","name":"Parts"}""");
-        var line = Ids(Ok("create_primitive", """{"type":"line","from":[20,0,0],"to":[30,0,0],"name":"beta","layer":"Parts"}"""))[0];
-        Ok("set_attributes", $$"""{"target":{{T(line)}},"user_text":{"k":"v"} }""");
+        Ok(Op("manage_layers", """{"action":"create","name":"Parts"}"""));
+        var line = Ids(Ok(Op("create_primitive", """{"type":"line","from":[20,0,0],"to":[30,0,0],"name":"beta","layer":"Parts"}""")), 0)[0];
+        Ok(Op("set_attributes", $$"""{"target":{{Target(line)}},"user_text":{"k":"v"} }"""));
         return (box, line);
     }
 
@@ -255,7 +230,7 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Query_list_objects_applies_its_filter(string filter, string expectedNames)
     {
         Scene();
-        var data = Ok("query", $$"""{"type":"list_objects","filter":{{filter}}}""").GetProperty("data");
+        var data = Data(Ok(Op("query", $$"""{"type":"list_objects","filter":{{filter}}}""")), 0);
         var names = data.GetProperty("objects").EnumerateArray().Select(o => o.GetProperty("name").GetString()).Order();
         Assert.Equal(expectedNames, string.Join(",", names));
         Assert.Equal(names.Count(), data.GetProperty("_meta").GetProperty("total_matching").GetInt32());
@@ -266,10 +241,10 @@ public sealed class AnalysisOpsTests : IDisposable
     {
         var (_, line) = Scene();
         var layerId = TestHost.Ui(() => _s.Doc.Layers[Find(line)!.Attributes.LayerIndex].Id);
-        var byLayer = Ok("query", $$"""{"type":"list_objects","filter":{"layer_id":"{{layerId}}"} }""").GetProperty("data");
+        var byLayer = Data(Ok(Op("query", $$"""{"type":"list_objects","filter":{"layer_id":"{{layerId}}"} }""")), 0);
         Assert.Equal(line, byLayer.GetProperty("objects")[0].GetProperty("id").GetString());
         Assert.Equal(1, byLayer.GetProperty("objects").GetArrayLength());
-        var meta = Ok("query", """{"type":"list_objects","limit":1}""").GetProperty("data").GetProperty("_meta");
+        var meta = Data(Ok(Op("query", """{"type":"list_objects","limit":1}""")), 0).GetProperty("_meta");
         Assert.Equal(1, meta.GetProperty("returned").GetInt32());
         Assert.Equal(2, meta.GetProperty("total_matching").GetInt32());
         Assert.True(meta.GetProperty("truncated").GetBoolean());
@@ -279,7 +254,7 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Query_get_object_describes_the_target()
     {
         var (box, _) = Scene();
-        var obj = Ok("query", $$"""{"type":"get_object","target":{{T(box)}},"detail":"full"}""").GetProperty("data");
+        var obj = Data(Ok(Op("query", $$"""{"type":"get_object","target":{{Target(box)}},"detail":"full"}""")), 0);
         Assert.Equal(box, obj.GetProperty("id").GetString());
         Assert.Equal("alpha", obj.GetProperty("name").GetString());
         Assert.Equal("Brep", obj.GetProperty("type").GetString());
@@ -290,7 +265,7 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Query_scene_summary_counts_objects_and_layers()
     {
         Scene();
-        var data = Ok("query", """{"type":"scene_summary"}""").GetProperty("data");
+        var data = Data(Ok(Op("query", """{"type":"scene_summary"}""")), 0);
         Assert.Equal(2, data.GetProperty("total_objects").GetInt32());
         Assert.Contains(data.GetProperty("layers").EnumerateArray(), l => l.ToString().Contains("Parts"));
     }
@@ -305,7 +280,7 @@ public sealed class AnalysisOpsTests : IDisposable
             _s.Doc.Objects.UnselectAll();
             Find(line)!.Select(true);
         });
-        var data = Ok("query", """{"type":"selection"}""").GetProperty("data");
+        var data = Data(Ok(Op("query", """{"type":"selection"}""")), 0);
         Assert.True(data.GetProperty("has_snapshot").GetBoolean());
         Assert.Equal(box, data.GetProperty("selection").GetProperty("objects")[0].GetProperty("id").GetString());
         Assert.True(data.GetProperty("changed_since_send").GetBoolean());
@@ -317,7 +292,7 @@ public sealed class AnalysisOpsTests : IDisposable
     {
         var near = Box(0);
         var behind = Box(1000);
-        var data = Ok("query", """{"type":"visible"}""").GetProperty("data");
+        var data = Data(Ok(Op("query", """{"type":"visible"}""")), 0);
         var ids = data.GetProperty("objects").EnumerateArray().Select(o => o.GetProperty("id").GetString()).ToList();
         Assert.Contains(near, ids);
         Assert.DoesNotContain(behind, ids);
@@ -329,7 +304,7 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Measure_min_distance_between_two_boxes()
     {
         var a = Box(0); var b = Box(20);
-        var data = Ok("measure", $$"""{"type":"min_distance","from":{{T(a)}},"to":{{T(b)}}}""").GetProperty("data");
+        var data = Data(Ok(Op("measure", $$"""{"type":"min_distance","from":{{Target(a)}},"to":{{Target(b)}}}""")), 0);
         Assert.Equal(10, data.GetProperty("distance").GetDouble(), 1e-6);
         Assert.Equal(10, Vec(data.GetProperty("point_on_from"))[0], 1e-6);
         Assert.Equal(20, Vec(data.GetProperty("point_on_to"))[0], 1e-6);
@@ -339,7 +314,7 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Measure_point_to_object_finds_the_closest_point()
     {
         var a = Box(0);
-        var data = Ok("measure", $$"""{"type":"point_to_object","point":[5,5,30],"target":{{T(a)}}}""").GetProperty("data");
+        var data = Data(Ok(Op("measure", $$"""{"type":"point_to_object","point":[5,5,30],"target":{{Target(a)}}}""")), 0);
         Assert.Equal(20, data.GetProperty("distance").GetDouble(), 1e-6);
         Assert.Equal(new[] { 5.0, 5, 10 }, Vec(data.GetProperty("closest_point")));
         Assert.Equal("closest_point", data.GetProperty("method").GetString());
@@ -349,7 +324,7 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Measure_curve_intersections_reports_crossing_pairs_only()
     {
         var l1 = Line(0, 0, 10, 10); var l2 = Line(0, 10, 10, 0); var far = Line(50, 50, 60, 50);
-        var data = Ok("measure", $$"""{"type":"curve_intersections","targets":[{{T(l1)}},{{T(l2)}},{{T(far)}}]}""").GetProperty("data");
+        var data = Data(Ok(Op("measure", $$"""{"type":"curve_intersections","targets":[{{Target(l1)}},{{Target(l2)}},{{Target(far)}}]}""")), 0);
         Assert.Equal(3, data.GetProperty("pairs_checked").GetInt32());
         var pair = Assert.Single(data.GetProperty("pairs").EnumerateArray());
         Assert.Equal(new[] { 5.0, 5, 0 }, Vec(pair.GetProperty("points")[0]));
@@ -360,9 +335,9 @@ public sealed class AnalysisOpsTests : IDisposable
     {
         var r = Run(Op("create_primitive", """{"type":"line","from":[0,0,0],"to":[1,0,0]}""", "l"),
             Op("create_primitive", """{"type":"line","from":[0,1,0],"to":[1,1,0]}""", "m"));
-        var l = Ids(r.GetProperty("results")[0])[0];
-        Assert.Equal("BAD_ARGS", Fails("measure", $$"""{"type":"min_distance","from":{"ids":["{{l}}","{{Ids(r.GetProperty("results")[1])[0]}}"]},"to":{{T(l)}}}"""));
-        Assert.Equal("BAD_ARGS", Fails("measure", $$"""{"type":"curve_intersections","targets":[{{T(l)}}]}"""));
+        var l = Ids(r, 0)[0];
+        Assert.Equal("BAD_ARGS", Fails("measure", $$"""{"type":"min_distance","from":{"ids":["{{l}}","{{Ids(r, 1)[0]}}"]},"to":{{Target(l)}}}"""));
+        Assert.Equal("BAD_ARGS", Fails("measure", $$"""{"type":"curve_intersections","targets":[{{Target(l)}}]}"""));
     }
 
     // ── collision ──
@@ -371,8 +346,7 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Collision_discover_finds_what_touches_the_seed()
     {
         var seed = Box(0); var hit = Box(5); var clear = Box(100);
-        var data = Ok("collision", $$"""{"type":"discover","seed_ids":["{{seed}}"],"timeout_ms":5000,"per_pair_budget_ms":2000,"max_pairs":10}""")
-            .GetProperty("data");
+        var data = Data(Ok(Op("collision", $$"""{"type":"discover","seed_ids":["{{seed}}"],"timeout_ms":5000,"per_pair_budget_ms":2000,"max_pairs":10}""")), 0);
         var verdicts = data.GetProperty("verdicts").EnumerateArray().ToList();
         var v = Assert.Single(verdicts, x => x.GetProperty("status").GetString() == "intersects");
         Assert.Equal(new[] { seed, hit }.Order(), new[] { v.GetProperty("a").GetString(), v.GetProperty("b").GetString() }.Order());
@@ -394,7 +368,7 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Capture_viewport_returns_an_image_of_the_framed_objects()
     {
         var a = Box(0);
-        var data = Ok("capture_viewport", $$"""{"mode":"frame_objects","target":{{T(a)}},"view":"top"}""").GetProperty("data");
+        var data = Data(Ok(Op("capture_viewport", $$"""{"mode":"frame_objects","target":{{Target(a)}},"view":"top"}""")), 0);
         var res = data.GetProperty("resolution");
         using var image = new System.Drawing.Bitmap(new MemoryStream(Convert.FromBase64String(data.GetProperty("image_base64").GetString()!)));
         Assert.Equal(res[0].GetInt32(), image.Width);
@@ -410,7 +384,7 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Analyze_reports_the_geometry_of_a_solid()
     {
         var a = Box(0, name: "alpha");
-        var data = Ok("analyze", $$"""{"target":{{T(a)}}}""").GetProperty("data");
+        var data = Data(Ok(Op("analyze", $$"""{"target":{{Target(a)}}}""")), 0);
         Assert.Equal("alpha", data.GetProperty("name").GetString());
         var geo = data.GetProperty("geometry");
         Assert.True(geo.GetProperty("is_solid").GetBoolean());
@@ -424,9 +398,9 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Find_nearby_returns_objects_within_the_radius(string type, string args)
     {
         var r = Run(Op("create_primitive", """{"type":"point","location":[0,0,15]}""", "seed"));
-        var seed = Ids(r.GetProperty("results")[0])[0];
+        var seed = Ids(r, 0)[0];
         var near = Box(0); var far = Box(100);
-        var data = Ok("find_nearby", $$"""{"type":"{{type}}",{{args}}}""").GetProperty("data");
+        var data = Data(Ok(Op("find_nearby", $$"""{"type":"{{type}}",{{args}}}""")), 0);
         var ids = data.GetProperty("objects").EnumerateArray().Select(o => o.GetProperty("id").GetString()).ToList();
         Assert.Contains(near, ids);
         Assert.DoesNotContain(far, ids);
@@ -437,8 +411,8 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Orient_two_point_moves_the_target()
     {
         var a = Box(0);
-        var r = Ok("orient", $$"""{"type":"two_point","target":{{T(a)}},"from_pt":[0,0,0],"to_pt":[5,0,2]}""");
-        var moved = Assert.Single(Ids(r, "modified_ids"));
+        var r = Ok(Op("orient", $$"""{"type":"two_point","target":{{Target(a)}},"from_pt":[0,0,0],"to_pt":[5,0,2]}"""));
+        var moved = Assert.Single(Ids(r, 0, "modified_ids"));
         Assert.Equal(new BoundingBox(new Point3d(5, 0, 2), new Point3d(15, 10, 12)), Bbox(moved));
     }
 
@@ -446,8 +420,8 @@ public sealed class AnalysisOpsTests : IDisposable
     public void Block_analysis_describes_each_named_definition()
     {
         var a = Box(0);
-        Ok("block", $$"""{"action":"create_definition","definition_name":"B1","base_point":[0,0,0],"target":{{T(a)}}}""");
-        var results = Ok("block_analysis", """{"definitions":["B1","missing"]}""").GetProperty("data").GetProperty("results");
+        Ok(Op("block", $$"""{"action":"create_definition","definition_name":"B1","base_point":[0,0,0],"target":{{Target(a)}}}"""));
+        var results = Data(Ok(Op("block_analysis", """{"definitions":["B1","missing"]}""")), 0).GetProperty("results");
         Assert.Equal(1, results[0].GetProperty("object_count").GetInt32());
         Assert.True(results[0].GetProperty("is_solid").GetBoolean());
         Assert.Equal("Definition not found", results[1].GetProperty("error").GetString());

@@ -5,14 +5,8 @@ namespace DalnoRel.Tests;
 
 /// <summary>The rules every ops/commit batch follows: rollback, query path, refs across batches,
 /// one batch at a time, unknown ops and bad params.</summary>
-public sealed class BatchRulesTests : IDisposable
+public sealed class BatchRulesTests : OpsTestBase
 {
-    private readonly AgentSession _s = new();
-
-    public void Dispose() => _s.Dispose();
-
-    private JsonElement Run(params string[] ops) => _s.Commit("{\"ops\":[" + string.Join(",", ops) + "]}");
-
     private static string Box(int x, string? @as = null) =>
         "{\"op\":\"create_primitive\"," + (@as == null ? "" : $"\"as\":\"{@as}\",") +
         "\"args\":{\"type\":\"box\",\"plane\":{\"x_axis\":[1,0,0],\"y_axis\":[0,1,0]},\"origin\":[" + x + ",0,0],\"size\":[10,10,10]}}";
@@ -20,10 +14,8 @@ public sealed class BatchRulesTests : IDisposable
     private static string Move(string target, int dz) =>
         "{\"op\":\"transform\",\"args\":{\"type\":\"translate\",\"target\":" + target + ",\"delta\":[0,0," + dz + "]}}";
 
-    private static string Ids(string id) => "{\"ids\":[\"" + id + "\"]}";
-
     private static string Shell(string id, int thickness) =>
-        "{\"op\":\"shell\",\"args\":{\"target\":" + Ids(id) + ",\"thickness\":" + thickness + "}}";
+        "{\"op\":\"shell\",\"args\":{\"target\":" + Target(id) + ",\"thickness\":" + thickness + "}}";
 
     private const string Summary = """{"op":"query","args":{"type":"scene_summary"}}""";
 
@@ -38,7 +30,7 @@ public sealed class BatchRulesTests : IDisposable
     {
         var kept = Created(Run(Box(0)));
         var before = Bbox(kept);
-        var r = Run(Box(20), Move(Ids(kept), 50), Shell(kept, 0));
+        var r = Run(Box(20), Move(Target(kept), 50), Shell(kept, 0));
         Assert.False(r.GetProperty("ok").GetBoolean());
         Assert.Equal("BAD_ARGS", r.GetProperty("error").GetProperty("code").GetString());
         Assert.Equal(2, r.GetProperty("error").GetProperty("op_index").GetInt32());
@@ -63,7 +55,7 @@ public sealed class BatchRulesTests : IDisposable
     {
         Run(Box(0));
         var q = Run(Summary, """{"op":"manage_cplane","args":{"action":"list_named"}}""",
-            "{\"op\":\"analyze\",\"args\":{\"target\":" + Ids(Guid.NewGuid().ToString()) + "}}");
+            "{\"op\":\"analyze\",\"args\":{\"target\":" + Target(Guid.NewGuid().ToString()) + "}}");
         // Query batches show no tool steps and open no undo record, so nothing is rolled back.
         Assert.False(q.TryGetProperty("inner_ops_final", out _), q.ToString());
         Assert.False(q.TryGetProperty("rollback_status", out _));

@@ -6,12 +6,9 @@ namespace DalnoRel.Tests;
 
 /// <summary>The creating and editing ops, each sent as the agent sends them (an ops/commit batch),
 /// checked by what they made or changed in the document.</summary>
-public sealed class EditOpsTests : IDisposable
+public sealed class EditOpsTests : OpsTestBase
 {
     private const string XY = """{"x_axis":[1,0,0],"y_axis":[0,1,0]}""";
-    private readonly AgentSession _s = new();
-
-    public void Dispose() => _s.Dispose();
 
     // ---- create_primitive ----
 
@@ -572,9 +569,6 @@ public sealed class EditOpsTests : IDisposable
 
     private static string UnitBox => $$"""{"type":"box","origin":[0,0,0],"plane":{{XY}},"size":[1,1,1]}""";
 
-    private static string Op(string op, string args, string? name = null) =>
-        name == null ? $$"""{"op":"{{op}}","args":{{args}}}""" : $$"""{"op":"{{op}}","as":"{{name}}","args":{{args}}}""";
-
     /// <summary>Adds a "target" ref member to a JSON object literal.</summary>
     private static string WithTarget(string args, string name) => $$"""{"target":{"ref":"{{name}}"},""" + args[1..];
 
@@ -612,15 +606,6 @@ public sealed class EditOpsTests : IDisposable
         Op("create_primitive", UnitBox, "b"),
         Op(op, args));
 
-    private JsonElement Run(params string[] ops) => _s.Commit("{\"ops\":[" + string.Join(",", ops) + "]}");
-
-    private JsonElement Ok(params string[] ops)
-    {
-        var r = Run(ops);
-        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
-        return r;
-    }
-
     private JsonElement Error(params string[] ops)
     {
         var r = Run(ops);
@@ -634,14 +619,7 @@ public sealed class EditOpsTests : IDisposable
         Assert.Contains(fragment, error.GetProperty("message").GetString());
     }
 
-    private static List<string> Ids(JsonElement r, int op, string kind = "created_ids") =>
-        r.GetProperty("results")[op].GetProperty(kind).EnumerateArray().Select(e => e.GetString()!).ToList();
-
     private static string Single(JsonElement r, int op, string kind = "created_ids") => Assert.Single(Ids(r, op, kind));
-
-    private static JsonElement Data(JsonElement r, int op) => r.GetProperty("results")[op].GetProperty("data");
-
-    private RhinoObject? Find(string id) => TestHost.Ui(() => _s.Doc.Objects.FindId(Guid.Parse(id)));
 
     private GeometryBase Geometry(string id) => Find(id)!.Geometry;
 

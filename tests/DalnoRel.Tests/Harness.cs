@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using DalnoRel.Server;
 using Rhino;
+using Rhino.DocObjects;
 
 namespace DalnoRel.Tests;
 
@@ -97,4 +98,42 @@ internal sealed class AgentSession : IDisposable
     public JsonElement Commit(string batchJson) => Send(batchJson).GetProperty("result");
 
     public void Dispose() => TestHost.Ui(() => Connection.BeginShutdown("test_end"));
+}
+
+/// <summary>The base of the op tests: an AgentSession on a fresh document for each test, and the
+/// helpers that send ops to it and read their results.</summary>
+public abstract class OpsTestBase : IDisposable
+{
+    private protected readonly AgentSession _s = new();
+
+    public void Dispose() => _s.Dispose();
+
+    /// <summary>Sends the ops as one batch and returns its BatchResponse.</summary>
+    private protected JsonElement Run(params string[] ops) => _s.Commit("{\"ops\":[" + string.Join(",", ops) + "]}");
+
+    /// <summary>One op of a batch; its created ids are bound to the ref `as` when given.</summary>
+    private protected static string Op(string op, string args, string? @as = null) =>
+        @as == null ? $$"""{"op":"{{op}}","args":{{args}}}""" : $$"""{"op":"{{op}}","as":"{{@as}}","args":{{args}}}""";
+
+    /// <summary>Sends the ops as one batch, asserts it succeeded and returns its BatchResponse.</summary>
+    private protected JsonElement Ok(params string[] ops)
+    {
+        var r = Run(ops);
+        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+        return r;
+    }
+
+    /// <summary>The ids the op at index `op` of a batch response lists under `kind`; none when it
+    /// leaves that list out, as an op that reports none of a kind does.</summary>
+    private protected static List<string> Ids(JsonElement r, int op, string kind = "created_ids") =>
+        r.GetProperty("results")[op].TryGetProperty(kind, out var a) && a.ValueKind == JsonValueKind.Array
+            ? a.EnumerateArray().Select(e => e.GetString()!).ToList() : [];
+
+    /// <summary>The data of the op at index `op` of a batch response.</summary>
+    private protected static JsonElement Data(JsonElement r, int op) => r.GetProperty("results")[op].GetProperty("data");
+
+    /// <summary>An op target naming one object by its id.</summary>
+    private protected static string Target(string id) => $"{{\"ids\":[\"{id}\"]}}";
+
+    private protected RhinoObject? Find(string id) => TestHost.Ui(() => _s.Doc.Objects.FindId(Guid.Parse(id)));
 }
