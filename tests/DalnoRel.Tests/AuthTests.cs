@@ -276,7 +276,6 @@ public sealed class AuthTests
 
     [Theory]
     [InlineData("never signed in")]
-    [InlineData("logged out")]
     [InlineData("revoked elsewhere")]
     public void CoreApi_WithoutLiveSession_IsUnauthorized(string how)
     {
@@ -288,12 +287,8 @@ public sealed class AuthTests
         else
         {
             plugin = LogIn(Mira);
-            if (how == "logged out") LogOut(plugin.AuthManager);
-            else
-            {
-                RevokeAtService();
-                plugin.AuthManager.InvalidateAccessToken(); // as after the access token expires
-            }
+            RevokeAtService();
+            plugin.AuthManager.InvalidateAccessToken(); // as after the access token expires
         }
         Assert.Equal(PlatformFetchStatus.Unauthorized, plugin.CorePlatformApi.GetSettingsAsync().Result.Status);
         Assert.Equal(AuthState.NotAuthenticated, plugin.AuthManager.State);

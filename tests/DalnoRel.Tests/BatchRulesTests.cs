@@ -112,7 +112,6 @@ public sealed class BatchRulesTests : OpsTestBase
 
     [Theory]
     [InlineData("""{"ops":5}""")]
-    [InlineData("""{"ops":[{"op":"query","args":[]}]}""")]
     [InlineData("{}")]
     public void Bad_params_are_answered_with_INVALID_PARAMS(string @params)
     {

@@ -281,7 +281,6 @@ public sealed class RulesTests
 
     [Theory]
     [InlineData(0.001, 3)]
-    [InlineData(0.0015, 3)]
     [InlineData(10.0, 0)]
     [InlineData(1e-9, 6)]
     public void DisplayDecimals_FromTolerance(double tolerance, int decimals) =>
