@@ -48,7 +48,7 @@ public sealed class AuthTests
         Assert.True(_services.WaitForLine(l => l.Contains("refresh token(s) revoked")));
     }
 
-    private static AuthState Restore(out DalnoRelPlugin plugin)
+    internal static AuthState Restore(out DalnoRelPlugin plugin)
     {
         plugin = NewPlugin();
         Assert.True(plugin.AuthManager.InitializeAsync().Wait(20000), "restore did not finish");
@@ -109,18 +109,6 @@ public sealed class AuthTests
             Assert.Equal(Tomas, second.AuthManager.Profile!.Email);
         }
         finally { LogOut(first.AuthManager); }
-    }
-
-    [Fact]
-    public void LogOut_DeletesStoredTokenAndRevokesAtService()
-    {
-        var auth = LogIn(Mira).AuthManager;
-        LogOut(auth);
-        Assert.True(_services.WaitForLine(l => l == $"[auth] logout: session of {Mira} ended, 1 refresh token(s) revoked"));
-        Assert.Equal(AuthState.NotAuthenticated, auth.State);
-        Assert.Null(auth.Profile);
-        Assert.Null(auth.GetAccessToken().Result);
-        Assert.Equal(AuthState.NotAuthenticated, Restore(out _));
     }
 
     [Fact]
@@ -204,29 +192,6 @@ public sealed class AuthTests
     // ---------------------------------------------------------------- Core API
 
     [Fact]
-    public void UsageTab_LoadsUsageActivityAndOrgGrants()
-    {
-        var plugin = LogIn(Mira);
-        try
-        {
-            var view = new UsageTabPresenter(plugin.CorePlatformApi)
-                .LoadAsync(plugin.AuthManager.Profile!.CanReadGrants).Result;
-            // The totals the services counted for this account (other tests may have chatted as it).
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new("Bearer", plugin.AuthManager.GetAccessToken().Result);
-            var usage = System.Text.Json.JsonDocument.Parse(
-                http.GetStringAsync(Config.CoreApiBaseUrl + "/users/me/usage").Result).RootElement;
-            Assert.Equal(SectionStatus.Ready, view.MyUsage.TilesStatus);
-            Assert.Equal(new UsageTiles(usage.GetProperty("credits").GetDouble().ToString("N0", System.Globalization.CultureInfo.InvariantCulture),
-                usage.GetProperty("messages").GetInt64().ToString("N0", System.Globalization.CultureInfo.InvariantCulture)), view.MyUsage.Tiles);
-            Assert.Equal(SectionStatus.Empty, view.MyUsage.ActivityStatus); // billing unpaid: no transactions
-            Assert.Equal((true, SectionStatus.Empty), (view.Org.Visible, view.Org.Status));
-            Assert.True(_services.WaitForLine(l => l == $"[core] GET /org/credit-grants ({Mira}) -> 200"));
-        }
-        finally { LogOut(plugin.AuthManager); }
-    }
-
-    [Fact]
     public void OrgGrants_WithoutGrantPermission_Forbidden_AndHiddenInUsageTab()
     {
         var plugin = LogIn(Tomas);
@@ -251,27 +216,6 @@ public sealed class AuthTests
             Assert.Equal(new OrgGroup(SectionStatus.Ready, new OrgInfo("Harbor Works", "3", "eu", true)), view.Org);
         }
         finally { LogOut(plugin.AuthManager); }
-    }
-
-    [Fact]
-    public void SettingsUpdate_IsPatchedAndReadBack()
-    {
-        var plugin = LogIn(Mira);
-        var presenter = new SettingsTabPresenter(plugin.CorePlatformApi);
-        try
-        {
-            Assert.Equal(SaveOutcome.Saved, presenter.SaveVoiceLanguageAsync("fr").Result);
-            Assert.Equal(SaveOutcome.Saved, presenter.SaveAutoApproveAsync(true).Result);
-            var settings = plugin.CorePlatformApi.GetSettingsAsync().Result;
-            Assert.Equal(PlatformFetchStatus.Ok, settings.Status);
-            Assert.Equal(("fr", true), (settings.Value!.VoiceLanguage, settings.Value.AutoApproveTools));
-        }
-        finally
-        {
-            presenter.SaveVoiceLanguageAsync("en").Wait();
-            presenter.SaveAutoApproveAsync(false).Wait();
-            LogOut(plugin.AuthManager);
-        }
     }
 
     [Theory]

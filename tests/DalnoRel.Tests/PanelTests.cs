@@ -70,7 +70,7 @@ internal static class PanelHost
 public sealed class PanelTests : IDisposable
 {
     private const string Mira = "mira@harbor.example";   // grant:read:any
-    private const string Tomas = "tomas@harbor.example"; // chats here, so Mira's usage stays untouched
+    private const string Tomas = "tomas@harbor.example"; // org, no permissions
     private readonly ServicesFixture _services;
     private readonly WebViewHandler _page;
 
@@ -113,6 +113,11 @@ public sealed class PanelTests : IDisposable
     private static List<T> All<T>() where T : Control => TestHost.Ui(() => DalnoRelPlugin.FindPanel()!.Children.OfType<T>().ToList());
 
     private static T Find<T>(Func<T, bool> match) where T : Control => TestHost.Ui(() => All<T>().First(match));
+
+    /// <summary>Whether the control and every container it is in are visible.</summary>
+    private static bool Shown(Control c) => c.Visible && (c.Parent is not { } parent || Shown(parent));
+
+    private static bool LabelShown(string text) => TestHost.Ui(() => All<Label>().Any(l => l.Text == text && Shown(l)));
 
     private void SelectTab(string text) => TestHost.Ui(() =>
     {
@@ -282,7 +287,7 @@ public sealed class PanelTests : IDisposable
     }
 
     [Fact]
-    public void SettingsTab_LogOut_ShowsWelcomeAndForgetsToken()
+    public void SettingsTab_LogOut_ShowsWelcomeForgetsTokenAndRevokesAtService()
     {
         SignIn();
         SelectTab("Settings");
@@ -290,28 +295,51 @@ public sealed class PanelTests : IDisposable
         TestHost.Ui(() => Find<Button>(b => b.Text == "Log Out").PerformClick());
         Assert.True(PanelHost.PageGot(_page, mark, "show_auth_screen", d => PanelHost.Str(d, "screen_type") == "welcome"));
         Assert.True(PanelHost.PageGot(_page, mark, "set_connected", d => !d.GetProperty("is_connected").GetBoolean()));
-        Assert.True(ServicesGot("[auth] logout: session of " + Tomas));
+        Assert.True(ServicesGot($"[auth] logout: session of {Tomas} ended, 1 refresh token(s) revoked"));
         Assert.False(TestHost.Ui(() => Plugin.Settings.TryGetString("cred_refresh_token", out _)));
+        var auth = Plugin.AuthManager;
+        Assert.Equal(AuthState.NotAuthenticated, auth.State);
+        Assert.Null(auth.Profile);
+        Assert.Null(auth.GetAccessToken().Result);
+        // A restarted plug-in has no sign-in to restore.
+        Assert.Equal(AuthState.NotAuthenticated, AuthTests.Restore(out _));
     }
 
     [Fact]
-    public void SettingsTab_AutoApproveSavedAtCoreApi()
+    public void SettingsTab_VoiceLanguageAndAutoApproveSavedAtCoreApi()
     {
         SignIn(Mira);
         var box = Find<CheckBox>(c => c.Text == "Automatic tool approval");
+        var languages = Find<DropDown>(d => d.Items.Any(i => i.Text == "Choose a language"));
         SelectTab("Settings");
         WaitLoaded();
         var next = TestHost.Ui(() => box.Checked != true);
         TestHost.Ui(() => box.Checked = next);
         Assert.True(ServicesGot("PATCH /users/me/settings (" + Mira + ") -> 200"));
         Assert.True(TestHost.WaitUntil(() => All<Label>().Any(l => l.Text == "Saved" && l.Visible)));
+        SaveLanguage(languages, "French");
+        Assert.True(TestHost.WaitUntil(() => All<Label>().Count(l => l.Text == "Saved" && l.Visible) == 2));
+        var settings = Plugin.CorePlatformApi.GetSettingsAsync().Result;
+        Assert.Equal(PlatformFetchStatus.Ok, settings.Status);
+        Assert.Equal(("fr", next), (settings.Value!.VoiceLanguage, settings.Value.AutoApproveTools));
         SelectTab("Chat");
         SelectTab("Settings");
         WaitLoaded();
         Assert.Equal(next, TestHost.Ui(() => box.Checked));
-        // Mira's setting is put back for the other tests.
+        Assert.Equal("French", TestHost.Ui(() => languages.Items[languages.SelectedIndex].Text));
+        // Mira's settings are put back for the other tests.
         _services.ClearLines();
         TestHost.Ui(() => box.Checked = !next);
+        Assert.True(ServicesGot("PATCH /users/me/settings (" + Mira + ") -> 200"));
+        SaveLanguage(languages, "English");
+    }
+
+    /// <summary>Picks the language in the drop-down and clicks Save, as the user does.</summary>
+    private void SaveLanguage(DropDown languages, string language)
+    {
+        _services.ClearLines();
+        TestHost.Ui(() => languages.SelectedIndex = languages.Items.Select(i => i.Text).ToList().IndexOf(language));
+        TestHost.Ui(() => Find<Button>(b => b.Text == "Save").PerformClick());
         Assert.True(ServicesGot("PATCH /users/me/settings (" + Mira + ") -> 200"));
     }
 
@@ -323,14 +351,25 @@ public sealed class PanelTests : IDisposable
     }
 
     [Fact]
-    public void UsageTab_CountsTheMessagesSent()
+    public void UsageTab_LoadsUsageActivityAndOrgGrants_AndCountsTheMessagesSent()
     {
-        SignIn();
+        SignIn(Mira);
         SelectTab("Usage");
         // The value follows its caption.
         var labels = All<Label>();
+        var credits = labels[labels.FindIndex(l => l.Text == "Credits used") + 1];
         var messages = labels[labels.FindIndex(l => l.Text == "Messages") + 1];
         Assert.True(TestHost.WaitUntil(() => TestHost.Ui(() => int.TryParse(messages.Text, out _))), "no usage shown");
+        // The totals the services counted for this account (other tests may have chatted as it).
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", Plugin.AuthManager.GetAccessToken().Result);
+        var usage = JsonDocument.Parse(http.GetStringAsync(Config.CoreApiBaseUrl + "/users/me/usage").Result).RootElement;
+        Assert.Equal((true, usage.GetProperty("credits").GetDouble().ToString("N0", System.Globalization.CultureInfo.InvariantCulture),
+                usage.GetProperty("messages").GetInt64().ToString("N0", System.Globalization.CultureInfo.InvariantCulture)),
+            TestHost.Ui(() => (Shown(messages), credits.Text, messages.Text)));
+        Assert.True(TestHost.WaitUntil(() => LabelShown("No recent activity."))); // billing unpaid: no transactions
+        Assert.True(TestHost.WaitUntil(() => LabelShown("No active grants."))); // the org's grants, shown to Mira
+        Assert.True(ServicesGot($"[core] GET /org/credit-grants ({Mira}) -> 200"));
         var before = int.Parse(TestHost.Ui(() => messages.Text));
         SelectTab("Chat");
         var mark = Mark;
