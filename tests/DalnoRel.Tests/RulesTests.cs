@@ -418,8 +418,8 @@ public sealed class RulesTests
     [Fact]
     public void Platform_BodiesParsed_UnknownGrantsLeftOut_BadJsonIsNull()
     {
-        var usage = PlatformParse.ParseUsageTotals("""{"credits":12.5,"messages":3}""")!;
-        Assert.Equal(new UsageTotals(12.5, 3), usage);
+        // Usage, settings and an org with its settings are read through CorePlatformApi by the
+        // Core API tests; these are the bodies the services stand-in never sends.
         var tx = PlatformParse.ParseTransactions("""[{"credit_cost":0.25,"settled_at":"2025-01-02T00:00:00Z"}]""")!;
         Assert.Equal(new ActivityRecord(0.25, "2025-01-02T00:00:00Z"), Assert.Single(tx));
 
@@ -429,10 +429,7 @@ public sealed class RulesTests
             """)!;
         Assert.Equal(new GrantRecord(GrantType.Trial, 5, 10, "2030-01-01"), Assert.Single(grants));
 
-        Assert.True(PlatformParse.ParseOrgProfile("""{"display_name":"Acme","seat_count":4,"zone":"eu","settings":{"voice_enabled":true}}""")!.Settings.VoiceEnabled);
         Assert.False(PlatformParse.ParseOrgProfile("""{"display_name":"Acme"}""")!.Settings.VoiceEnabled);
-        var settings = PlatformParse.ParseSettings("""{"voice_language":"fr","auto_approve_tools":true}""")!;
-        Assert.Equal(("fr", true), (settings.VoiceLanguage, settings.AutoApproveTools));
         Assert.Null(PlatformParse.ParseUsageTotals("<html>"));
         Assert.Null(PlatformParse.ParseGrants("{}"));
     }
