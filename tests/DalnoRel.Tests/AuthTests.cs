@@ -29,6 +29,15 @@ public sealed class AuthTests
         return plugin;
     }
 
+    /// <summary>Signs in as the account, runs the body with the plug-in and logs out however the
+    /// body ends.</summary>
+    private void SignedIn(string email, Action<DalnoRelPlugin> body)
+    {
+        var plugin = LogIn(email);
+        try { body(plugin); }
+        finally { LogOut(plugin.AuthManager); }
+    }
+
     /// <summary>Logs out and waits until the services have ended the session, so a late revoke
     /// can't end the next test's session.</summary>
     private void LogOut(AuthManager auth)
@@ -85,57 +94,41 @@ public sealed class AuthTests
     }
 
     [Fact]
-    public void StaleAccessToken_IsRefreshedWithTheStoredRefreshToken()
+    public void StaleAccessToken_IsRefreshedWithTheStoredRefreshToken() => SignedIn(Tomas, plugin =>
     {
-        var auth = LogIn(Tomas).AuthManager;
-        try
-        {
-            _services.ClearLines();
-            auth.InvalidateAccessToken();
-            Assert.False(string.IsNullOrEmpty(auth.GetAccessToken().Result));
-            Assert.True(_services.WaitForLine(l => l == $"[auth] token (refresh_token) issued to {Tomas}"));
-            Assert.Equal(AuthState.Authenticated, auth.State);
-        }
-        finally { LogOut(auth); }
-    }
+        var auth = plugin.AuthManager;
+        _services.ClearLines();
+        auth.InvalidateAccessToken();
+        Assert.False(string.IsNullOrEmpty(auth.GetAccessToken().Result));
+        Assert.True(_services.WaitForLine(l => l == $"[auth] token (refresh_token) issued to {Tomas}"));
+        Assert.Equal(AuthState.Authenticated, auth.State);
+    });
 
     [Fact]
-    public void RestartedPlugin_RestoresSessionFromStoredRefreshToken()
+    public void RestartedPlugin_RestoresSessionFromStoredRefreshToken() => SignedIn(Tomas, _ =>
     {
-        var first = LogIn(Tomas);
-        try
-        {
-            Assert.Equal(AuthState.Authenticated, Restore(out var second));
-            Assert.Equal(Tomas, second.AuthManager.Profile!.Email);
-        }
-        finally { LogOut(first.AuthManager); }
-    }
+        Assert.Equal(AuthState.Authenticated, Restore(out var second));
+        Assert.Equal(Tomas, second.AuthManager.Profile!.Email);
+    });
 
     [Fact]
-    public void Restore_WithRefreshTokenRevokedAtService_SignsOutAndForgetsIt()
+    public void Restore_WithRefreshTokenRevokedAtService_SignsOutAndForgetsIt() => SignedIn(Mira, _ =>
     {
-        var first = LogIn(Mira);
         RevokeAtService();
         Assert.Equal(AuthState.NotAuthenticated, Restore(out var second));
         // invalid_grant cleared the stored token: a later restart has nothing to restore.
         _services.ClearLines();
         Assert.Equal(AuthState.NotAuthenticated, Restore(out _));
         Assert.False(_services.WaitForLine(l => l.StartsWith("[auth] token"), 500));
-        LogOut(first.AuthManager);
-    }
+    });
 
     [Fact]
-    public void Restore_WithSignInServiceDown_ExpiresSessionButKeepsToken()
+    public void Restore_WithSignInServiceDown_ExpiresSessionButKeepsToken() => SignedIn(Tomas, _ =>
     {
-        var first = LogIn(Tomas);
-        try
-        {
-            WithEnv("DALNOREL_AUTH_URL", "http://127.0.0.1:10009",
-                () => Assert.Equal(AuthState.SessionExpired, Restore(out _)));
-            Assert.Equal(AuthState.Authenticated, Restore(out _));
-        }
-        finally { LogOut(first.AuthManager); }
-    }
+        WithEnv("DALNOREL_AUTH_URL", "http://127.0.0.1:10009",
+            () => Assert.Equal(AuthState.SessionExpired, Restore(out _)));
+        Assert.Equal(AuthState.Authenticated, Restore(out _));
+    });
 
     [Fact]
     public void LogIn_AccountWithoutOrg_WaitsForBrowserSetupWithoutSession()
@@ -192,31 +185,21 @@ public sealed class AuthTests
     // ---------------------------------------------------------------- Core API
 
     [Fact]
-    public void OrgGrants_WithoutGrantPermission_Forbidden_AndHiddenInUsageTab()
+    public void OrgGrants_WithoutGrantPermission_Forbidden_AndHiddenInUsageTab() => SignedIn(Tomas, plugin =>
     {
-        var plugin = LogIn(Tomas);
-        try
-        {
-            Assert.Equal(PlatformFetchStatus.Forbidden, plugin.CorePlatformApi.GetOrgGrantsAsync().Result.Status);
-            var view = new UsageTabPresenter(plugin.CorePlatformApi).LoadAsync(includeOrg: true).Result;
-            Assert.Equal((false, SectionStatus.Ready), (view.Org.Visible, view.Org.Status));
-            Assert.Equal(SectionStatus.Ready, view.MyUsage.TilesStatus);
-        }
-        finally { LogOut(plugin.AuthManager); }
-    }
+        Assert.Equal(PlatformFetchStatus.Forbidden, plugin.CorePlatformApi.GetOrgGrantsAsync().Result.Status);
+        var view = new UsageTabPresenter(plugin.CorePlatformApi).LoadAsync(includeOrg: true).Result;
+        Assert.Equal((false, SectionStatus.Ready), (view.Org.Visible, view.Org.Status));
+        Assert.Equal(SectionStatus.Ready, view.MyUsage.TilesStatus);
+    });
 
     [Fact]
-    public void SettingsTab_LoadsUserSettingsAndOrgCard()
+    public void SettingsTab_LoadsUserSettingsAndOrgCard() => SignedIn(Tomas, plugin =>
     {
-        var plugin = LogIn(Tomas);
-        try
-        {
-            var view = new SettingsTabPresenter(plugin.CorePlatformApi).LoadAsync().Result;
-            Assert.Equal(new SettingsGroup(SectionStatus.Ready, new SettingsValues("de", true)), view.Settings);
-            Assert.Equal(new OrgGroup(SectionStatus.Ready, new OrgInfo("Harbor Works", "3", "eu", true)), view.Org);
-        }
-        finally { LogOut(plugin.AuthManager); }
-    }
+        var view = new SettingsTabPresenter(plugin.CorePlatformApi).LoadAsync().Result;
+        Assert.Equal(new SettingsGroup(SectionStatus.Ready, new SettingsValues("de", true)), view.Settings);
+        Assert.Equal(new OrgGroup(SectionStatus.Ready, new OrgInfo("Harbor Works", "3", "eu", true)), view.Org);
+    });
 
     [Theory]
     [InlineData("never signed in")]
@@ -240,18 +223,11 @@ public sealed class AuthTests
     }
 
     [Fact]
-    public void CoreApi_ServiceDown_IsUnavailable()
-    {
-        var plugin = LogIn(Tomas);
-        try
+    public void CoreApi_ServiceDown_IsUnavailable() => SignedIn(Tomas, plugin =>
+        WithEnv("DALNOREL_CORE_API_URL", "http://127.0.0.1:10009", () =>
         {
-            WithEnv("DALNOREL_CORE_API_URL", "http://127.0.0.1:10009", () =>
-            {
-                Assert.Equal(PlatformFetchStatus.Unavailable, plugin.CorePlatformApi.GetMyUsageAsync().Result.Status);
-                var view = new SettingsTabPresenter(plugin.CorePlatformApi).LoadAsync().Result;
-                Assert.Equal((SectionStatus.Error, SectionStatus.Error), (view.Settings.Status, view.Org.Status));
-            });
-        }
-        finally { LogOut(plugin.AuthManager); }
-    }
+            Assert.Equal(PlatformFetchStatus.Unavailable, plugin.CorePlatformApi.GetMyUsageAsync().Result.Status);
+            var view = new SettingsTabPresenter(plugin.CorePlatformApi).LoadAsync().Result;
+            Assert.Equal((SectionStatus.Error, SectionStatus.Error), (view.Settings.Status, view.Org.Status));
+        }));
 }
