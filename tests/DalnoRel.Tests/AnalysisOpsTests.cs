@@ -378,6 +378,21 @@ public sealed class AnalysisOpsTests : OpsTestBase
         Assert.Equal("top", data.GetProperty("view").GetString());
     }
 
+    [Fact]
+    public void Zoom_extents_and_a_top_capture_look_straight_down_on_the_box()
+    {
+        var a = Box(0);
+        var r = Ok(Op("capture_viewport", $$"""{"mode":"frame_objects","target":{{Target(a)}},"view":"top"}"""),
+            Op("view", """{"action":"zoom_extents"}"""), Op("capture_viewport", """{"mode":"user_view"}"""));
+        foreach (var camera in new[] { 0, 2 }.Select(op => Data(r, op).GetProperty("camera")))
+        {
+            Assert.True(camera.GetProperty("is_plan_view").GetBoolean(), camera.ToString());
+            var location = Vec(camera.GetProperty("location"));
+            Assert.Equal((5, 5), (location[0], location[1]));
+            Assert.True(location[2] > 10, camera.ToString());
+        }
+    }
+
     // ── 001 ops ──
 
     [Fact]

@@ -51,6 +51,15 @@ public sealed class BatchRulesTests : OpsTestBase
     }
 
     [Fact]
+    public void A_failing_batch_brings_back_a_layer_it_deleted()
+    {
+        var id = Data(Ok(Op("manage_layers", """{"action":"create","name":"Temp"}""")), 0).GetProperty("layer_id").GetString()!;
+        var r = Run(Op("manage_layers", $$"""{"action":"delete","layer_id":"{{id}}"}"""), Shell(Guid.NewGuid().ToString(), 1));
+        Assert.Equal("rolled_back", r.GetProperty("rollback_status").GetString());
+        Assert.NotNull(TestHost.Ui(() => _s.Doc.Layers.FindId(Guid.Parse(id))));
+    }
+
+    [Fact]
     public void A_read_only_batch_takes_the_query_path()
     {
         Run(Box(0));
