@@ -25,15 +25,17 @@ namespace DalnoRel.Server
         public const string Auth0Audience  = "YOUR_AUTH0_AUDIENCE";
 
         /// Effective server URL.
-        /// Override order: env var → DefaultServerUrl.
+        /// Override order: env var → stored setting → DefaultServerUrl.
         public static string ServerUrl
         {
-            // Only the environment variable is read here. The URL stored by SetServerUrl is never
-            // consulted.
+            // The environment variable is read first, then the URL stored by SetServerUrl.
             get
             {
                 string env = Environment.GetEnvironmentVariable("DALNOREL_SERVER_URL");
                 if (!string.IsNullOrEmpty(env)) return env;
+                DalnoRelPlugin plugin = DalnoRelPlugin.Instance;
+                string stored = plugin == null ? null : plugin.Settings.GetString(ServerUrlSettingKey, null);
+                if (!string.IsNullOrEmpty(stored)) return stored;
                 return DefaultServerUrl;
             }
         }
