@@ -530,7 +530,7 @@ public class DalnoRelPanel : Panel
 
             // Only one permission kind is answered. Every other request returns untouched, so
             // WebView2's default handling applies to it.
-            if (Convert.ToInt32(kind, System.Globalization.CultureInfo.InvariantCulture) != 2)
+            if (Convert.ToInt32(kind, System.Globalization.CultureInfo.InvariantCulture) != 1)
                 return;
 
             var stateProp = args.GetType().GetProperty("State");
