@@ -231,10 +231,10 @@ namespace DalnoRel
             // command, so WebSocket errors during close are suppressed.
             string commandName = e.CommandEnglishName ?? string.Empty;
             // Compared case-insensitively against the English command name, so localized command
-            // names still match.
+            // names still match. Close ends the app only on Windows; elsewhere it closes a document.
             if (commandName.Equals("exit", StringComparison.OrdinalIgnoreCase) ||
                 commandName.Equals("quit", StringComparison.OrdinalIgnoreCase) ||
-                commandName.Equals("close", StringComparison.OrdinalIgnoreCase))
+                (OperatingSystem.IsWindows() && commandName.Equals("close", StringComparison.OrdinalIgnoreCase)))
             {
                 ShutdownTrace.Mark($"plugin:command-begin:{commandName}");
                 _rhinoClosing = true;
