@@ -23,7 +23,9 @@ namespace DalnoRel.Server
             // Delete first — -U flag alone doesn't always update ACL of existing items.
             RunSecurity("delete-generic-password", "-s", ServiceName, "-a", key);
 
-            int exit = RunSecurity("add-generic-password", "-s", ServiceName, "-a", key, "-w", value, "-U").exit;
+            // The command goes through stdin of interactive mode so the value never appears in argv.
+            int exit = RunSecurityWithInput("add-generic-password -s " + Quote(ServiceName) + " -a " + Quote(key)
+                + " -w " + Quote(value) + " -U");
             if (exit != 0)
                 Log.Warn($"CredentialStore: failed to save key '{key}' to Keychain (exit={exit})");
         }
@@ -31,6 +33,44 @@ namespace DalnoRel.Server
         public void Delete(string key)
         {
             RunSecurity("delete-generic-password", "-s", ServiceName, "-a", key);
+        }
+
+        private static string Quote(string s)
+        {
+            return "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        }
+
+        private static int RunSecurityWithInput(string commandLine)
+        {
+            try
+            {
+                using (var proc = new Process
+                {
+                    StartInfo = new ProcessStartInfo
+                    {
+                        FileName = "/usr/bin/security",
+                        UseShellExecute = false,
+                        RedirectStandardInput = true,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true,
+                        CreateNoWindow = true,
+                    }
+                })
+                {
+                    proc.StartInfo.ArgumentList.Add("-i");
+                    proc.Start();
+                    proc.StandardInput.WriteLine(commandLine);
+                    proc.StandardInput.Close();
+                    proc.StandardOutput.ReadToEnd();
+                    proc.WaitForExit(5000);
+                    return proc.ExitCode;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Warn("CredentialStore: security CLI failed: " + ex.Message);
+                return -1;
+            }
         }
 
         private static (int exit, string output) RunSecurity(params string[] arguments)
