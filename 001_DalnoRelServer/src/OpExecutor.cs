@@ -200,7 +200,8 @@ public class OpExecutor
         if (IsAttributesOnlyOp(opReq) && result.ModifiedIds != null)
         {
             foreach (var id in result.ModifiedIds)
-                ctx.AttributesOnlyIds.Add(id);
+                if (!WasGeometryTouchedInBatch(ctx.Results, id))
+                    ctx.AttributesOnlyIds.Add(id);
         }
         else if (!ReadOnlyOps.Contains(opReq.Op) && result.ModifiedIds != null)
         {
@@ -462,5 +463,16 @@ public class OpExecutor
     internal static bool IsAttributesOnlyOp(OpRequest opReq)
     {
         return string.Equals(opReq.Op, "set_attributes", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Returns true if an earlier op in the batch created the id or changed its geometry.
+    /// </summary>
+    private static bool WasGeometryTouchedInBatch(List<OpResult> results, string id)
+    {
+        return results.Any(r => !ReadOnlyOps.Contains(r.Op)
+            && !string.Equals(r.Op, "set_attributes", StringComparison.OrdinalIgnoreCase)
+            && ((r.CreatedIds?.Contains(id, StringComparer.OrdinalIgnoreCase) ?? false)
+                || (r.ModifiedIds?.Contains(id, StringComparer.OrdinalIgnoreCase) ?? false)));
     }
 }
