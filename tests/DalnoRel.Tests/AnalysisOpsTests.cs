@@ -405,6 +405,10 @@ public sealed class AnalysisOpsTests : OpsTestBase
         Assert.True(geo.GetProperty("is_solid").GetBoolean());
         Assert.Equal(6, geo.GetProperty("face_count").GetInt32());
         Assert.Equal(600, geo.GetProperty("surface_area").GetDouble(), 1e-6);
+        // The four side faces' normals cancel out; their group and bucket give no zero normal.
+        var normals = geo.GetProperty("dominant_normals").EnumerateArray().Select(n => Vec(n)[..3])
+            .Concat(geo.GetProperty("face_groups").EnumerateArray().Where(g => g.TryGetProperty("normal", out _)).Select(g => Vec(g.GetProperty("normal"))));
+        Assert.All(normals, n => Assert.True(n.Sum(c => c * c) > 0.5, string.Join(",", n)));
     }
 
     [Theory]

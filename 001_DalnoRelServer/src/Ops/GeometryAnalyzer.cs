@@ -846,16 +846,16 @@ public static class GeometryAnalyzer
                     ["count"] = g.Count
                 };
 
-                // A group whose normals cancel out exactly has a zero sum, and unitizing it gives
-                // no usable direction.
+                // A group whose normals cancel out exactly has a zero sum, which cannot be unitized,
+                // so it gets no normal.
                 if (g.SurfaceType == "planar" && g.TotalNormalArea > 0)
                 {
                     var unitNormal = g.NormalSum;
-                    unitNormal.Unitize();
-                    fg["normal"] = new[]
-                    {
-                        Math.Round(unitNormal.X, 3), Math.Round(unitNormal.Y, 3), Math.Round(unitNormal.Z, 3)
-                    };
+                    if (unitNormal.Unitize())
+                        fg["normal"] = new[]
+                        {
+                            Math.Round(unitNormal.X, 3), Math.Round(unitNormal.Y, 3), Math.Round(unitNormal.Z, 3)
+                        };
                 }
 
                 if (g.OpeningCount > 0)
@@ -1748,7 +1748,7 @@ public static class GeometryAnalyzer
         foreach (var kv in top)
         {
             var dir = kv.Value.sum;
-            dir.Unitize();
+            if (!dir.Unitize()) continue;
             var percent = (int)Math.Round(100.0 * kv.Value.area / totalArea);
             // Buckets that round below 1% are left out, so fewer than four entries may be
             // returned.
