@@ -85,7 +85,7 @@ public class MeasureOp : IOp
     /// <summary>
     /// Compute the minimum distance between two geometries.
     /// Uses Brep method when possible for accurate planar surface results.
-    /// Falls back to BoundingBox centers for non-Brep geometry.
+    /// Falls back to alternating closest-point projections for non-Brep geometry.
     /// </summary>
     private static (double distance, Point3d ptA, Point3d ptB) ComputeMinDistance(
         GeometryBase geomA, GeometryBase geomB)
@@ -112,12 +112,16 @@ public class MeasureOp : IOp
             return (ptA.DistanceTo(ptB), ptA, ptB);
         }
 
-        // Fallback: BoundingBox centers (for points, meshes, curves, etc.)
-        var bbA = geomA.GetBoundingBox(true);
-        var bbB = geomB.GetBoundingBox(true);
-        var centerA = bbA.Center;
-        var centerB = bbB.Center;
-        return (centerA.DistanceTo(centerB), centerA, centerB);
+        // Fallback: alternating closest-point projections (for points, meshes, curves, etc.)
+        var pA = FindClosestPointOnGeometry(geomA, geomB.GetBoundingBox(true).Center);
+        var pB = FindClosestPointOnGeometry(geomB, pA);
+        pA = FindClosestPointOnGeometry(geomA, pB);
+        for (int i = 0; i < 3; i++)
+        {
+            pB = FindClosestPointOnGeometry(geomB, pA);
+            pA = FindClosestPointOnGeometry(geomA, pB);
+        }
+        return (pA.DistanceTo(pB), pA, pB);
     }
 
     /// <summary>
