@@ -561,6 +561,7 @@ public sealed class EditOpsTests : OpsTestBase
     [InlineData("annotate", """{"kind":"modify_hatch","ids":["00000000-0000-0000-0000-00000000beef"]}""", "BAD_ARGS", "At least one of")]
     [InlineData("manage_document_text", """{"action":"write","user_text":{"DalnoRel":"x"}}""", "BAD_ARGS", "reserved")]
     [InlineData("manage_cplane", """{"action":"set_three_point","origin":[0,0,0],"x_point":[1,0,0],"y_point":[2,0,0]}""", "BAD_ARGS", "collinear")]
+    [InlineData("orient", """{"type":"three_point","from_pts":[[0,0,0],[1,0,0],[2,0,0]],"to_pts":[[0,0,0],[0,1,0],[1,0,0]],"target":{"ref":"b"}}""", "BAD_ARGS", "collinear")]
     [InlineData("block", """{"action":"insert_instance","definition_name":"Ghost","insertion_point":[0,0,0]}""", "NOT_FOUND", "Ghost")]
     public void Ops_RefuseArgumentsTheyCannotUse(string op, string args, string code, string fragment) =>
         AssertError(Refused(op, args), code, fragment);

@@ -96,6 +96,8 @@ public class OrientOp : IOp
         // and the third point in its xy plane; collinear points give no valid plane.
         var srcPlane = new Plane(fromPts[0], fromPts[1] - fromPts[0], fromPts[2] - fromPts[0]);
         var dstPlane = new Plane(toPts[0], toPts[1] - toPts[0], toPts[2] - toPts[0]);
+        if (!srcPlane.IsValid || !dstPlane.IsValid)
+            throw new ArgumentException("three_point source and destination points must not be collinear");
 
         return Transform.PlaneToPlane(srcPlane, dstPlane);
     }
@@ -165,6 +167,9 @@ public class OrientOp : IOp
 
         // The y axis needs only to lie in the plane; the plane constructor makes it perpendicular
         // to x, so the two axes must not be parallel.
-        return new Plane(origin, x, y);
+        var plane = new Plane(origin, x, y);
+        if (!plane.IsValid)
+            throw new ArgumentException($"Arg '{key}' axes must be non-zero and not parallel");
+        return plane;
     }
 }
