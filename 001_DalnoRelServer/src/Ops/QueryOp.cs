@@ -417,8 +417,11 @@ namespace DalnoRel.Server.Ops
         {
             // An alias maps a friendly name onto the ObjectType text; anything else is compared as
             // given, so "Brep" and "brep" both work. Several aliases such as box and sphere all
-            // select every Brep, not just that shape.
+            // select every Brep and single-face surface, not just that shape.
             var normalized = ObjectTypeAliases.TryGetValue(typeFilter, out var aliased) ? aliased : typeFilter;
+            if (aliased == "Brep" && obj.ObjectType == ObjectType.Surface &&
+                !string.Equals(typeFilter, "polysurface", StringComparison.OrdinalIgnoreCase))
+                return true;
             return string.Equals(obj.ObjectType.ToString(), normalized, StringComparison.OrdinalIgnoreCase);
         }
 
