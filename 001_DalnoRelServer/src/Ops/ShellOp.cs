@@ -146,9 +146,10 @@ namespace DalnoRel.Server.Ops
         }
 
         /// <summary>
-        /// Offsets the solid inward by the thickness and subtracts the result. With removeTop the
-        /// inner body is raised by twice the thickness, so it pokes through the top and the
-        /// difference leaves an open top. For example, thickness 2 raises it by 4.
+        /// Offsets the solid inward by the thickness and subtracts the result. With removeTop a
+        /// copy of the inner body raised by twice the thickness is also subtracted, so it pokes
+        /// through the top and the difference leaves an open top. For example, thickness 2 raises
+        /// the copy by 4.
         /// </summary>
         private static Brep[] ShellViaOffset(Brep outerBrep, double thickness, bool removeTop, double tolerance)
         {
@@ -167,12 +168,15 @@ namespace DalnoRel.Server.Ops
                 if (inner == null || !inner.IsValid)
                     return null;
 
+                var cutters = new List<Brep> { inner };
                 if (removeTop)
                 {
-                    inner.Translate(new Vector3d(0, 0, thickness * 2));
+                    var raised = inner.DuplicateBrep();
+                    raised.Translate(new Vector3d(0, 0, thickness * 2));
+                    cutters.Add(raised);
                 }
 
-                var boolResult = Brep.CreateBooleanDifference(new[] { outerBrep }, new[] { inner }, tolerance);
+                var boolResult = Brep.CreateBooleanDifference(new[] { outerBrep }, cutters, tolerance);
                 return boolResult;
             }
             catch
