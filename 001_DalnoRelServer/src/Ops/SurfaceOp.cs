@@ -155,8 +155,8 @@ namespace DalnoRel.Server.Ops
                     Error = new ErrorInfo { Code = "BAD_ARGS", Message = "Sweep1 requires at least 1 profile curve" }
                 };
 
-            // Sweep1 first moves each profile onto the rail start, so profiles drawn anywhere in
-            // the model still sweep from the rail.
+            // Sweep1 first moves each profile onto the rail (its start, or the nearest rail station
+            // when there are several profiles), so profiles drawn anywhere still sweep from the rail.
             var reposProfiles = RepositionProfilesToRail(rail, profiles);
 
             var results = Brep.CreateFromSweep(rail, reposProfiles, closed, tolerance);
@@ -244,17 +244,20 @@ namespace DalnoRel.Server.Ops
 
         /// <summary>
         /// Maps each profile's own plane, centred on its bounding box, onto the rail's
-        /// perpendicular frame at the start parameter. This centres the profile on the rail start.
+        /// perpendicular frame at the start parameter, or with several profiles at the rail
+        /// parameter nearest each profile's centre.
         /// Copies are moved, so the document curves stay unchanged.
         /// </summary>
         private static List<Curve> RepositionProfilesToRail(Curve rail, List<Curve> profiles)
         {
-            rail.PerpendicularFrameAt(rail.Domain.T0, out Plane railFrame);
-
             var repos = new List<Curve>(profiles.Count);
             foreach (var profile in profiles)
             {
                 Plane profilePlane = GetProfilePlane(profile);
+                double t = rail.Domain.T0;
+                if (profiles.Count > 1 && rail.ClosestPoint(profilePlane.Origin, out double tc))
+                    t = tc;
+                rail.PerpendicularFrameAt(t, out Plane railFrame);
                 var xform = Transform.PlaneToPlane(profilePlane, railFrame);
                 var dup = profile.DuplicateCurve();
                 dup.Transform(xform);

@@ -203,7 +203,7 @@ namespace DalnoRel.Server.Ops
             if (profiles.Count == 0)
                 return new OpResult { Ok = false, Error = new ErrorInfo { Code = "BAD_ARGS", Message = "Sweep1 requires at least 1 profile curve" } };
 
-            // Reposition profiles to start at rail start
+            // Reposition profiles onto the rail: its start, or with several profiles each one's nearest station
             var repositionedProfiles = RepositionProfilesToRail(rail, profiles);
 
             var breps = Brep.CreateFromSweep(rail, repositionedProfiles, closed, tolerance);
