@@ -12,7 +12,7 @@ namespace DalnoRel.Server.Ops
     /// - insertion_point: world translation vector
     /// - rotation_degrees: rotation around Z axis in degrees (extracted from X component)
     /// - scale: per-axis scale factors
-    /// - transform_exact: false when the linear part has shear
+    /// - transform_exact: false when the linear part has shear or rotation about X or Y
     /// - is_mirrored: true when determinant is negative (mirroring)
     /// </summary>
     public static class TransformHelper
@@ -46,7 +46,7 @@ namespace DalnoRel.Server.Ops
             bool isMirrored = det < 0;
 
             // Exactness: can this transform be represented by ObservableTransformOp
-            // without losing fidelity? Requirement: no shear (orthogonal columns).
+            // without losing fidelity? Requirement: no shear (orthogonal columns) and no tilt.
             bool exact = ComputeExactness(xf, sx, sy, sz);
 
             var result = new Dictionary<string, object>
@@ -153,7 +153,7 @@ namespace DalnoRel.Server.Ops
 
         /// <summary>
         /// Check if transform is exactly representable by ObservableTransformOp.
-        /// Requires: orthogonal columns (no shear).
+        /// Requires: orthogonal columns (no shear) and no rotation about X or Y.
         /// </summary>
         private static bool ComputeExactness(Transform xf, double sx, double sy, double sz)
         {
@@ -178,7 +178,13 @@ namespace DalnoRel.Server.Ops
             const double eps = 0.01;
             bool noShear = Math.Abs(dotXY) < eps && Math.Abs(dotXZ) < eps && Math.Abs(dotYZ) < eps;
 
-            return noShear;
+            // Only a rotation about Z is carried by rotation_degrees, so the X and Y columns must
+            // stay in the XY plane and the Z column must stay on the Z axis.
+            bool noTilt = (sx == 0 || Math.Abs(xf.M20) / sx < eps)
+                       && (sy == 0 || Math.Abs(xf.M21) / sy < eps)
+                       && (sz == 0 || (Math.Abs(xf.M02) / sz < eps && Math.Abs(xf.M12) / sz < eps));
+
+            return noShear && noTilt;
         }
     }
 }
