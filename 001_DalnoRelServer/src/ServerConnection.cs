@@ -331,8 +331,9 @@ public class ServerConnection : IDisposable
         }
         catch (OperationCanceledException)
         {
-            // Shutdown, Stop() or connect timeout
-            return;
+            // Shutdown or Stop() end here; a connect timeout goes on to raise Disconnected
+            if (ct.IsCancellationRequested) return;
+            Log.Warn("Connection timed out");
         }
         catch (HandshakeRejectedException ex)
         {
