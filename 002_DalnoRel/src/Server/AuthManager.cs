@@ -55,6 +55,10 @@ internal sealed class AuthManager : IDisposable
     /// <summary>Set when InitializeAsync found a stored refresh token to restore.</summary>
     private bool _restoreFoundStoredToken;
 
+    /// <summary>Bumped by Logout so a refresh started earlier does not commit its tokens.</summary>
+    private int _sessionGeneration;
+    private readonly object _sessionLock = new();
+
     public AuthState   State   { get; private set; } = AuthState.NotAuthenticated;
     public UserProfile? Profile { get; private set; }
 
@@ -296,7 +300,11 @@ internal sealed class AuthManager : IDisposable
         _loopbackLogin.Cancel();
         // The local session is cleared before the state event fires, so listeners never see
         // NotAuthenticated with token material still present.
-        ClearSession();
+        lock (_sessionLock)
+        {
+            _sessionGeneration++;
+            ClearSession();
+        }
         SetState(AuthState.NotAuthenticated);
 
         // Revoke session at IdP (fire and forget)
@@ -324,6 +332,7 @@ internal sealed class AuthManager : IDisposable
     /// </summary>
     private async Task<TokenRefreshOutcome> RefreshAccessToken(string refreshToken, CancellationToken ct)
     {
+        var generation = Volatile.Read(ref _sessionGeneration);
         try
         {
             var tokenUrl = $"{Config.AuthBaseUrl}/oauth/token";
@@ -348,7 +357,16 @@ internal sealed class AuthManager : IDisposable
             }
 
             var json  = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-            return ApplyRefreshedToken(ParseTokenResponse(json));
+            var parsed = ParseTokenResponse(json);
+            lock (_sessionLock)
+            {
+                // A logout during the request wins; its tokens are not committed.
+                if (_sessionGeneration != generation)
+                {
+                    return TokenRefreshOutcome.TransientFailure;
+                }
+                return ApplyRefreshedToken(parsed);
+            }
         }
         catch (Exception ex)
         {
