@@ -62,7 +62,7 @@ internal static class OpExecutorIds
         {
             var r = results[i];
             if (isReadOnlyOp(r.Op)) continue;
-            foreach (var id in GatherOpIds(r))
+            foreach (var id in Enumerable.Reverse(GatherOpIds(r)))
             {
                 if (consumed.Contains(id)) continue;
                 if (!seen.Add(id)) continue; // already collected
