@@ -79,7 +79,7 @@ public class HatchPattern : ModelComponent
         public static HatchPattern Hatch1 => new("Hatch1");
         public static HatchPattern Hatch2 => new("Hatch2");
         public static HatchPattern Hatch3 => new("Hatch3");
-        public static HatchPattern Dash => new("Dash");
+        public static HatchPattern HatchDash => new("Dash");
         public static HatchPattern Grid => new("Grid");
         public static HatchPattern Grid60 => new("Grid60");
         public static HatchPattern Plus => new("Plus");

@@ -22,7 +22,7 @@ namespace DalnoRel.Server.Ops
             HatchPattern.Defaults.Hatch1,
             HatchPattern.Defaults.Hatch2,
             HatchPattern.Defaults.Hatch3,
-            HatchPattern.Defaults.Dash,
+            HatchPattern.Defaults.HatchDash,
             HatchPattern.Defaults.Grid,
             HatchPattern.Defaults.Grid60,
             HatchPattern.Defaults.Plus,
