@@ -420,6 +420,9 @@ namespace DalnoRel.Server.Ops
             var instanceIds = ArgHelper.ResolveTarget(args, refs);
             var explodeNested = ArgHelper.GetOptionalBool(args, "explode_nested", false);
 
+            // Validate every id up front, before anything is exploded.
+            foreach (var targetId in instanceIds) RequireInstance(doc, targetId);
+
             var createdIds = new List<string>();
             var consumedIds = new List<string>();
             foreach (var targetId in instanceIds)
@@ -432,9 +435,13 @@ namespace DalnoRel.Server.Ops
                 // this target.
                 if (pieces is null || pieces.Length == 0)
                 {
+                    // Instances exploded before this target are already gone, so their refs are stale.
+                    refs.RemoveIds(consumedIds.Select(Guid.Parse).ToList());
                     return new Models.OpResult
                     {
                         Ok = false,
+                        CreatedIds = createdIds,
+                        ConsumedIds = consumedIds,
                         Error = new Models.ErrorInfo { Code = "OP_FAILED", Message = $"Failed to explode instance {targetId}" }
                     };
                 }
