@@ -59,8 +59,13 @@ namespace DalnoRel.Server.Ops
             // earlier.
             var timestamp = DateTime.Now.ToString("HHmmss_fff");
             var extension = SniffExtension(bytes);
-            // `viewName` is used as given inside the file name.
-            var filename = $"capture_{timestamp}_{viewName}.{extension}";
+            // Characters not allowed in a file name, including path separators, are replaced in
+            // `viewName` before it is used inside the file name.
+            var safeName = viewName ?? string.Empty;
+            foreach (var c in Path.GetInvalidFileNameChars())
+                safeName = safeName.Replace(c, '_');
+            safeName = safeName.Replace('/', '_').Replace('\\', '_');
+            var filename = $"capture_{timestamp}_{safeName}.{extension}";
             var filepath = Path.Combine(dir, filename);
             File.WriteAllBytes(filepath, bytes);
             return filepath;
