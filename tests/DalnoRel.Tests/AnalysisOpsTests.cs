@@ -379,6 +379,14 @@ public sealed class AnalysisOpsTests : OpsTestBase
     }
 
     [Fact]
+    public void Capture_counts_a_flat_highlighted_object_as_visible()
+    {
+        var line = Ids(Ok(Op("create_primitive", """{"type":"line","from":[0,0,0],"to":[4,0,0]}""")), 0)[0];
+        var data = Data(Ok(Op("capture_viewport", $$"""{"mode":"user_view","highlight_ids":["{{line}}"]}""")), 0);
+        Assert.Equal(line, data.GetProperty("visible_highlighted_ids")[0].GetString());
+    }
+
+    [Fact]
     public void Zoom_extents_and_a_top_capture_look_straight_down_on_the_box()
     {
         var a = Box(0);

@@ -503,14 +503,14 @@ public partial class CaptureViewportOp : IOp
     }
 
     /// <summary>
-    /// The comparisons are strict, so boxes that only touch on a face, edge or corner do not count
-    /// as overlapping. A flat object lying exactly on the framed box's boundary plane is excluded.
+    /// The comparisons are inclusive, so boxes that touch on a face, edge or corner count as
+    /// overlapping. A flat object lying exactly on the framed box's boundary plane is included.
     /// </summary>
     private static bool BboxOverlaps(BoundingBox a, BoundingBox b)
     {
-        return a.Min.X < b.Max.X && a.Max.X > b.Min.X &&
-               a.Min.Y < b.Max.Y && a.Max.Y > b.Min.Y &&
-               a.Min.Z < b.Max.Z && a.Max.Z > b.Min.Z;
+        return a.Min.X <= b.Max.X && a.Max.X >= b.Min.X &&
+               a.Min.Y <= b.Max.Y && a.Max.Y >= b.Min.Y &&
+               a.Min.Z <= b.Max.Z && a.Max.Z >= b.Min.Z;
     }
 }
 
