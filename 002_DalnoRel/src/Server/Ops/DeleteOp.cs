@@ -18,25 +18,30 @@ namespace DalnoRel.Server.Ops
             // registry in the same call.
             var deleted = new List<string>();
             var skipped = new List<string>();
+            var removedIds = new List<Guid>();
             foreach (Guid id in targetIds)
             {
                 // Ids missing from the document are reported instead of failing the call.
                 if (doc.Objects.FindId(id) is null)
                 {
                     skipped.Add(id.ToString());
+                    removedIds.Add(id);
                     continue;
                 }
                 // A failed delete returns at once; objects deleted earlier in the loop stay
-                // deleted and refs.RemoveIds is not reached.
+                // deleted, leave the registry and are reported as consumed ids.
                 if (!doc.Objects.Delete(id, true))
                 {
+                    refs.RemoveIds(removedIds);
                     return new OpResult
                     {
                         Ok = false,
+                        ConsumedIds = deleted,
                         Error = new ErrorInfo { Code = "OP_FAILED", Message = $"Failed to delete object {id}" }
                     };
                 }
                 deleted.Add(id.ToString());
+                removedIds.Add(id);
             }
 
             // All target ids leave the registry, including skipped ones, since they no longer
