@@ -458,7 +458,7 @@ internal static class DiscoverPipeline
             // copy needed because the call doesn't mutate.
             if (gated[seedIdx].Obj.Geometry is not Curve curve) continue;
             using var x = Intersection.CurveSelf(curve, tolerance);
-            builder.AddSelfIntersection(gated[seedIdx].Id, x.Count > 0);
+            builder.AddSelfIntersection(gated[seedIdx].Id, x is not null && x.Count > 0);
         }
     }
 
