@@ -73,6 +73,25 @@ public static class OpeningDetector
         face.ClosestPoint(openingCenter, out var cpU, out var cpV);
         var normal = face.NormalAt(cpU, cpV);
 
+        // The extent is measured in a plane through the loop centre that faces along the normal.
+        if (normal.IsValid)
+        {
+            var facePlane = new Plane(openingCenter, normal);
+            var planeBbox = BoundingBox.Empty;
+            foreach (var trim in loop.Trims)
+            {
+                if (trim.Edge?.EdgeCurve is { } edgeCurve)
+                {
+                    planeBbox.Union(edgeCurve.GetBoundingBox(facePlane));
+                }
+            }
+
+            if (planeBbox.IsValid)
+            {
+                trimExtent = planeBbox.Diagonal;
+            }
+        }
+
         // The two largest absolute extents become the size, so a loop on a face of any orientation
         // reports its width and height and drops the near-zero depth.
         var sorted = GeometryHelper.SortedAbsDescending(
