@@ -284,6 +284,10 @@ namespace DalnoRel.Server.Ops
                 // Get profile's current plane
                 var profilePlane = GetProfilePlane(profile);
 
+                // With several profiles, each one keeps its own place along the rail
+                if (profiles.Count > 1 && rail.ClosestPoint(profilePlane.Origin, out double railT))
+                    rail.PerpendicularFrameAt(railT, out railPlane);
+
                 // Transform profile from its plane to the rail's plane
                 var xform = Transform.PlaneToPlane(profilePlane, railPlane);
                 var dup = profile.DuplicateCurve();
