@@ -16,6 +16,7 @@ public sealed class EditOpsTests : OpsTestBase
     [InlineData("""{"type":"line","from":[0,0,0],"to":[3,4,0]}""", 0, 0, 0, 3, 4, 0)]
     [InlineData("""{"type":"polyline","points":[[0,0,0],[2,0,0],[2,3,1]]}""", 0, 0, 0, 2, 3, 1)]
     [InlineData("""{"type":"circle","center":[1,1,0],"normal":[0,0,1],"radius":2}""", -1, -1, 0, 3, 3, 0)]
+    [InlineData("""{"type":"circle","center":[0,0,0],"normal":[1,1,0],"radius":2}""", -1.414, -1.414, -2, 1.414, 1.414, 2)]
     [InlineData("""{"type":"arc","center":[0,0,0],"plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"radius":2,"start_angle":90,"end_angle":180}""", -2, 0, 0, 0, 2, 0)]
     [InlineData("""{"type":"ellipse","center":[0,0,0],"plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"radius_x":3,"radius_y":1}""", -3, -1, 0, 3, 1, 0)]
     [InlineData("""{"type":"rectangle","origin":[0,0,0],"plane":{"x_axis":[1,0,0],"y_axis":[0,1,0]},"width":4,"height":2,"anchor":"center"}""", -2, -1, 0, 2, 1, 0)]

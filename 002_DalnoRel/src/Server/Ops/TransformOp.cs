@@ -62,7 +62,8 @@ namespace DalnoRel.Server.Ops
             // FrameFromDirection never gets close to zero length. For a normal of (1,0,0) the dot
             // is 1, so world Y is used.
             var seed = Math.Abs(normal * Vector3d.XAxis) > 0.9 ? Vector3d.YAxis : Vector3d.XAxis;
-            return FrameFromDirection(origin, seed, normal);
+            var seedInPlane = Vector3d.CrossProduct(Vector3d.CrossProduct(normal, seed), normal);
+            return FrameFromDirection(origin, seedInPlane, normal);
         }
 
         // The general form: X from `direction` (placement direction), Y from `up` × X — so the roll around the direction is pinned by `up`.
