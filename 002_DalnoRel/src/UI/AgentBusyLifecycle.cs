@@ -106,10 +106,11 @@ public sealed class AgentBusyLifecycle
     public string Begin()
     {
         var waitId = Guid.NewGuid().ToString();
-        // While still busy the new id is returned but never stored as the open wait, so a terminal
-        // signal carrying it counts as stale against the older id.
-        if (_busy)
+        // While a previous wait is still open the new id is returned but never stored as the open
+        // wait, so a terminal signal carrying it counts as stale against the older id.
+        if (_openWaitId is not null)
         {
+            _busy = true;
             // Stop cleared busy before the previous resolver finally ran. Keep that previous
             // id and resolver; only extend busy protection to this overlapping send. No fresh
             // run reset, no second busy-off.
