@@ -133,7 +133,10 @@ namespace DalnoRel.UI
                 {
                     bitmap.Save(ms, ImageFormat.Png);
                     ms.Position = 0;
-                    original = new System.Drawing.Bitmap(ms);
+                    using (var decoded = new System.Drawing.Bitmap(ms))
+                    {
+                        original = new System.Drawing.Bitmap(decoded);
+                    }
                 }
 
                 EncodeInBackground(() =>
