@@ -28,12 +28,25 @@ namespace DalnoRel.UI
                 }
             }
 
-            // Escaped quotes without outer quotes are unescaped by hand; quotes go first, then
-            // backslashes.
-            if (raw.Contains("\\\""))
+            // Escaped quotes without outer quotes are unescaped by hand when the text is not
+            // already valid JSON; quotes go first, then backslashes.
+            if (raw.Contains("\\\"") && !IsValidJson(raw))
                 return raw.Replace("\\\"", "\"").Replace("\\\\", "\\");
 
             return raw;
+        }
+
+        private static bool IsValidJson(string text)
+        {
+            try
+            {
+                using var doc = JsonDocument.Parse(text);
+                return true;
+            }
+            catch (JsonException)
+            {
+                return false;
+            }
         }
     }
 }
