@@ -303,6 +303,7 @@ internal sealed class SettingsTab : IDisposable
         _suppressAutoApproveEvent = true;
         _autoApproveCheckBox.Checked = group.Values.AutoApproveTools;
         _suppressAutoApproveEvent = false;
+        _autoApproveCheckBox.Enabled = true;
         _autoApproveStatus.Visible = false;
     }
 
