@@ -451,7 +451,7 @@ body{margin:0;height:100vh;display:flex;flex-direction:column;align-items:center
                 // type.
                 var kindVal = Convert.ToInt32(permKind, CultureInfo.InvariantCulture);
                 // Microphone only; other permission kinds keep WebView2's default handling.
-                if (kindVal != 2 /* COREWEBVIEW2_PERMISSION_KIND_MICROPHONE */) return;
+                if (kindVal != 1 /* COREWEBVIEW2_PERMISSION_KIND_MICROPHONE */) return;
                 var stateProp = args.GetType().GetProperty("State");
                 // Enum value 1 is written into State; the microphone grant depends on it meaning
                 // Allow. Handled is set so that WebView2 does not show its own prompt.

@@ -173,7 +173,7 @@ public sealed class CoreWebView2
 /// <summary>How a mapped folder may be reached; the plug-in maps with the first kind.</summary>
 public enum HostResourceAccessKind { Deny }
 
-public enum PermissionKind { Unknown = 0, Microphone = 2 }
+public enum PermissionKind { Unknown = 0, Microphone = 1 }
 
 public enum PermissionState { Default, Allow, Deny }
 
