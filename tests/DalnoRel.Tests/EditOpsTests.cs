@@ -317,6 +317,8 @@ public sealed class EditOpsTests : OpsTestBase
         Assert.False(a.Visible);
         Assert.Equal("v", a.GetUserString("k"));
         Assert.Equal(1, Data(r, 1).GetProperty("user_text_keys_changed").GetInt32());
+        // The box is new in this batch, so its summary carries its geometry, not metadata only.
+        Assert.False(r.GetProperty("object_summaries")[0].TryGetProperty("metadata_only", out _));
     }
 
     // ---- manage_layers, block ----

@@ -348,7 +348,8 @@ public partial class OpExecutor
         {
             // Ids touched only by set_attributes are marked attributes-only, so finalize sends a
             // metadata update rather than a full summary.
-            foreach (var id in result.ModifiedIds) ctx.AttributesOnlyIds.Add(id);
+            foreach (var id in result.ModifiedIds)
+                if (!WasGeometryTouchedInBatch(ctx.Results, id)) ctx.AttributesOnlyIds.Add(id);
         }
         else if (!ReadOnlyOps.Contains(opReq.Op))
         {
@@ -357,6 +358,12 @@ public partial class OpExecutor
             foreach (var id in result.ModifiedIds) ctx.AttributesOnlyIds.Remove(id);
         }
     }
+
+    /// <summary>True if an earlier op of the batch, other than set_attributes, created or changed the id.</summary>
+    private static bool WasGeometryTouchedInBatch(List<OpResult> results, string id) =>
+        results.Any(r => !ReadOnlyOps.Contains(r.Op) && !string.Equals(r.Op, "set_attributes", StringComparison.OrdinalIgnoreCase)
+            && ((r.CreatedIds?.Contains(id, StringComparer.OrdinalIgnoreCase) ?? false)
+                || (r.ModifiedIds?.Contains(id, StringComparer.OrdinalIgnoreCase) ?? false)));
 
     internal static bool IsOrientationChangingOp(OpRequest opReq)
     {
