@@ -736,20 +736,21 @@ public class QueryOp : IOp
         return lookup;
     }
 
-    /// <summary>Friendly type names map to the Rhino object types they cover.</summary>
+    /// <summary>Friendly type names map to the Rhino object types they cover; a single-face Brep
+    /// is a Surface object.</summary>
     private static readonly Dictionary<string, string[]> ObjectTypeAliases = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["box"] = new[] { "Brep" },
-        ["sphere"] = new[] { "Brep" },
-        ["cone"] = new[] { "Brep" },
-        ["cylinder"] = new[] { "Brep" },
-        ["torus"] = new[] { "Brep" },
-        ["solid"] = new[] { "Brep" },
+        ["box"] = new[] { "Brep", "Surface" },
+        ["sphere"] = new[] { "Brep", "Surface" },
+        ["cone"] = new[] { "Brep", "Surface" },
+        ["cylinder"] = new[] { "Brep", "Surface" },
+        ["torus"] = new[] { "Brep", "Surface" },
+        ["solid"] = new[] { "Brep", "Surface" },
         ["polysurface"] = new[] { "Brep" },
         ["curve"] = new[] { "Curve" },
         ["mesh"] = new[] { "Mesh" },
         ["point"] = new[] { "Point" },
-        ["surface"] = new[] { "Brep" },
+        ["surface"] = new[] { "Brep", "Surface" },
         ["instance_reference"] = new[] { "InstanceReference" },
         ["block"] = new[] { "InstanceReference" },
         ["block_instance"] = new[] { "InstanceReference" },
