@@ -374,6 +374,16 @@ public sealed class EditOpsTests : OpsTestBase
     }
 
     [Fact]
+    public void Block_InstanceTurnedOntoItsSide_IsNotReportedExact()
+    {
+        var r = Ok(Op("create_primitive", UnitBox, "b"),
+            Op("block", """{"action":"create_definition","definition_name":"Post","base_point":[0,0,0],"target":{"ref":"b"}}"""),
+            Op("block", """{"action":"insert_instance","definition_name":"Post","insertion_point":[0,0,0],"normal":[1,0,0]}"""));
+        // rotation_degrees carries only the turn about Z, so this tilt cannot be replayed from it.
+        Assert.Contains("\"instance_transform_exact\":false", r.GetProperty("object_summaries").ToString().Replace(" ", ""));
+    }
+
+    [Fact]
     public void Block_RenameUpdateReplaceAndDelete()
     {
         var r = Ok(Op("create_primitive", UnitBox, "b"),

@@ -167,7 +167,8 @@ namespace DalnoRel.Server.Ops
                 return WireNumeric.RoundComponents(fallbackX, fallbackY, fallbackZ, 4);
             }
 
-            // The axes count as orthogonal when every normalized dot product is below 0.01. If DecomposeAffine fails entirely we treat it as inexact.
+            // Exact when the axes are orthogonal (every normalized dot product below 0.01) and not tilted out of
+            // the XY plane. If DecomposeAffine fails entirely we treat it as inexact.
             private static bool ComputeExactness(Transform xf, double scaleX, double scaleY, double scaleZ)
             {
                 if (!xf.DecomposeAffine(out _, out _))
@@ -186,9 +187,15 @@ namespace DalnoRel.Server.Ops
                     ? (xf.M01 * xf.M02 + xf.M11 * xf.M12 + xf.M21 * xf.M22) / (scaleY * scaleZ)
                     : 0.0;
 
+                // Only a rotation about Z is carried by rotation_degrees, so the X and Y columns must
+                // stay in the XY plane and the Z column on the Z axis.
+                bool noTilt = (scaleX == 0 || Math.Abs(xf.M20) / scaleX < 0.01)
+                    && (scaleY == 0 || Math.Abs(xf.M21) / scaleY < 0.01)
+                    && (scaleZ == 0 || (Math.Abs(xf.M02) / scaleZ < 0.01 && Math.Abs(xf.M12) / scaleZ < 0.01));
+
                 // The limit is 0.01 on a cosine, so up to about 0.57° away from square still
                 // counts as exact.
-                return Math.Abs(dot01) < 0.01 && Math.Abs(dot02) < 0.01 && Math.Abs(dot12) < 0.01;
+                return Math.Abs(dot01) < 0.01 && Math.Abs(dot02) < 0.01 && Math.Abs(dot12) < 0.01 && noTilt;
             }
 
     }
