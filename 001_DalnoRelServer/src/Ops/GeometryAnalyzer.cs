@@ -445,8 +445,16 @@ public static class GeometryAnalyzer
                 // is perpendicular to the wall regardless of building orientation
                 face.ClosestPoint(center, out var u, out var v);
                 var hostNormal = face.NormalAt(u, v);
-                // Reported size is the two largest world-axis spans of the opening box, largest
-                // first; a wall not aligned with X or Y inflates them.
+                // Reported size is the two largest spans of the opening, largest first, measured in
+                // a plane through its centre that faces along the host normal.
+                if (hostNormal.IsValid)
+                {
+                    var facePlane = new Plane(center, hostNormal);
+                    var planeBbox = BoundingBox.Empty;
+                    foreach (var trim in loop.Trims)
+                        if (trim.Edge?.EdgeCurve is { } edgeCurve) planeBbox.Union(edgeCurve.GetBoundingBox(facePlane));
+                    if (planeBbox.IsValid) diag = planeBbox.Diagonal;
+                }
                 var size = SortedAbsDescending(diag.X, diag.Y, diag.Z);
 
                 var entry = new Dictionary<string, object>
