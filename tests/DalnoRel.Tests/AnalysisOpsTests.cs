@@ -354,6 +354,16 @@ public sealed class AnalysisOpsTests : OpsTestBase
     }
 
     [Fact]
+    public void Collision_checks_a_curve_that_does_not_cross_itself()
+    {
+        var line = Ids(Ok(Op("create_primitive", """{"type":"line","from":[0,0,0],"to":[1,0,0]}""")), 0)[0];
+        var r = Ok(Op("collision", $$"""{"type":"discover","seed_ids":["{{line}}"],"timeout_ms":5000,"per_pair_budget_ms":2000,"max_pairs":10}"""),
+            Op("collision", $$"""{"type":"self","targets":[{{Target(line)}}]}"""));
+        Assert.Contains("\"self_intersects\":false", Data(r, 0).ToString().Replace(" ", ""));
+        Assert.Equal("clear", Data(r, 1).GetProperty("results")[0].GetProperty("status").GetString());
+    }
+
+    [Fact]
     public void Collision_discover_reports_bad_seeds_as_a_failed_op_without_ending_the_batch()
     {
         var r = Run(Op("collision", """{"type":"discover","seed_ids":["nope"],"timeout_ms":5000,"per_pair_budget_ms":2000,"max_pairs":10}"""),

@@ -264,7 +264,9 @@ namespace Rhino.Geometry.Intersect
         }
         public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance) =>
             new(Crossings(curveA, curveB, tolerance, false));
-        public static CurveIntersections CurveSelf(Curve curve, double tolerance) => new(Crossings(curve, curve, tolerance, true));
+        /// <summary>Null when the curve does not cross itself, as Rhino answers.</summary>
+        public static CurveIntersections? CurveSelf(Curve curve, double tolerance) =>
+            Crossings(curve, curve, tolerance, true) is { Count: > 0 } events ? new(events) : null;
     }
 
     public class RTreeEventArgs : EventArgs

@@ -254,13 +254,13 @@ public class CollisionOp : IOp
             }
 
             // The intersection collection is disposed at the end of each loop iteration. Only its
-            // count is kept.
+            // count is kept; a curve that does not cross itself gets no collection.
             using var intersections =
                 Intersection.CurveSelf(curve, tolerance);
 
             results.Add(
                 CollisionShaping.SelfCheckedRow(
-                    id.ToString(), intersections.Count));
+                    id.ToString(), intersections?.Count ?? 0));
         }
 
         return new OpResult
