@@ -427,10 +427,10 @@ public class CaptureViewportOp : IOp
 
     private static bool BboxOverlaps(BoundingBox a, BoundingBox b)
     {
-        // Strict comparisons mean boxes that only touch at a face do not count as overlapping.
-        return a.Min.X < b.Max.X && a.Max.X > b.Min.X &&
-               a.Min.Y < b.Max.Y && a.Max.Y > b.Min.Y &&
-               a.Min.Z < b.Max.Z && a.Max.Z > b.Min.Z;
+        // Inclusive comparisons, so boxes that touch at a face, and a flat object, count as overlapping.
+        return a.Min.X <= b.Max.X && a.Max.X >= b.Min.X &&
+               a.Min.Y <= b.Max.Y && a.Max.Y >= b.Min.Y &&
+               a.Min.Z <= b.Max.Z && a.Max.Z >= b.Min.Z;
     }
 
     /// <summary>

@@ -22,13 +22,18 @@ public class DeleteOp : IOp
                 skipped.Add(id.ToString());
                 continue;
             }
-            // A failed delete stops at once, leaving objects earlier in the list already deleted.
+            // A failed delete stops at once; objects earlier in the list stay deleted, leave the
+            // reference store and are reported.
             if (!doc.Objects.Delete(id, true))
+            {
+                refs.RemoveIds(deleted.Select(Guid.Parse));
                 return new OpResult
                 {
                     Ok = false,
+                    ModifiedIds = deleted,
                     Error = new ErrorInfo { Code = "OP_FAILED", Message = $"Failed to delete object {id}" }
                 };
+            }
             deleted.Add(id.ToString());
         }
 
