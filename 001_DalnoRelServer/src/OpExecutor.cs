@@ -342,7 +342,8 @@ public class OpExecutor
             if (r.ModifiedIds != null) candidates.AddRange(r.ModifiedIds);
             if (r.CreatedIds != null) candidates.AddRange(r.CreatedIds);
 
-            foreach (var id in candidates)
+            // Each op's own ids are walked backwards too, so AddFirst keeps their order.
+            foreach (var id in Enumerable.Reverse(candidates))
             {
                 // An id consumed by any op in the batch is dropped even if it was created or
                 // modified earlier, because it no longer exists as a separate object.
