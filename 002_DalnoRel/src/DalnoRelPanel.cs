@@ -774,7 +774,7 @@ namespace DalnoRel
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null) return;
 
-            // Rhino model calls stay on this thread; the payload assembly is neutral and runs off it (coding-standards §12.4).
+            // Rhino model calls stay on this thread; the payload assembly is neutral and runs off it.
             int currentLayerIndex = doc.Layers.CurrentLayerIndex;
             var layerSnapshots = doc.Layers
                 .Where(l => !l.IsDeleted)

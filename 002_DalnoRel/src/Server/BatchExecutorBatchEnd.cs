@@ -8,8 +8,7 @@ namespace DalnoRel.Server;
 /// <summary>
 /// The end-of-batch steps of a graceful batch. Disposing the cycle snapshot and invoking
 /// <c>OnBatchTerminated</c> both run arbitrary code. A disposal failure is logged, never
-/// rethrown, so it cannot mask the batch's terminal status (plugin master plan §Undo atomicity
-/// matrix).
+/// rethrown, so it cannot mask the batch's terminal status.
 /// </summary>
 internal static class BatchExecutorBatchEnd
 {
@@ -53,8 +52,7 @@ internal static class BatchExecutorBatchEnd
     }
 
     /// <summary>
-    /// Checks the agent callback scope at batch end, then raises the batch-terminal callback
-    /// (plugin master plan §Asynchronous execution).
+    /// Checks the agent callback scope at batch end, then raises the batch-terminal callback.
     /// </summary>
     internal static void CheckScopeThenRaise(
         IAgentCallbackScope scope,
@@ -71,7 +69,7 @@ internal static class BatchExecutorBatchEnd
 
     /// <summary>
     /// Runs <see cref="CheckScopeThenRaise"/> only once <paramref name="drained"/> has completed,
-    /// synchronously on the completing thread (plugin master plan §Asynchronous execution).
+    /// synchronously on the completing thread.
     /// </summary>
     internal static Task CheckScopeThenRaiseAfter(
         Task drained,

@@ -6,17 +6,16 @@ namespace DalnoRel.Server;
 
 /// <summary>
 /// Closing the undo record runs arbitrary code, and a failure or timeout there must never change
-/// the batch's terminal status or turn graceful termination into emergency termination
-/// (plugin master plan §Undo atomicity matrix).
+/// the batch's terminal status or turn graceful termination into emergency termination.
 /// </summary>
 internal static class BatchExecutorUndoClose
 {
     /// <summary>
-    /// Closes the undo record behind a finite wait (plugin master plan §Asynchronous execution).
+    /// Closes the undo record behind a finite wait.
     ///
     /// When the timeout fires before the close finishes, the close is handed to
     /// <paramref name="onAbandoned"/> and UNDO_RECORD_CLOSE_TIMED_OUT recorded; late faults are
-    /// logged rather than rethrown (plugin master plan §Graceful plugin termination). Returns the
+    /// logged rather than rethrown. Returns the
     /// close result if it completed; otherwise, and on error, Failed for a non-successful batch
     /// and null for a successful one.
     /// </summary>

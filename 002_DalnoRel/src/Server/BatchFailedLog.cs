@@ -5,7 +5,7 @@ namespace DalnoRel.Server;
 
 /// <summary>
 /// Builds the structured BATCH_FAILED fields: op name, 0-based index, and the resolved typed error
-/// code, so bug reports are diagnosable from the log alone (plugin master plan §Observability).
+/// code, so bug reports are diagnosable from the log alone.
 /// Op names resolve from the request's ops, not a positional registry lookup.
 /// </summary>
 internal static class BatchFailedLog
@@ -22,7 +22,7 @@ internal static class BatchFailedLog
         requested.Select(name => (name == null ? null : registeredName(name)) ?? UnknownOp).ToList();
 
     /// <summary>
-    /// Full detail always (plugin master plan §Observability, refined by REF1-8): op_index,
+    /// Full detail always: op_index,
     /// error code and phase always; op only when an op index is given, resolved through opNames
     /// with "unknown" for out-of-range entries.
     /// </summary>

@@ -4,23 +4,21 @@ using DalnoRel.Server.Models;
 
 namespace DalnoRel.Server;
 
-/// <summary>Rhino-free object and layer counts of a document (plugin master plan §Undo atomicity matrix).</summary>
+/// <summary>Rhino-free object and layer counts of a document.</summary>
 public readonly record struct DocumentFingerprint(int ObjectCount, int LayerCount);
 
 /// <summary>
-/// Terminal-status-to-rollback mapping, expressed without Rhino so the matrix is unit-testable
-/// (plugin master plan §Undo atomicity matrix).
+/// Terminal-status-to-rollback mapping, expressed without Rhino so the matrix is unit-testable.
 /// </summary>
 public static class BatchRollbackPolicy
 {
     /// <summary>Only the op-failure and finalize-failure terminals may roll back their open undo
-    /// record (plugin master plan §Undo atomicity matrix).</summary>
+    /// record.</summary>
     public static bool CanRollBack(BatchTerminalStatus terminal) => terminal
         is BatchTerminalStatus.OpFailure
         or BatchTerminalStatus.FinalizeFailure;
 
-    /// <summary>How the open undo record closed, for the terminal error's rollback_status
-    /// (plugin master plan §Undo atomicity matrix).</summary>
+    /// <summary>How the open undo record closed, for the terminal error's rollback_status.</summary>
     public static BatchRollbackStatus Classify(
         BatchTerminalStatus terminal,
         bool hasUndoRecord,
@@ -29,8 +27,7 @@ public static class BatchRollbackPolicy
     {
         BatchTerminalStatus.OpFailure or BatchTerminalStatus.FinalizeFailure
             when !documentTouched && !keptOutOfRecordAssets =>
-            // Nothing was recorded and nothing was kept, so no rollback is needed
-            // (plugin master plan §Undo atomicity matrix).
+            // Nothing was recorded and nothing was kept, so no rollback is needed.
             BatchRollbackStatus.NotNeeded,
         BatchTerminalStatus.OpFailure or BatchTerminalStatus.FinalizeFailure
             when !hasUndoRecord => BatchRollbackStatus.Failed,
@@ -41,7 +38,7 @@ public static class BatchRollbackPolicy
         BatchTerminalStatus.BatchTimeout => BatchRollbackStatus.Persisted,
         BatchTerminalStatus.OpTimeout or BatchTerminalStatus.UnexpectedException => BatchRollbackStatus.Failed,
         // A successful batch returns its rollback status in the result envelope, never
-        // through this error classifier (plugin master plan §JSON-RPC and batch error envelope).
+        // through this error classifier.
         BatchTerminalStatus.Success =>
             throw new ArgumentOutOfRangeException(nameof(terminal), terminal, "A successful batch reports no rollback status"),
         _ => throw new ArgumentOutOfRangeException(nameof(terminal), terminal, null)
@@ -49,9 +46,8 @@ public static class BatchRollbackPolicy
 
     /// <summary>
     /// Document touch for rollback classification: a fingerprint change OR any op result that
-    /// touched the document (plugin master plan §Undo atomicity matrix; §Plugin operation
-    /// contract OpResult.TouchedDocument). The fingerprint alone misses a same-count replacement
-    /// (delete+add) (Red-team blocking 19).
+    /// touched the document (OpResult.TouchedDocument). The fingerprint alone misses a same-count
+    /// replacement (delete+add).
     /// </summary>
     public static bool DocumentTouched(
         IReadOnlyList<OpResult> results, DocumentFingerprint before, DocumentFingerprint after) =>
@@ -87,7 +83,7 @@ public static class BatchRollbackPolicy
     private static bool HasEntries(System.Collections.Generic.List<String>? ids) =>
         ids is { Count: > 0 };
 
-    /// <summary>The rollback status wire string (plugin master plan §Undo atomicity matrix).</summary>
+    /// <summary>The rollback status wire string.</summary>
     public static string ToWire(BatchRollbackStatus status) => status switch
     {
         BatchRollbackStatus.RolledBack => "rolled_back",

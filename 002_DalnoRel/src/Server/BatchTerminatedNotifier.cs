@@ -5,9 +5,8 @@ using System.Linq;
 namespace DalnoRel.Server;
 
 /// <summary>
-/// Fans the batch-terminal callback out to subscribers (plugin master plan §Agent
-/// delegation contract). Every raise marshals to the UI thread (Post, never Send; plugin master
-/// plan §Asynchronous execution), so subscribers never run on the pipe reader thread.
+/// Fans the batch-terminal callback out to subscribers. Every raise marshals to the UI thread
+/// (Post, never Send), so subscribers never run on the pipe reader thread.
 /// </summary>
 internal sealed class BatchTerminatedNotifier
 {
@@ -55,7 +54,7 @@ internal sealed class BatchTerminatedNotifier
             }
         }
 
-        // Ordering contract (plugin master plan §Asynchronous execution): Post, never Send.
+        // Ordering contract: Post, never Send.
         _uiDispatcher.Post(InvokeSubscribers);
     }
 

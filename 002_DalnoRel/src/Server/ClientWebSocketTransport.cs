@@ -10,7 +10,7 @@ namespace DalnoRel.Server;
 /// <summary>
 /// .NET-binding boundary: the real ClientWebSocket behind IWebSocketTransport. The only file in
 /// the plugin server layer that touches System.Net.WebSockets — the session itself is unit-tested
-/// against a recording transport (plugin master plan §Local WebSocket connection management).
+/// against a recording transport.
 /// </summary>
 internal sealed class ClientWebSocketTransport : IWebSocketTransport, IDisposable
 {
@@ -29,7 +29,7 @@ internal sealed class ClientWebSocketTransport : IWebSocketTransport, IDisposabl
 
     public ClientWebSocketTransport()
     {
-        // Client-side keepalive (REF1-15): a keep-alive frame every interval while connected,
+        // Client-side keepalive: a keep-alive frame every interval while connected,
         // so an idle session survives a load balancer's idle timeout.
         _ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(30);
     }

@@ -4,14 +4,14 @@ namespace DalnoRel.Server;
 
 /// <summary>
 /// Log fields for a connection becoming ready, with the open_trigger field omitted when
-/// there is no trigger evidence (plugin master plan §Observability; red-team item 2: absence
-/// must mean unknown_trigger_unavailable, never bucketed as a flag open).
+/// there is no trigger evidence (absence must mean unknown_trigger_unavailable, never bucketed
+/// as a flag open).
 /// </summary>
 internal sealed record ConnectionEstablishedFields(Dictionary<string, object?> Fields, bool TriggerMissing)
 {
     /// <summary>
-    /// Builds the fields: open_trigger is present only when a trigger is given (plugin master
-    /// plan §Observability). TriggerMissing is true exactly when no trigger evidence exists.
+    /// Builds the fields: open_trigger is present only when a trigger is given. TriggerMissing is
+    /// true exactly when no trigger evidence exists.
     /// </summary>
     public static ConnectionEstablishedFields Build(
         int reconnectAttempts, PanelOpenTrigger? trigger, bool isFirstConnect)

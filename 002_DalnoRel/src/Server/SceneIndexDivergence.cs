@@ -18,9 +18,8 @@ namespace DalnoRel.Server;
 /// </para>
 /// <para>
 /// <see cref="MissingFromIndex"/> — UUIDs the rescan returned that the in-memory index does
-/// not contain. Realistic causes: undo/redo bypassed Invalidate, delete bypassed Invalidate
-/// (regression-trap row #2), Bezier→Line substitution under locked layers (intentional, never
-/// adds divergence).
+/// not contain. Realistic causes: undo/redo bypassed Invalidate, delete bypassed Invalidate,
+/// Bezier→Line substitution under locked layers (intentional, never adds divergence).
 /// </para>
 /// <para>
 /// <see cref="MissingFromRescan"/> — UUIDs the in-memory index still holds but the rescan
@@ -28,15 +27,15 @@ namespace DalnoRel.Server;
 /// </para>
 /// <para>
 /// <see cref="BboxMismatch"/> — both sides agree on UUID but report different bounding
-/// boxes (regression-trap row #3 grep target).
+/// boxes.
 /// </para>
 /// <para>
 /// <see cref="LayerMismatch"/> — both sides agree on UUID but report different layer names
-/// (regression-trap row #3 grep target; ChangeObjectAttributes ripple).
+/// (ChangeObjectAttributes ripple).
 /// </para>
 /// <para>
 /// <see cref="TypeMismatch"/> — both sides agree on UUID but report different object types
-/// (row #2 / Bezier-Line substitution case).
+/// (Bezier-Line substitution case).
 /// </para>
 /// <para>
 /// <see cref="NameMismatch"/> — both sides agree on UUID but report different explicit

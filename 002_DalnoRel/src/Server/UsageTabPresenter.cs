@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace DalnoRel.Server
 {
     /// <summary>
-    /// The spec §5.3 mapping from fetch results to the Usage pane's rendered state: my-usage
+    /// The mapping from fetch results to the Usage pane's rendered state: my-usage
     /// (usage + transactions), plus the org block when the caller's access allows. Stateless and
     /// UI-free, so the tile, the recent-activity statuses, and the hidden-vs-error rule are unit
     /// testable without Eto.
@@ -28,7 +28,7 @@ namespace DalnoRel.Server
         /// Fetches the whole tab. <paramref name="includeOrg"/> — "Org usage" on and an org
         /// token present — is the only extra request; member scopes would 403 on grants, so it
         /// is never issued for them. A failed account data call degrades its own block to an
-        /// error state; it never discards the other, nor rethrows (spec §1.3).
+        /// error state; it never discards the other, nor rethrows.
         /// </summary>
         public async Task<UsageTabView> LoadAsync(bool includeOrg, CancellationToken ct = default)
         {

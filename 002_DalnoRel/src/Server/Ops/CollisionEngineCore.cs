@@ -1,7 +1,7 @@
 namespace DalnoRel.Server.Ops;
 
 /// <summary>
-/// Pure decision math for <see cref="CollisionEngine" /> staging (#71, #72, #74): the inside-first
+/// Pure decision math for <see cref="CollisionEngine" /> staging: the inside-first
 /// narrowing order, the <c>IntersectionEvent</c>-outcome fold, the region keep filter and volume
 /// accounting, and the filtered-contact shaping. No Rhino or geometry-library types, so it
 /// unit-tests on the net7.0 runner.
@@ -25,8 +25,8 @@ internal static class CollisionEngineCore
   }
 
   /// <summary>
-  /// Fold a definitive <c>IntersectionEvent</c> outcome: a failed call is <c>Failed</c> (smoke
-  /// yellow / #16 handoff), a 0/0 call is the settled non-hit, otherwise the caller's hit math.
+  /// Fold a definitive <c>IntersectionEvent</c> outcome: a failed call is <c>Failed</c>, a 0/0
+  /// call is the settled non-hit, otherwise the caller's hit math.
   /// </summary>
   internal static PairOutcome IntersectorCallOutcome(
     bool ok,
@@ -38,7 +38,7 @@ internal static class CollisionEngineCore
     : curveCount == 0 && pointCount == 0 ? default
     : hit();
 
-  // #72 (I): contact_type enrichment for filtered tangent-artifact pieces. When the pair is
+  // contact_type enrichment for filtered tangent-artifact pieces. When the pair is
   // classified as a face touch and no piece was kept, the dropped pieces' bbox stands in for the
   // region bbox. Returns the effective region bbox.
   internal readonly record struct FilteredEvidence(
@@ -78,8 +78,7 @@ internal static class CollisionEngineCore
       ? filter.DroppedBbox : keptRegionBbox;
   }
 
-  // The #72 (I) gate telemetry: log shape is the PR contract, the warn-bounded writer lives on
-  // CollisionEngine (#71 routing rule).
+  // The gate telemetry: the warn-bounded writer lives on CollisionEngine.
   private static void LogArtifactsFiltered(string pairKind, int droppedCount, int keptCount, Action<PluginLogEvent> debug) =>
     debug(new PluginLogEvent("COLLISION_ARTIFACTS_FILTERED", new Dictionary<string, object>
     {
@@ -88,7 +87,7 @@ internal static class CollisionEngineCore
       ["kept_count"] = keptCount,
     }));
 
-  // #75 null-preview accounting: null regions and non-finite volumes count as 0 volume, and the
+  // Null-preview accounting: null regions and non-finite volumes count as 0 volume, and the
   // dropped terms are warn-logged per operation.
 
   /// <summary>
@@ -159,7 +158,7 @@ internal static class CollisionEngineCore
   }
 
   /// <summary>
-  /// Cutter pre-subtraction overlap diagnostic (#75 §6): the kept-region volume of a
+  /// Cutter pre-subtraction overlap diagnostic: the kept-region volume of a
   /// BooleanIntersection(Cutter, element), or null when no region survives the kept filter.
   /// </summary>
   internal static double? CutterOverlapVolume(

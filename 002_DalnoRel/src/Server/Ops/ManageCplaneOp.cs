@@ -9,7 +9,7 @@ using Rhino.Input;
 namespace DalnoRel.Server.Ops;
 
 /// <summary>
-/// Single-verb CPlane management (Decision #1): set via plane / surface /
+/// Single-verb CPlane management: set via plane / surface /
 /// preset / three_point / elevation / rotate, persist/restore/delete named
 /// CPlanes, list_named.
 ///
@@ -274,7 +274,7 @@ public class ManageCplaneOp : IOp
         if (doc.NamedConstructionPlanes.Find(name) >= 0)
         {
             // Length only — the name is a caller-controlled opaque key
-            // (DalnoRel-PRD §11.5) and must not reach the plugin log.
+            // and must not reach the plugin log.
             Log.Info(new PluginLogEvent("CPLANE_SAVE_COLLISION", new Dictionary<string, object?>
             {
                 ["name_length"] = name.Length,

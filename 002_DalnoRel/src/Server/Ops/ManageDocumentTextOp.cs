@@ -73,7 +73,7 @@ public class ManageDocumentTextOp : IOp
             map[key] = value;
         }
         // Key and entry COUNTS only — key names and values are opaque,
-        // caller-controlled (DalnoRel-PRD §11.5).
+        // caller-controlled.
         Log.Info(new PluginLogEvent("DOCUMENT_TEXT_READ", new Dictionary<string, object?>
         {
             ["keys"] = map.Count,

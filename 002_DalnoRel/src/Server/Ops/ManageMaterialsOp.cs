@@ -8,7 +8,7 @@ namespace DalnoRel.Server.Ops;
 
 /// <summary>
 /// Material management: list existing materials, create new ones.
-/// Split out of set_attributes per Decision #2.
+/// Split out of set_attributes.
 /// </summary>
 public class ManageMaterialsOp : IOp
 {

@@ -9,7 +9,7 @@ namespace DalnoRel.Server.Ops;
 
 /// <summary>
 /// Shared user-visible warning codes for mass-property degenerate-term
-/// guards (DalnoRel-Server-PRD.md §8). Each degenerate term the helpers
+/// guards. Each degenerate term the helpers
 /// drop must be observable as a warning-channel entry, never a hard error
 /// and never silent.
 /// </summary>
