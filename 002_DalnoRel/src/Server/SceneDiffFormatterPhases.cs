@@ -6,7 +6,7 @@ using DalnoRel.Server.Models;
 namespace DalnoRel.Server;
 
 /// <summary>
-/// Internal phase helpers for <see cref="SceneDiffFormatter.FormatAndRenderDelta"/>.
+/// Internal phase helpers for <see cref="SceneDiffFormatter.Format"/>.
 /// </summary>
 internal static class SceneDiffFormatterPhases
 {
