@@ -20,7 +20,7 @@ public static class Config
     public const string EcsProductionEuServerUrl = "wss://core-server.eu.example/ws";
     public const string EcsProductionUsServerUrl = "wss://core-server.us.example/ws";
     public const int LanServerPort = 10000;
-    /// <summary>Sentinel server URL selecting the local-network presenter (question_19). The
+    /// <summary>Sentinel server URL selecting the local-network presenter. The
     /// octet is a separate setting so the whole network shares one URL and one cert.</summary>
     public const string LanSentinel = "lan://custom";
     // Bare URL — JWT passed via WebSocket subprotocol header (browser-compatible).
@@ -49,7 +49,7 @@ public static class Config
     public static string GetCoreApiBaseUrl(string zone) => CoreApiBaseUrl;
 
     /// <summary>The production Core Server URL for a zone ("eu" or "us"). Production has no
-    /// staging pin (question_19).</summary>
+    /// staging pin.</summary>
     public static string GetProductionServerUrl(string zone) =>
         zone == "us" ? EcsProductionUsServerUrl : EcsProductionEuServerUrl;
 
@@ -61,7 +61,7 @@ public static class Config
     /// The Platform base URL used for browser-login and billing. Staging-only for now,
     /// because there is no locally-runnable Platform to point a developer at yet.
     ///
-    /// NOTE(question_8): deliberately a constant, NOT an env-var override like ServerUrl.
+    /// NOTE: deliberately a constant, NOT an env-var override like ServerUrl.
     /// A process-wide override could silently point the browser-login flow at the wrong backend,
     /// or expose the one-time auth code to a spoofed URL. Do NOT reintroduce a process-wide
     /// env override here. When a real dev Platform exists, make it an explicit, loudly-logged
@@ -147,7 +147,7 @@ public static class Config
     }
 
     /// <summary>
-    /// Whether the "What's new in this release?" dialog has been displayed (question_16).
+    /// Whether the "What's new in this release?" dialog has been displayed.
     /// </summary>
     private const string FirstRunPanelShownSettingKey = "first_run_panel_shown";
 
@@ -192,7 +192,7 @@ public static class Config
     public static void SetCoreApiBaseUrl(string url) =>
         PluginSettingsGate.Write(s => s.SetString(CoreApiUrlSettingKey, url.Trim()));
 
-    /// <summary>The last octet of the user's LAN address (e.g. "29" for 192.168.0.29); empty when unset (question_19).</summary>
+    /// <summary>The last octet of the user's LAN address (e.g. "29" for 192.168.0.29); empty when unset.</summary>
     private const string LanOctetSettingKey = "lan_last_octet";
 
     public static string GetLanLastOctet()

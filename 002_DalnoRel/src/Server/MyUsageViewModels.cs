@@ -1,16 +1,16 @@
 namespace DalnoRel.Server;
 
-/// <summary>Editorial stat tiles across the top of the Settings &gt; My Usage tab (F-SET-10).</summary>
+/// <summary>Editorial stat tiles across the top of the Settings &gt; My Usage tab.</summary>
 public sealed record UsageTiles(string CreditsUsed, string Messages);
 
-/// <summary>One activity-feed row (F-SET-10).</summary>
+/// <summary>One activity-feed row.</summary>
 public sealed record ActivityRow(string Date, string Cost);
 
-/// <summary>One grant line (F-SET-10).</summary>
+/// <summary>One grant line.</summary>
 public sealed record GrantRow(string Type, string Remaining, string Budget, string Expires);
 
 /// <summary>
-/// One glance for the Settings &gt; My Usage tab (F-SET-10). The tiles block and the
+/// One glance for the Settings &gt; My Usage tab. The tiles block and the
 /// activity feed each carry their own status, so a partial failure renders an inline
 /// error card for that block while the other still draws.
 /// </summary>

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace DalnoRel.Server;
 
-/// <summary>The org info rows shown on the Settings &gt; Org tab (F-SET-09).</summary>
+/// <summary>The org info rows shown on the Settings &gt; Org tab.</summary>
 public sealed record OrgInfo(
     string DisplayName,
     string SeatCount,
@@ -14,14 +14,14 @@ public sealed record OrgInfo(
 public sealed record OrgGroup(SectionStatus Status, OrgInfo? Info);
 
 /// <summary>
-/// One glance at the Settings &gt; Org tab (F-SET-09). <see cref="Org"/> always
+/// One glance at the Settings &gt; Org tab. <see cref="Org"/> always
 /// renders; <see cref="Settings"/>, if it fails to load, degrades to its own error
 /// card without affecting <see cref="Org"/>.
 /// </summary>
 public sealed record SettingsTabView(SettingsGroup Settings, OrgGroup Org);
 
 /// <summary>
-/// Presenter for the Settings &gt; Org tab (F-SET-09) — shared settings plus the
+/// Presenter for the Settings &gt; Org tab — shared settings plus the
 /// org card, with voice-language and auto-approve editing.
 /// </summary>
 internal sealed class SettingsTabPresenter

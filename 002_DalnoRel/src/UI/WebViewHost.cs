@@ -80,7 +80,7 @@ body{margin:0;height:100vh;display:flex;flex-direction:column;align-items:center
             {
                 OnDocumentLoadedCore();
             }
-            catch (Exception) // NS-EXC-05: handled + logged
+            catch (Exception) // handled + logged
             {
                 Log.Error(new PluginLogEvent("WEBVIEW_LOADED_HANDLER_FAILED"));
             }
@@ -223,7 +223,7 @@ body{margin:0;height:100vh;display:flex;flex-direction:column;align-items:center
                     FallbackLoadHtml();
                 }
             }
-            catch (Exception) // NS-EXC-05: handled + logged
+            catch (Exception) // handled + logged
             {
                 Log.Warn(new PluginLogEvent("WEBVIEW2_VIRTUAL_HOST_FAILED"));
                 FallbackLoadHtml();
@@ -349,7 +349,7 @@ body{margin:0;height:100vh;display:flex;flex-direction:column;align-items:center
                     NativeMessageReceived?.Invoke(jsonPayload);
                 }
             }
-            catch (Exception) // NS-EXC-05: handled + logged
+            catch (Exception) // handled + logged
             {
                 Log.Warn(new PluginLogEvent("WEBVIEW2_MESSAGE_RECEIVE_FAILED"));
             }
@@ -432,7 +432,7 @@ body{margin:0;height:100vh;display:flex;flex-direction:column;align-items:center
                     ["add_method_param_count"] = addMethod.GetParameters().Length
                 }));
             }
-            catch (Exception) // NS-EXC-05: handled + logged
+            catch (Exception) // handled + logged
             {
                 Log.Warn(new PluginLogEvent("NATIVE_BRIDGE_MAC_PROBE_FAILED"));
             }
@@ -460,7 +460,7 @@ body{margin:0;height:100vh;display:flex;flex-direction:column;align-items:center
                 handledProp?.SetValue(args, true);
                 Log.Info("WebView2 microphone permission granted");
             }
-            catch (Exception) // NS-EXC-05: handled + logged
+            catch (Exception) // handled + logged
             {
                 Log.Warn(new PluginLogEvent("WEBVIEW2_MIC_PERMISSION_FAILED"));
             }
@@ -490,7 +490,7 @@ body{margin:0;height:100vh;display:flex;flex-direction:column;align-items:center
                 // navigations never reach the log.
                 Log.Warn("WebView2 navigation blocked: " + parsed?.Scheme + "://" + parsed?.Host);
             }
-            catch (Exception ex) // NS-EXC-05: handled + logged
+            catch (Exception ex) // handled + logged
             {
                 Log.Warn(new PluginLogEvent("WEBVIEW2_NAVIGATION_GUARD_FAILED", new Dictionary<string, object>
                 {
@@ -526,7 +526,7 @@ body{margin:0;height:100vh;display:flex;flex-direction:column;align-items:center
                     Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
                 }
             }
-            catch (Exception ex) // NS-EXC-05: handled + logged
+            catch (Exception ex) // handled + logged
             {
                 Log.Warn(new PluginLogEvent("WEBVIEW2_POPUP_BLOCK_FAILED", new Dictionary<string, object>
                 {

@@ -44,7 +44,7 @@ internal readonly record struct CachedVerdict(
 
 // Working set of pair checks, keyed by ordered geometry tokens + tolerance.
 //
-// No-store policy (D-0541): a stored verdict must never downgrade a cleaner one. Only the
+// No-store policy: a stored verdict must never downgrade a cleaner one. Only the
 // settled states clear/intersects/unsupported may be cached; every other status is refused
 // by the cache rather than trusting callers not to pass it. The ordering invariant
 // (A.Id.CompareTo(B.Id) <= 0) is enforced by the PairKey constructor; this cache only stores
@@ -95,7 +95,7 @@ internal static class CollisionVerdictCache
 
     // Insert or overwrite a verdict for a pair. Only settled checker outcomes (clear/intersects/
     // unsupported) may be stored; any other status is rejected here so it can never be returned
-    // later as if it described the pair (D-0541).
+    // later as if it described the pair.
     internal static void Store(PairKey key, CachedVerdict verdict)
     {
         // The status check runs before the lock, so a refused verdict never touches or reorders
