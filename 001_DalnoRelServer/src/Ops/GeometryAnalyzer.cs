@@ -188,7 +188,7 @@ public static class GeometryAnalyzer
         var centroid = ComputeCentroid(brep, isSolid, precomputedAmp, precomputedVmp);
 
         // Volume — reuse precomputed volume mass properties
-        double? volume = isSolid ? ComputeVolume(brep, precomputedVmp) : (double?)null;
+        double? volume = isSolid ? ComputeVolume(brep, precomputedVmp) : null;
 
         // Thin solid detection (uses precomputed OBB extents)
         var thinSolid = DetectThinSolid(brep, obb, precomputedAmp);

@@ -1190,7 +1190,7 @@ internal sealed class SceneEventMonitor : IDisposable, IUndoRecordRegistry, IAge
         if (!_gate.ConversationActive)
             return;
 
-        var agentStep = isAgentRecord ? record.StepNumber : (int?)null;
+        var agentStep = isAgentRecord ? record.StepNumber : null;
 
         var undoPayload = new { is_agent_record = isAgentRecord, agent_undo_step = agentStep };
         Log.Info(new PluginLogEvent("SCENE_UNDO_SENT", new() { ["is_agent_record"] = isAgentRecord, ["has_agent_step"] = agentStep.HasValue }));

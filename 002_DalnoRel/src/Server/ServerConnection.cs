@@ -304,7 +304,7 @@ namespace DalnoRel.Server
 
             object envelope = error != null
                 ? new { jsonrpc = "2.0", id, error }
-                : (object)new { jsonrpc = "2.0", id, result };
+                : new { jsonrpc = "2.0", id, result };
             var bytes = JsonSerializer.SerializeToUtf8Bytes(envelope, JsonOpts);
             await SendBytesAsync(bytes, cancellationToken).ConfigureAwait(false);
         }

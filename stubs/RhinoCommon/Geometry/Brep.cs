@@ -65,7 +65,7 @@ namespace Rhino.Geometry
         public BrepTrimList Trims => new(TrimList);
         public Curve? To3dCurve()
         {
-            var joined = Curve.JoinCurves(TrimList.Select(t => (Curve)t.Inner), 1e-6);
+            var joined = Curve.JoinCurves(TrimList.Select(t => t.Inner), 1e-6);
             return joined.Length == 1 ? joined[0] : null;
         }
         public override ObjectType ObjectType => ObjectType.BrepLoop;
