@@ -189,25 +189,24 @@ public class MeshSubdOp : IOp
 
         // No holes are passed. The final false is the last CreateFromTessellation flag, left
         // unset.
-        var tessaError = Mesh.CreateFromTessellation(
+        var tessellated = Mesh.CreateFromTessellation(
             vertices,
             Array.Empty<IEnumerable<Point3d>>(),
             plane,
             false);
 
-        // The variable holds the tessellated mesh, not an error. A null or faceless result means
-        // the points gave no triangles.
-        if (tessaError == null || tessaError.Faces.Count == 0)
+        // A null or faceless result means the points gave no triangles.
+        if (tessellated == null || tessellated.Faces.Count == 0)
             return (null, new OpResult
             {
                 Ok = false,
                 Error = new ErrorInfo { Code = "OP_FAILED", Message = "Tessellation produced no faces — check for duplicate or collinear points" },
             });
 
-        tessaError.Normals.ComputeNormals();
-        tessaError.UnifyNormals();
-        tessaError.Compact();
-        return (tessaError, null);
+        tessellated.Normals.ComputeNormals();
+        tessellated.UnifyNormals();
+        tessellated.Compact();
+        return (tessellated, null);
     }
 
     private static OpResult AddMesh(RhinoDoc doc, Rhino.Geometry.Mesh mesh, Rhino.DocObjects.ObjectAttributes attrs)
