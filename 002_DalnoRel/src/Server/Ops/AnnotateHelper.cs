@@ -7,7 +7,7 @@ internal static class AnnotateHelper
     /// </summary>
     public const double SqrtEpsilon = 1.4901161193847656E-08;
 
-    public static double[][] FilterCoincidentPoints(double[][] points, double epsilon = 1.4901161193847656E-08)
+    public static double[][] FilterCoincidentPoints(double[][] points, double epsilon = SqrtEpsilon)
     {
         // Only an empty array is rejected here; a single point fails the distinct-count check
         // below.
@@ -39,7 +39,7 @@ internal static class AnnotateHelper
         return Math.Sqrt(dx * dx + dy * dy + dz * dz) < epsilon;
     }
 
-    public static bool AreCoplanar(double[][] points, double epsilon = 1.4901161193847656E-08)
+    public static bool AreCoplanar(double[][] points, double epsilon = SqrtEpsilon)
     {
         // Three or fewer points always define a plane, or collapse into one.
         if (points.Length <= 3)
