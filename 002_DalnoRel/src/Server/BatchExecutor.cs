@@ -188,8 +188,7 @@ internal sealed class BatchExecutor
                 await Task.Delay(UiPumpYieldMs).ConfigureAwait(false);
         }
 
-        var response = await FinalizeQueryBatchAsync(doc, ctx).ConfigureAwait(false);
-        return response;
+        return await FinalizeQueryBatchAsync(doc, ctx).ConfigureAwait(false);
     }
 
     private async Task<BatchResponse?> DispatchQueryOpAsync(

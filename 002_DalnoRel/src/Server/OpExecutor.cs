@@ -142,8 +142,7 @@ public partial class OpExecutor
     /// </summary>
     public static uint BeginUndoRecord(RhinoDoc doc, string undoName)
     {
-        var serial = doc.BeginUndoRecord(undoName);
-        return serial;
+        return doc.BeginUndoRecord(undoName);
     }
 
     /// <summary>Closes the undo record opened by <see cref="BeginUndoRecord"/>. No-op when serial is 0.</summary>
@@ -151,8 +150,7 @@ public partial class OpExecutor
     {
         // Zero is treated as "no record was opened", so end is skipped and false is returned.
         if (serialNumber == 0) return false;
-        var ended = doc.EndUndoRecord(serialNumber);
-        return ended;
+        return doc.EndUndoRecord(serialNumber);
     }
 
     /// <summary>

@@ -361,8 +361,7 @@ namespace Rhino.Geometry
                 if (fc < fd) { b = d; d = c; fd = fc; c = b - g * (b - a); fc = f(c); }
                 else { a = c; c = d; fc = fd; d = a + g * (b - a); fd = f(d); }
             }
-            double m = (a + b) / 2;
-            return m;
+            return (a + b) / 2;
         }
     }
 
