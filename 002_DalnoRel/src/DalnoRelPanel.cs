@@ -719,17 +719,17 @@ namespace DalnoRel
 
         private void HandleAttachImage(JsonElement doc)
         {
-            var b64 = doc.TryGetProperty("image_base64", out var b6e) && b6e.ValueKind == JsonValueKind.String
-                ? b6e.GetString() : null;
+            var b64 = doc.TryGetProperty("image_base64", out var b64El) && b64El.ValueKind == JsonValueKind.String
+                ? b64El.GetString() : null;
             _imageAttachments.AttachFromWebView(b64);
         }
 
         private void HandleRemoveImage(JsonElement doc)
         {
             // Missing or non-numeric indices are ignored. Range checking is left to RemoveAt.
-            if (!doc.TryGetProperty("index", out var ineEl)) return;
-            if (ineEl.ValueKind != JsonValueKind.Number) return;
-            _imageAttachments.RemoveAt(ineEl.GetInt32());
+            if (!doc.TryGetProperty("index", out var indexEl)) return;
+            if (indexEl.ValueKind != JsonValueKind.Number) return;
+            _imageAttachments.RemoveAt(indexEl.GetInt32());
         }
 
         private void HandleRequestSelectedObjects()
@@ -1171,8 +1171,8 @@ namespace DalnoRel
         private void HandleVoiceAudio(JsonElement doc)
         {
             // Voice input with no audio or no MIME type is ignored without feedback.
-            var b64 = doc.TryGetProperty("audio_base64", out var b6e) ? b6e.GetString() : null;
-            var mime = doc.TryGetProperty("mime_type", out var minEl) ? minEl.GetString() : null;
+            var b64 = doc.TryGetProperty("audio_base64", out var b64El) ? b64El.GetString() : null;
+            var mime = doc.TryGetProperty("mime_type", out var mimeEl) ? mimeEl.GetString() : null;
             if (string.IsNullOrEmpty(b64) || string.IsNullOrEmpty(mime)) return;
 
             var conn = DalnoRelPlugin.Instance?.ServerConnection;
