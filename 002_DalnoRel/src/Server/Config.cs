@@ -139,7 +139,7 @@ public static class Config
     public static bool IncludeHiddenObjects =>
         PluginSettingsGate.Read(
             s => s.TryGetBool(IncludeHiddenObjectsSettingKey, out bool include) && include,
-            false); // default EXCLUDES hidden objects (privacy; Code Review F15)
+            false); // default EXCLUDES hidden objects (privacy)
 
     public static void SetIncludeHiddenObjects(bool include)
     {
