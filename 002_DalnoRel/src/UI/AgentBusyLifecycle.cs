@@ -10,11 +10,11 @@ using DalnoRel.Server.Models;
 namespace DalnoRel.UI;
 
 /// <summary>
-/// The panel AGENT_BUSY lifecycle (Plans/plan_dalnorel_minimal_ui.md Section 10.2).
+/// The panel AGENT_BUSY lifecycle.
 /// Owns which request is active (the open wait id), the server-side batch flag, and the
 /// AGENT_BUSY ON/OFF transitions. One authority serves both attached panels: the single
 /// app-server session is shared, so an attached panel must show the block too in case its
-/// own Send is disabled (Section 10.11).
+/// own Send is disabled.
 /// </summary>
 public sealed class AgentBusyLifecycle
 {
@@ -41,7 +41,7 @@ public sealed class AgentBusyLifecycle
     private string? _openWaitId;
 
     // A terminal signal that arrived while the Rhino-doc batch is running, held — at most
-    // one, the first wins — until the batch termination handler flushes it (Section 10.2).
+    // one, the first wins — until the batch termination handler flushes it.
     private PendingEnd? _pendingEnd;
 
     // Server-side flag, set by the tool executor's batch hooks; gates only ending and the
@@ -68,7 +68,7 @@ public sealed class AgentBusyLifecycle
 
     /// <summary>
     /// Attach a panel so it participates in the shared lifecycle. Panel creation detaches
-    /// first (Section 10.10), so a recreated panel is never attached twice.
+    /// first, so a recreated panel is never attached twice.
     /// </summary>
     public Attachment Attach(Action<HostMessage> post, ResponseStreamTracker stream, SnapshotDedup dedup, Action flushDeferred)
     {
@@ -100,8 +100,7 @@ public sealed class AgentBusyLifecycle
 
     /// <summary>
     /// Start a send wait: clear any prior deferred end, assign a fresh request id, reset every
-    /// panel's run-keyed stream state and snapshot dedup, show the placeholder, lock Send
-    /// (Section 10.2).
+    /// panel's run-keyed stream state and snapshot dedup, show the placeholder, lock Send.
     /// </summary>
     public string Begin()
     {
@@ -189,7 +188,7 @@ public sealed class AgentBusyLifecycle
 
     /// <summary>
     /// True when a requestId-bearing terminal signal belongs to a superseded send and must be
-    /// ignored (Section 10.2). The transport's synthetic internal failures carry no requestId
+    /// ignored. The transport's synthetic internal failures carry no requestId
     /// — they belong to the current wait by construction — and pass through.
     /// </summary>
     public bool IsStaleEnd(string? requestId)
@@ -201,7 +200,7 @@ public sealed class AgentBusyLifecycle
 
     /// <summary>
     /// Route a method-level terminal signal to the owner: run_complete always, and chat/error
-    /// when its frame's endsWait is true (Section 10.2).
+    /// when its frame's endsWait is true.
     /// </summary>
     public void OnServerMessage(string method, JsonElement? payload)
     {
@@ -221,7 +220,7 @@ public sealed class AgentBusyLifecycle
     }
 
     /// <summary>
-    /// Connection stopped, closed or failed ends the open wait (Section 10.4); Connecting,
+    /// Connection stopped, closed or failed ends the open wait; Connecting,
     /// Connected, Reconnecting and Disconnecting are not terminal.
     /// </summary>
     public void OnConnectionStateChanged(ConnectionState state)
@@ -245,7 +244,7 @@ public sealed class AgentBusyLifecycle
 
     /// <summary>
     /// The local pre-run condition failed before the run could start: the open wait resolver
-    /// runs at once, with no typed grace wait (Section 10.2). The resolver checks the request
+    /// runs at once, with no typed grace wait. The resolver checks the request
     /// and Stop state itself.
     /// </summary>
     public void SendFailed(string requestId)
@@ -257,7 +256,7 @@ public sealed class AgentBusyLifecycle
 
     /// <summary>
     /// Login or logout began: clear the whole request busy block and stop the placeholder
-    /// animation (Section 10.4).
+    /// animation.
     /// </summary>
     public void Reset()
     {
@@ -275,7 +274,7 @@ public sealed class AgentBusyLifecycle
 
     /// <summary>
     /// Batch TERMINATED (deletion included): flush deferred previews, then run a deferred end
-    /// if it still belongs to the open wait (Section 10.9).
+    /// if it still belongs to the open wait.
     /// </summary>
     public void BatchTerminated()
     {
@@ -306,8 +305,7 @@ public sealed class AgentBusyLifecycle
     /// <summary>
     /// Whether a chat/error arriving while the batch runs must be deferred. Only errors whose
     /// meaning is no longer valid within the still-running stream are (session_info,
-    /// history_replay); 'session not ready/auth expired' for a genuinely new send is NOT
-    /// (Section 10.1).
+    /// history_replay); 'session not ready/auth expired' for a genuinely new send is NOT.
     /// </summary>
     public static bool DefersChatErrorDuringBatch(IEnumerable<string> deferredMethods)
     {
@@ -317,7 +315,7 @@ public sealed class AgentBusyLifecycle
     /// <summary>
     /// Show a decision's resolved state (accepted/declined) without terminating the wait: a
     /// decision surviving batch termination is later expired, and the expiry path strips stale
-    /// flags. Record failure is a PluginLog warning, never notice (Section 10.9).
+    /// flags. Record failure is a PluginLog warning, never notice.
     /// </summary>
     public bool RecordApprovalDecision(string approvalId, string decision)
     {
@@ -348,7 +346,7 @@ public sealed class AgentBusyLifecycle
     private T? Parse<T>(string method, JsonElement? payload)
         where T : class
     {
-        // A missing or malformed server frame never crashes the owner (Section 13.1).
+        // A missing or malformed server frame never crashes the owner.
         try
         {
             // A payload that deserializes to JSON null yields null and is logged the same way as
@@ -381,7 +379,7 @@ public sealed class AgentBusyLifecycle
         PostBusyOff();
         PostToAll(HostMessages.FinishPendingToolCalls());
 
-        // Still-open approvals expire on every terminal wait end (Section 10.4). Deferred via
+        // Still-open approvals expire on every terminal wait end. Deferred via
         // the dispatcher so the expiry events sort after the buffered agent stream.
         var waitIdAtEnd = waitId;
         _uiDispatcher.Post(() => ExpireOpenApprovals(reason, waitIdAtEnd));
@@ -417,7 +415,7 @@ public sealed class AgentBusyLifecycle
         var approvalId = record.TryGetValue("approvalId", out var a) ? a as string ?? "" : "";
         var toolCallId = record.TryGetValue("toolCallId", out var t) ? t as string ?? "" : "";
         var description = record.TryGetValue("description", out var d) ? d as string ?? "" : "";
-        // The record carries the original scope list (Section 10.9) so every panel shows
+        // The record carries the original scope list so every panel shows
         // the same requested-change context at expiry.
         var ops = record.TryGetValue("ops", out var o) && o is HostMessages.ApprovalOpData[] scoped
             ? scoped

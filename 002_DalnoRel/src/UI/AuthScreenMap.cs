@@ -6,7 +6,7 @@ namespace DalnoRel.UI;
 /// <summary>
 /// The auth-screen ID rendered for an <see cref="AuthState"/>, or <c>null</c> when the
 /// restored session is authenticated (the caller shows the Q&amp;A view). The host ships
-/// only the literal ID; the IDs are shell-defined (Section 7.5).
+/// only the literal ID; the IDs are shell-defined.
 /// </summary>
 internal static class AuthScreenMap
 {
