@@ -447,14 +447,8 @@ public static class GeometryAnalyzer
                 var hostNormal = face.NormalAt(u, v);
                 // Reported size is the two largest spans of the opening, largest first, measured in
                 // a plane through its centre that faces along the host normal.
-                if (hostNormal.IsValid)
-                {
-                    var facePlane = new Plane(center, hostNormal);
-                    var planeBbox = BoundingBox.Empty;
-                    foreach (var trim in loop.Trims)
-                        if (trim.Edge?.EdgeCurve is { } edgeCurve) planeBbox.Union(edgeCurve.GetBoundingBox(facePlane));
-                    if (planeBbox.IsValid) diag = planeBbox.Diagonal;
-                }
+                if (hostNormal.IsValid && OpeningDetector.LoopBoxInPlane(loop, new Plane(center, hostNormal)) is { IsValid: true } planeBbox)
+                    diag = planeBbox.Diagonal;
                 var size = SortedAbsDescending(diag.X, diag.Y, diag.Z);
 
                 var entry = new Dictionary<string, object>

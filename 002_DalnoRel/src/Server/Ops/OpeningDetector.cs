@@ -74,22 +74,9 @@ public static class OpeningDetector
         var normal = face.NormalAt(cpU, cpV);
 
         // The extent is measured in a plane through the loop centre that faces along the normal.
-        if (normal.IsValid)
+        if (normal.IsValid && LoopBoxInPlane(loop, new Plane(openingCenter, normal)) is { IsValid: true } planeBbox)
         {
-            var facePlane = new Plane(openingCenter, normal);
-            var planeBbox = BoundingBox.Empty;
-            foreach (var trim in loop.Trims)
-            {
-                if (trim.Edge?.EdgeCurve is { } edgeCurve)
-                {
-                    planeBbox.Union(edgeCurve.GetBoundingBox(facePlane));
-                }
-            }
-
-            if (planeBbox.IsValid)
-            {
-                trimExtent = planeBbox.Diagonal;
-            }
+            trimExtent = planeBbox.Diagonal;
         }
 
         // The two largest absolute extents become the size, so a loop on a face of any orientation
@@ -113,6 +100,21 @@ public static class OpeningDetector
         }
 
         return result;
+    }
+
+    /// <summary>The box of a loop's edge curves in the plane's coordinates; edges with no curve are
+    /// skipped, so a loop with none gives an invalid box.</summary>
+    internal static BoundingBox LoopBoxInPlane(BrepLoop loop, Plane plane)
+    {
+        var box = BoundingBox.Empty;
+        foreach (var trim in loop.Trims)
+        {
+            if (trim.Edge?.EdgeCurve is { } edgeCurve)
+            {
+                box.Union(edgeCurve.GetBoundingBox(plane));
+            }
+        }
+        return box;
     }
 
     internal static List<Dictionary<string, object?>> DetectBooleanCutOpenings(
