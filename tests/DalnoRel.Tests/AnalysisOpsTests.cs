@@ -45,6 +45,16 @@ public sealed class AnalysisOpsTests : OpsTestBase
     }
 
     [Fact]
+    public void Boolean_intersection_of_three_boxes_keeps_the_region_all_three_share()
+    {
+        var a = Box(0); var b = Box(5); var c = Box(8);
+        var r = Ok(Op("boolean", $$"""{"type":"intersection","targets":[{{Target(a)}},{{Target(b)}},{{Target(c)}}]}"""));
+        var box = Bbox(Assert.Single(Ids(r, 0)));
+        Assert.Equal(8, box.Min.X);
+        Assert.Equal(10, box.Max.X);
+    }
+
+    [Fact]
     public void Boolean_difference_cuts_the_target_and_consumes_target_and_cutter()
     {
         var a = Box(0); var c = Box(5);

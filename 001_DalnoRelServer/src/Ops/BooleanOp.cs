@@ -117,11 +117,14 @@ namespace DalnoRel.Server.Ops
             var breps = ResolveBreps(doc, targetIds);
             double tol = doc.ModelAbsoluteTolerance;
 
-            // The first target is the base solid and every other target is intersected with it, so
-            // the result is the region shared by all of them.
+            // The first target is the base solid and each other target in turn is intersected with
+            // what the ones before it share, so the result is the region shared by all of them.
             var first = new[] { breps[0] };
             var rest = breps.Skip(1).ToArray();
-            var results = Rhino.Geometry.Brep.CreateBooleanIntersection(first, rest, tol);
+            Brep[] results = first;
+            foreach (var other in rest)
+                if (results != null && results.Length > 0)
+                    results = Rhino.Geometry.Brep.CreateBooleanIntersection(results, new[] { other }, tol);
 
             if (results == null || results.Length == 0)
             {

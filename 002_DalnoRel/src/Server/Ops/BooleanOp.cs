@@ -124,10 +124,12 @@ public class BooleanOp : IOp
 
         // First target intersected with all others
         var firstSet = new[] { breps[0] };
-        // Order matters: the first target is the single left operand and all the others go on the
-        // right.
+        // Order matters: the first target is the left operand, and each other target in turn is
+        // intersected with what the ones before it share, so the result is the region common to all.
         var restSet = breps.Skip(1).ToArray();
-        var results = Brep.CreateBooleanIntersection(firstSet, restSet, tol);
+        Brep[]? results = firstSet;
+        foreach (var other in restSet)
+            if (results is { Length: > 0 }) results = Brep.CreateBooleanIntersection(results, new[] { other }, tol);
 
         if (results == null || results.Length == 0)
         {
