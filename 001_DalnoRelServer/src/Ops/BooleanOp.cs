@@ -217,19 +217,22 @@ namespace DalnoRel.Server.Ops
 
                 // Pad 10% of extent on the tight side, beyond the overshoot.
                 double pad = overshoots[axis] + extentAlong * 0.10;
-                // Scaling is about the cutter's centre, so the pad is applied on both sides.
-                // Example: extent 10, overshoot 0 gives pad 1, new extent 12, factor 1.2, so each
-                // end moves out by 1.
-                double newExtent = extentAlong + 2 * pad;
+                // A blind cut, whose far end lies inside the box, is scaled about that far end, so
+                // only the tight end moves out by the pad and the cut gets no deeper; a cut flush at
+                // both ends is scaled about its centre, so each end moves out by the pad.
+                // Example: extent 10, overshoot 0 gives pad 1, new extent 11 (blind) or 12.
+                bool blind = overshoots[axis ^ 1] > tolerance;
+                double newExtent = extentAlong + (blind ? 1 : 2) * pad;
                 double factor = newExtent / extentAlong;
 
                 double sx = axis / 2 == 0 ? factor : 1.0;
                 double sy = axis / 2 == 1 ? factor : 1.0;
                 double sz = axis / 2 == 2 ? factor : 1.0;
 
-                // A world-aligned plane at the cutter centre keeps the stretch on one world axis
-                // and leaves the other two extents unchanged.
-                var xform = Transform.Scale(new Plane(center, Vector3d.XAxis, Vector3d.YAxis), sx, sy, sz);
+                // A world-aligned plane keeps the stretch on one world axis and leaves the other
+                // two extents unchanged.
+                var origin = !blind ? center : axis % 2 == 0 ? cutterBox.Max : cutterBox.Min;
+                var xform = Transform.Scale(new Plane(origin, Vector3d.XAxis, Vector3d.YAxis), sx, sy, sz);
                 // The scaled copy goes into the retry only; the cutter resolved from the document
                 // is left untouched.
                 var copy = cutters[i].DuplicateBrep();

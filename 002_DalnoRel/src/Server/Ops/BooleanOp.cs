@@ -209,16 +209,19 @@ public class BooleanOp : IOp
             }
 
             var clearance = faceGaps[nearestFace] + nearestDim * 0.1;
-            // Scales about the cutter's centre, so the added length is split evenly: each side
-            // grows by clearance. Example: a cutter 10 long on X sitting 2 from the box face gives
-            // clearance 2 + 1 = 3 and factor (10 + 6) / 10 = 1.6, so 8 to 24 becomes 5.2 to 26.8
-            // and pokes 1 past a box edge at 6.
-            var factor = (nearestDim + 2.0 * clearance) / nearestDim;
+            // A blind cut, whose far end lies inside the box, is scaled about that far end, so only
+            // the near end grows, by clearance, and the cut gets no deeper. A cut flush with the box
+            // at both ends is scaled about its centre, so each end grows by clearance. Example: a
+            // cutter from 8 to 18 on X, box from 6 to 30, gives clearance 2 + 1 = 3 and factor
+            // (10 + 3) / 10 = 1.3 about 18, so it becomes 5 to 18 and pokes 1 past the box edge at 6.
+            var blind = faceGaps[nearestFace ^ 1] > tolerance;
+            var factor = (nearestDim + (blind ? 1.0 : 2.0) * clearance) / nearestDim;
+            var anchor = !blind ? center : nearestFace % 2 == 0 ? cutBox.Max : cutBox.Min;
             var axisIndex = nearestFace / 2; // 0=X, 1=Y, 2=Z
             var sx = axisIndex == 0 ? factor : 1.0;
             var sy = axisIndex == 1 ? factor : 1.0;
             var sz = axisIndex == 2 ? factor : 1.0;
-            var xform = Transform.Scale(new Plane(center, Vector3d.XAxis, Vector3d.YAxis), sx, sy, sz);
+            var xform = Transform.Scale(new Plane(anchor, Vector3d.XAxis, Vector3d.YAxis), sx, sy, sz);
             var scaled = cutters[ci].DuplicateBrep();
             scaled.Transform(xform);
             extended[ci] = scaled;
