@@ -52,10 +52,11 @@ public class MeshSubdOp : IOp
                 mesh.Faces.AddFace(face[0], face[1], face[2], face[3]);
         }
 
-        // Normals are computed before UnifyNormals so each face gets a consistent orientation;
-        // Compact then removes vertices no face uses, which changes the counts reported back.
-        mesh.Normals.ComputeNormals();
+        // UnifyNormals gives each face a consistent orientation and normals are computed after it,
+        // so they follow the final faces; Compact then removes vertices no face uses, which changes
+        // the counts reported back.
         mesh.UnifyNormals();
+        mesh.Normals.ComputeNormals();
         mesh.Compact();
 
         // Out-of-range indices or degenerate faces surface here as an invalid mesh, and nothing is

@@ -159,10 +159,10 @@ public class MeshSubdOp : IOp
             else if (f.Length == 4) mesh.Faces.AddFace(f[0], f[1], f[2], f[3]);
         }
 
-        mesh.Normals.ComputeNormals();
-        // UnifyNormals flips faces so their orientation agrees. Normals are computed first so that
-        // vertex normals exist for display.
+        // UnifyNormals flips faces so their orientation agrees. Normals are computed after it so
+        // that the vertex normals kept for display follow the final face orientation.
         mesh.UnifyNormals();
+        mesh.Normals.ComputeNormals();
         // Compact drops vertices that no face references, so the vertex_count reported later can
         // be lower than the number of input points.
         mesh.Compact();
