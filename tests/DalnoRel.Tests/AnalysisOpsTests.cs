@@ -439,6 +439,46 @@ public sealed class AnalysisOpsTests : OpsTestBase
         Assert.All(normals, n => Assert.True(n.Sum(c => c * c) > 0.5, string.Join(",", n)));
     }
 
+    /// <summary>The quads of a wall 10 long, 0.2 thick and 3 high, turned 30 degrees about Z, with a
+    /// 2 x 1.5 hole through it: the two skins around the hole, the outer sides and the hole's sides.</summary>
+    private static (string Vertices, string Faces) HoledWallQuads()
+    {
+        double[] xs = [0, 4, 6, 10], zs = [0, 1, 2.5, 3];
+        double cos = Math.Cos(Math.PI / 6), sin = Math.Sin(Math.PI / 6);
+        var vertices = new List<string>();
+        for (var side = 0; side < 2; side++)
+            foreach (var x in xs)
+                foreach (var z in zs)
+                    vertices.Add(FormattableString.Invariant($"[{x * cos - side * 0.2 * sin},{x * sin + side * 0.2 * cos},{z}]"));
+        int V(int i, int k, int side) => side * 16 + i * 4 + k;
+        var faces = new List<string>();
+        for (var side = 0; side < 2; side++)
+            for (var i = 0; i < 3; i++)
+                for (var k = 0; k < 3; k++)
+                    if ((i, k) != (1, 1)) faces.Add($"[{V(i, k, side)},{V(i + 1, k, side)},{V(i + 1, k + 1, side)},{V(i, k + 1, side)}]");
+        void Across(int i0, int k0, int i1, int k1) => faces.Add($"[{V(i0, k0, 0)},{V(i1, k1, 0)},{V(i1, k1, 1)},{V(i0, k0, 1)}]");
+        for (var j = 0; j < 3; j++) { Across(j, 0, j + 1, 0); Across(j, 3, j + 1, 3); Across(0, j, 0, j + 1); Across(3, j, 3, j + 1); }
+        Across(1, 1, 2, 1); Across(1, 2, 2, 2); Across(1, 1, 1, 2); Across(2, 1, 2, 2);
+        return (string.Join(",", vertices), string.Join(",", faces));
+    }
+
+    [Fact]
+    public void A_turned_wall_reports_its_one_hole_measured_in_the_wall_plane()
+    {
+        var (vertices, faces) = HoledWallQuads();
+        var r = Ok(Op("mesh_subd", $$"""{"type":"mesh_from_points","vertices":[{{vertices}}],"faces":[{{faces}}]}""", "m"),
+            Op("mesh_subd", """{"type":"subd_from_mesh","target":{"ref":"m"}}""", "s"),
+            Op("mesh_subd", """{"type":"subd_to_brep","target":{"ref":"s"}}""", "w"),
+            Op("query", """{"type":"get_object","target":{"ref":"w"},"detail":"full"}"""),
+            Op("analyze", """{"target":{"ref":"w"}}"""));
+        // The wall's top, bottom and ends are no opening, and the hole is as wide as it is in the wall.
+        foreach (var geo in new[] { Data(r, 3), Data(r, 4) }.Select(d => d.GetProperty("geometry")))
+        {
+            Assert.Equal(1, geo.GetProperty("opening_count").GetInt32());
+            Assert.Equal(new[] { 2, 1.5 }, Vec(Assert.Single(geo.GetProperty("openings").EnumerateArray()).GetProperty("size")));
+        }
+    }
+
     [Theory]
     [InlineData("by_point", """ "point":[0,0,15],"radius":10 """)]
     [InlineData("by_target", """ "targets":[{"ref":"seed"}],"radius":10 """)]

@@ -481,16 +481,17 @@ public static class GeometryAnalyzer
     /// <summary>
     /// A face that may be part of a void cut-boundary, carrying its centroid and bbox.
     /// </summary>
-    private readonly record struct VoidCandidate(Point3d Centroid, BoundingBox Bbox, double Area);
+    private readonly record struct VoidCandidate(Point3d Centroid, BoundingBox Bbox, double Area, BrepFace Face);
 
     /// <summary>
     /// Detect openings created by a boolean cut — no trim loops exist in either Brep.
     ///
     /// The dominant normal is taken from the thin-solid plane normal when available,
     /// otherwise from the planar face group with the largest area. A void cut face is
-    /// a planar face perpendicular to the dominant normal whose area is smaller than
-    /// the largest face parallel to it. An opening = connected cluster of such void
-    /// faces. The cluster bbox defines the cutter's footprint = opening bbox.
+    /// a planar face perpendicular to the dominant normal, with Brep on both sides of
+    /// its plane, whose area is smaller than the largest face parallel to it. An
+    /// opening = connected cluster of such void faces. The cluster bbox defines the
+    /// cutter's footprint = opening bbox.
     /// Clusters whose footprint is below a size tolerance in both directions are dropped.
     /// </summary>
     private static List<Dictionary<string, object>> DetectBooleanCutOpenings(
@@ -600,7 +601,7 @@ public static class GeometryAnalyzer
         return best.normal;
     }
 
-    /// <summary>Collect planar faces perpendicular to the dominant axis whose area is smaller than the largest face parallel to it.</summary>
+    /// <summary>Collect planar faces perpendicular to the dominant axis, with Brep on both sides of their plane, whose area is smaller than the largest face parallel to it.</summary>
     private static List<VoidCandidate> CollectVoidCandidateFaces(Brep brep, Vector3d dominantNormal)
     {
         var candidates = new List<VoidCandidate>();
@@ -623,10 +624,15 @@ public static class GeometryAnalyzer
             // Perpendicular to the dominant axis — possible void cut face.
             if (absDot < 0.1)
             {
+                // A face with none of the Brep beyond it on one side is an outer side of the wall,
+                // such as its top or end, not a side of a cut through it.
+                var across = brep.GetBoundingBox(new Plane(amp.Centroid, normal));
+                if (Math.Min(across.Max.Z, -across.Min.Z) <= (across.Max.Z - across.Min.Z) * 1e-6) continue;
+
                 // Its size is checked later against the parallel group.
                 var bbox = face.GetBoundingBox(false);
                 if (bbox.IsValid)
-                    candidates.Add(new VoidCandidate(amp.Centroid, bbox, amp.Area));
+                    candidates.Add(new VoidCandidate(amp.Centroid, bbox, amp.Area, face));
                 continue;
             }
 
@@ -648,8 +654,6 @@ public static class GeometryAnalyzer
         var filtered = new List<VoidCandidate>();
         foreach (var c in candidates)
         {
-            // Outer edge faces of a thin wall are also perpendicular; they pass only when smaller
-            // than the largest parallel face.
             if (c.Area < largestParallel)
                 filtered.Add(c);
         }
@@ -733,9 +737,9 @@ public static class GeometryAnalyzer
         var maxP = double.MinValue;
         var minQ = double.MaxValue;
         var maxQ = double.MinValue;
-        // Projecting the eight corners of the world-aligned cluster box overstates the footprint
-        // when the wall is not aligned with X or Y.
-        foreach (var corner in clusterBbox.GetCorners())
+        // Each face is boxed in the wall's own frame, so projecting those corners measures the
+        // faces themselves, also when the wall is not aligned with X or Y.
+        foreach (var corner in cluster.SelectMany(c => new Box(new Plane(center, extentAlongHoriz, extentAlongVert), c.Face).GetCorners()))
         {
             var rel = corner - center;
             var p = rel * extentAlongHoriz;

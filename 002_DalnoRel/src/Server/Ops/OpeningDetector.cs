@@ -259,7 +259,8 @@ public static class OpeningDetector
     private readonly record struct VoidCandidate(
         Point3d Centroid,
         BoundingBox Bbox,
-        double Area);
+        double Area,
+        BrepFace Face);
 
     private enum VoidFaceKind
     {
@@ -304,8 +305,7 @@ public static class OpeningDetector
         var filtered = new List<VoidCandidate>();
         foreach (var candidate in candidates)
         {
-            // Only faces smaller than the largest skin face are kept, which drops the wall's own
-            // long edge faces.
+            // Only faces smaller than the largest skin face are kept.
             if (candidate.Area < dominantArea)
             {
                 filtered.Add(candidate);
@@ -349,9 +349,17 @@ public static class OpeningDetector
         // ignored.
         if (cosAngle < 0.1)
         {
+            // A face with none of the solid beyond it on one side is an outer side of the wall,
+            // such as its top or end, not a side of a cut through it.
+            var across = face.Brep.GetBoundingBox(new Plane(props.Centroid, normal));
+            if (Math.Min(across.Max.Z, -across.Min.Z) <= (across.Max.Z - across.Min.Z) * 1e-6)
+            {
+                return (VoidFaceKind.Skip, default, 0.0);
+            }
+
             var bbox = face.GetBoundingBox(accurate: false);
             return bbox.IsValid
-                ? (VoidFaceKind.Candidate, new VoidCandidate(props.Centroid, bbox, props.Area), props.Area)
+                ? (VoidFaceKind.Candidate, new VoidCandidate(props.Centroid, bbox, props.Area, face), props.Area)
                 : (VoidFaceKind.Skip, default, 0.0);
         }
 
@@ -443,7 +451,7 @@ public static class OpeningDetector
 
         var openingCenter = unionBbox.Center;
         var (hAxis, vAxis) = ComputeInPlaneAxes(dominantNormal);
-        var (hSpan, vSpan) = MeasureClusterExtents(unionBbox, openingCenter, hAxis, vAxis);
+        var (hSpan, vSpan) = MeasureClusterExtents(cluster, openingCenter, hAxis, vAxis);
 
         // A cluster is dropped only when both spans are below the minimum, so a narrow slot that
         // is long in one direction is still reported.
@@ -491,7 +499,7 @@ public static class OpeningDetector
     }
 
     private static (double HSpan, double VSpan) MeasureClusterExtents(
-        BoundingBox unionBbox,
+        List<VoidCandidate> cluster,
         Point3d center,
         Vector3d hAxis,
         Vector3d vAxis)
@@ -501,9 +509,9 @@ public static class OpeningDetector
         var vMin = double.MaxValue;
         var vMax = double.MinValue;
 
-        // Projecting all eight box corners onto the in-plane axes measures the box's extent along
-        // them; for a rotated wall this is larger than the opening itself.
-        foreach (var corner in unionBbox.GetCorners())
+        // Each face is boxed in the wall's own frame, so projecting those corners onto the in-plane
+        // axes measures the faces themselves, also for a wall rotated away from the world axes.
+        foreach (var corner in cluster.SelectMany(c => new Box(new Plane(center, hAxis, vAxis), c.Face).GetCorners()))
         {
             var offset = corner - center;
             var h = offset * hAxis;
