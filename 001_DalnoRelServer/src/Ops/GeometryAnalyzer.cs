@@ -624,10 +624,8 @@ public static class GeometryAnalyzer
             // Perpendicular to the dominant axis — possible void cut face.
             if (absDot < 0.1)
             {
-                // A face with none of the Brep beyond it on one side is an outer side of the wall,
-                // such as its top or end, not a side of a cut through it.
-                var across = brep.GetBoundingBox(new Plane(amp.Centroid, normal));
-                if (Math.Min(across.Max.Z, -across.Min.Z) <= (across.Max.Z - across.Min.Z) * 1e-6) continue;
+                // The wall's own outer sides, such as its top or ends, are not sides of a cut.
+                if (OpeningDetector.IsOuterSide(brep, amp.Centroid, normal)) continue;
 
                 // Its size is checked later against the parallel group.
                 var bbox = face.GetBoundingBox(false);

@@ -349,10 +349,7 @@ public static class OpeningDetector
         // ignored.
         if (cosAngle < 0.1)
         {
-            // A face with none of the solid beyond it on one side is an outer side of the wall,
-            // such as its top or end, not a side of a cut through it.
-            var across = face.Brep.GetBoundingBox(new Plane(props.Centroid, normal));
-            if (Math.Min(across.Max.Z, -across.Min.Z) <= (across.Max.Z - across.Min.Z) * 1e-6)
+            if (IsOuterSide(face.Brep, props.Centroid, normal))
             {
                 return (VoidFaceKind.Skip, default, 0.0);
             }
@@ -366,6 +363,15 @@ public static class OpeningDetector
         return cosAngle > 0.9
             ? (VoidFaceKind.Dominant, default, props.Area)
             : (VoidFaceKind.Skip, default, 0.0);
+    }
+
+    /// <summary>A face through <paramref name="onFace"/> with this normal has none of the solid
+    /// beyond it on one side, so it is an outer side of a wall, such as its top or end, not a side
+    /// of a cut through it.</summary>
+    internal static bool IsOuterSide(Brep brep, Point3d onFace, Vector3d normal)
+    {
+        var across = brep.GetBoundingBox(new Plane(onFace, normal));
+        return Math.Min(across.Max.Z, -across.Min.Z) <= (across.Max.Z - across.Min.Z) * 1e-6;
     }
 
     private static List<List<VoidCandidate>> ClusterCandidatesSpatially(
